@@ -298,7 +298,7 @@ namespace Cydalor
             internal void OnKeyDown(object s, KeyEventArgs e)
             {
                 // Only plain Enter is caught; with Shift or Ctrl held the key passes through.
-                if (e.Key == Key.Return && Keyboard.Modifiers == ModifierKeys.None)
+                if (e.Key == System.Windows.Input.Key.Return && Keyboard.Modifiers == ModifierKeys.None)
                 {
                     e.Handled = true;
                     // Key repeats are ignored, and the click is raised only when the panel is

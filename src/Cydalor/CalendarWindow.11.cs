@@ -14,15 +14,6 @@ namespace Cydalor
  using System.Windows.Controls;
  public partial class CalendarWindow : Window
  {
-  async void SaveTemplate(Entry item)
-  {
-   try
-   {
-    await client.Call("POST","/api/planner/templates",new{action="add",@event=item},null,null);
-    status.Text="模板已保存 · "+item.title;
-   }
-   catch(Exception ex){MessageBox.Show(ex.Message,"日程模板");}
-  }
   async Task<bool> SaveBatch(Client owner,Window parent,Entry[] items,string key,TermInfo term)
   {
    // Week counts are raised to at least 1 before sending, so 0 or -2 becomes 1.

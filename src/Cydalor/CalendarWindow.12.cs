@@ -17,18 +17,6 @@ using System.Windows.Controls;
 
 namespace Cydalor {
  public partial class CalendarWindow : Window {
-  /// <summary>
-  /// The client is captured first, so the account check and the undo owner refer to the client that
-  /// sent the request, even if client changes during the await.
-  /// </summary>
-  async Task<bool> ApplyShortcut(Window w,Entry item,string action,DateTime dest,bool following,string key){if(shortcutBusy||client==null)return false;var ownerClient=client;shortcutBusy=true;try{var arg=new Dictionary<string,object>{{"action",action},{"id",item.id},{"rev",item.rev},{"date",Key(dest)},{"requestKey",key},{"scope",following?"following":"one"}};
-  var result=await ownerClient.Get<PlannerResult>("POST","/api/planner/shortcut",arg);
-  // The retry resends the same arguments and request key, adding only allowConflict. If the user
-  // declines, nothing is saved.
-  if(!result.saved){if(System.Windows.MessageBox.Show(w,string.Join("\n",result.conflicts??new string[0])+"\n仍然执行？","时间冲突",System.Windows.MessageBoxButton.YesNo)!=System.Windows.MessageBoxResult.Yes)return false;arg["allowConflict"]=true;result=await ownerClient.Get<PlannerResult>("POST","/api/planner/shortcut",arg);}
-  if(!result.saved||!CurrentAccount(ownerClient))return false;
-  undoOwner=ownerClient;undoKey=key;undoShortcut.Visibility=System.Windows.Visibility.Visible;undoShortcut.Content=action=="copy"?"撤销复制":"撤销改期";
-  await Sync(false);return true;}catch(Exception ex){System.Windows.MessageBox.Show(w,ex.Message,"快捷操作");return false;}finally{shortcutBusy=false;}}
   async void ShortcutDialog(Entry item,string action){if(cfg.masked||client==null||preview||ActivateExistingDialog())return;var panel=new StackPanel();var title=action=="copy"?"复制到日期":action=="move"?"移到明天":"延后 15 分钟";
   // The key is created once per dialog, so pressing OK again after a failure resends the same key.
   bool series=action!="copy"&&!string.IsNullOrEmpty(item.series);DateTime dest=DateTime.Today.AddDays(1); string key=Guid.NewGuid().ToString("N");

@@ -110,39 +110,10 @@ public partial class CalendarWindow:Window{
    open();
   }
   public void ListKeyDown(object s,KeyEventArgs e){
-   if(e.Key==Key.Return){e.Handled=true;open();}
+   if(e.Key==System.Windows.Input.Key.Return){e.Handled=true;open();}
   }
   public void DialogLoaded(object s,RoutedEventArgs e){
    input.Focus();
-  }
- }
- /// <summary>
- /// A request for a year already being fetched awaits that fetch, even when force is set. The task
- /// is registered before awaiting so later callers join it, and it is removed in finally so the
- /// next call can start again.
- /// </summary>
- private async Task FetchYear(int year,bool force=false){
-  if(year<1901||year>2100)return;
-  Task running;
-  if(updatingYears.TryGetValue(year,out running)){await running;return;}
-  DateTime last;
-  if(!force&&lastFeed.TryGetValue(year,out last)&&DateTime.UtcNow-last<TimeSpan.FromHours(6.0))return;
-  var task=ReadYear(year,force);
-  updatingYears[year]=task;
-  try{await task;}
-  finally{updatingYears.Remove(year);}
- }
- private async Task ReadYear(int year,bool force){
-  // The two feeds run in parallel and are joined with an ideographic space. On failure lastFeed
-  // stays unchanged, so the six-hour throttle does not block a retry.
-  feedState[year]="正在更新…";
-  try{
-   var lines=await Task.WhenAll(Almanac.Feed(year,false,force),Almanac.Feed(year,true,force));
-   feedState[year]=string.Join("　",lines);
-   lastFeed[year]=DateTime.UtcNow;
-   if(desktopReady)Render();
-  }catch(Exception){
-   feedState[year]="更新未完成，继续使用已有数据。";
   }
  }
  private async void UpdateAlmanac(int year,bool force){

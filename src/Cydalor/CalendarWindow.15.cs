@@ -111,6 +111,6 @@ namespace Cydalor
  public class SecurityItem{public string id{get;set;}public string label{get;set;}public bool current{get;set;}}
  public class SecurityList{public SecurityItem[] devices{get;set;}public SecurityItem[] apps{get;set;}public string[] history{get;set;}}
 
- public class PlannerDraft{public Entry item{get;set;}public int weeks{get;set;}public string key{get;set;}}
+ public class PlannerDraft{public Entry item{get;set;}public int weeks{get;set;}public string key{get;set;}public string revision{get;set;}public int step{get;set;}}
  public class PlannerResult{public bool saved{get;set;}public string[] conflicts{get;set;}}
 }

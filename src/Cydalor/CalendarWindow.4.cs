@@ -326,7 +326,7 @@ namespace Cydalor
             // from it.
             CaptureResult reviewed = null;
             // Rebuilds the warning and review area from a result and sets the save button's label.
-            Action<CaptureResult> display = delegate (CaptureResult result)
+            Action<CaptureResult> display = null; display = delegate (CaptureResult result)
             {
                 // Saves the indices of checked review boxes before clearing them, so a rebuild
                 // keeps the user's picks.
@@ -522,7 +522,7 @@ namespace Cydalor
             input.PreviewKeyDown += delegate (object s, KeyEventArgs e)
             {
                 // Raises Click directly, so it runs the same handler as pressing the button.
-                if (e.Key == Key.Enter && (Keyboard.Modifiers == ModifierKeys.Control || Keyboard.Modifiers == ModifierKeys.Alt)) { save.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); e.Handled = true; }
+                if (e.Key == System.Windows.Input.Key.Enter && (Keyboard.Modifiers == ModifierKeys.Control || Keyboard.Modifiers == ModifierKeys.Alt)) { save.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); e.Handled = true; }
             };
             w.ContentRendered += delegate { input.Focus(); };
             // Stops any pending parse and releases the single-instance slot.
@@ -539,37 +539,6 @@ namespace Cydalor
         /// </summary>
         static string CaptureLabel(Entry item) { return item.date + "  " + item.TimeLabel + "  " + item.title + (item.weeks > 1 ? " · " + item.weeks + " 周" : "") + (item.reminder > 0 ? " · 提前 " + item.reminder + " 分钟" : ""); }
 
-        /// <summary>
-        /// Posts items as a batch under `key`, with optional term info. Conflicts are reported and
-        /// block the save. On success it closes the parent, refreshes, and toasts an undo link for
-        /// 7 seconds.
-        /// </summary>
-        async Task<bool> SaveBatch(Client owner, Window parent, Entry[] items, string key, TermInfo term = null)
-        {
-            // When no item has a key, a legacy key is built from the first item's id.
-            var legacy = items.FirstOrDefault(x => x.key != null) == null ? "legacy-" + items[0].id : null;
-            var response = await owner.PostAsync("/api/v1/entries/batch", new BatchPayload { items = items, key = key, term = term, legacyKey = legacy }.ToJson());
-            // A reply for a switched account or a closed parent is ignored, and the method returns
-            // false.
-            if (!CurrentAccount(owner) || !IsOpen(parent)) return false;
-            if (!response.IsSuccessStatusCode) { FormError("保存失败", null); return false; }
-            var result = await JsonValue<BatchResult>(response);
-            if ((result.conflicts ?? new ConflictPair[0]).Length > 0)
-            {
-                // Names up to three distinct conflicting item numbers and leaves the dialog open
-                // for changes.
-                FormError("第 " + string.Join("、", result.conflicts.Select(x => x.index).Distinct().Take(3).ToArray()) + " 项与现有日程时间重叠。请调整后再保存。", null);
-                return false;
-            }
-            // Normalises the first item's date to the server's reported first date in yyyy-MM-dd
-            // form.
-            items[0].date = DateTime.Parse(result.first).ToString("yyyy-MM-dd");
-            Close(parent);
-            await RefreshCalendarView();
-            await ApplyUndo();
-            Toast("已保存 · 可撤销", delegate { _ = UndoAction(result.serial); }, 7000);
-            return true;
-        }
 
         /// <summary>
         /// Saves the entry as a template after asking for a name. The prompt is prefilled with the
@@ -707,14 +676,14 @@ namespace Cydalor
                 // Shortcuts fire only when the element itself has keyboard focus, not a child of
                 // it.
                 if (Keyboard.FocusedElement != view) return;
-                if (e.Key == Key.Return && Keyboard.Modifiers == ModifierKeys.None) { e.Handled = true; Edit(item); return; }
+                if (e.Key == System.Windows.Input.Key.Return && Keyboard.Modifiers == ModifierKeys.None) { e.Handled = true; Edit(item); return; }
                 // The Apps key or Shift+F10 opens the same menu at the element.
-                if (e.Key == Key.Apps || (e.Key == Key.F10 && Keyboard.Modifiers == ModifierKeys.Shift)) { menu.PlacementTarget = view; menu.IsOpen = true; e.Handled = true; return; }
+                if (e.Key == System.Windows.Input.Key.Apps || (e.Key == System.Windows.Input.Key.F10 && Keyboard.Modifiers == ModifierKeys.Shift)) { menu.PlacementTarget = view; menu.IsOpen = true; e.Handled = true; return; }
                 if (Keyboard.Modifiers == ModifierKeys.Control)
                 {
                     // Ctrl+D copies, Ctrl+Right moves and Ctrl+Down delays, matching the gesture
                     // text in the menu.
-                    var action = e.Key == Key.D ? "copy" : e.Key == Key.Right ? "move" : e.Key == Key.Down ? "delay" : null;
+                    var action = e.Key == System.Windows.Input.Key.D ? "copy" : e.Key == System.Windows.Input.Key.Right ? "move" : e.Key == System.Windows.Input.Key.Down ? "delay" : null;
                     if (action != null) { e.Handled = true; EntryAction(item, action); }
                 }
             };

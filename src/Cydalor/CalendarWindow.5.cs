@@ -163,20 +163,14 @@ public partial class CalendarWindow : Window {
     ComboBox WeekField(StackPanel panel, int selected) {
         // Index i means i+1 weekly occurrences, so the selected count is clamped to 1–52 before it
         // becomes an index.
-        var combo = new ComboBox { ItemsSource = Enumerable.Range(1, 52).Select(v => v == 1 ? "仅这一次" : "每周一次，共 " + v + " 次").ToArray(),
+        var combo = new ComboBox { ItemsSource = Enumerable.Range(1, 52).Select(v => WeekItem(v == 1 ? "仅这一次" : "每周一次，共 " + v + " 次", v)).ToArray(),
             SelectedIndex = Math.Max(0, Math.Min(51, selected - 1)) };
         Label(panel, "重复（含本次）", combo); return combo;
     }
     /// <summary>
-    /// Marks the command busy while saving and always clears it. The draft is cleared only after
-    /// the save call completes, so a failed save keeps it. ApiFailure shows its message and returns
-    /// false; other exceptions propagate.
+    /// An item that shows text while the combo's Text reads the count, so callers parse weeks.Text.
     /// </summary>
-    async Task<bool> SavePlanner(Window w, Client owner, Entry entry, int weeks, string key, bool following = false) {
-        try { SetCommand(key, true); await (following ? owner.SaveFollowing(entry, weeks) : owner.Save(entry, weeks)); owner.ClearDraft(entry.id); w.Close(); await Sync(); return true; }
-        catch (Client.ApiFailure f) { MessageBox.Show(f.message, "无法保存"); return false; }
-        finally { SetCommand(key, false); }
-    }
+    static ComboBoxItem WeekItem(string text, int count) { var item = new ComboBoxItem { Content = text }; TextSearch.SetText(item, count.ToString()); return item; }
     /// <summary>
     /// Collects entries whose reminders are due now: snoozed ones whose wake time has passed, plus
     /// entries inside their reminder window that have not been delivered. It saves the state and
@@ -395,7 +389,7 @@ public partial class CalendarWindow : Window {
     /// tries each source's candidate addresses in order until one downloads and parses, and the
     /// first success ends both loops.
     /// </summary>
-    async Task FetchYear(int year, bool force) {
+    async Task FetchYear(int year, bool force = false) {
         Cache.CalendarYear calendar = null;
         if (!cfg.runtimeDataFallback) calendar = Cache.ReadCalendar(year);
         if (calendar != null)

@@ -105,13 +105,6 @@ public partial class CalendarWindow : Window {
   var t=Text(title,12,"#506F70",true);t.Margin=new Thickness(0,9,0,4);body.Children.Add(t);body.Children.Add(input);
  }
  /// <summary>
- /// Closes the window only when the task finishes without throwing; otherwise the message is shown
- /// in red in body and the form stays open for another try.
- /// </summary>
- async Task RunForm(Window w,StackPanel body,Func<Task> task){
-  try{await task();w.Close();return;}catch(Exception e){Text(body,e.Message,"#9A4B30");}
- }
- /// <summary>
  /// Without a token this goes straight to sign-in. The avatar uses StringInfo's first text element,
  /// so a surrogate pair or combining sequence stays whole; a blank name falls back to a fixed
  /// character.
@@ -285,7 +278,7 @@ public partial class CalendarWindow : Window {
   // The request key is kept across failed saves, so each commit key stays
   // "d:"+date+":"+requestKey+":"+i for the same attempt.
   string requestKey=draft==null?Guid.NewGuid().ToString("N"):draft.key;
-  TextBox weeks=WeekField(body,draft==null?1:draft.weeks);
+  ComboBox weeks=WeekField(body,draft==null?1:draft.weeks);
   ComboBox reminder=ReminderField(body,seed.reminder);
   var dateBox=DateField(selected,d=>selected=d);Label(body,"日期",dateBox);
   Label(body,"日程颜色",ColorField(color,c=>color=c));
@@ -365,7 +358,7 @@ public partial class CalendarWindow : Window {
   body.Children.Add(done);
   ComboBox reminder=ReminderField(body,item.reminder);
   // The repeat-weeks field appears only for new entries.
-  TextBox weeks=existing==null?WeekField(body,draft==null?1:draft.weeks):null;
+  ComboBox weeks=existing==null?WeekField(body,draft==null?1:draft.weeks):null;
   string requestKey=draft==null?Guid.NewGuid().ToString("N"):draft.key;
   // id, rev, position and series come from item, so only the visible fields change.
   Func<Entry> snapshot=delegate{
@@ -434,32 +427,6 @@ public partial class CalendarWindow : Window {
    }catch(Exception e){try{Save();}catch(Exception ex){e=new ArgumentException(e.Message+"（本机缓存保存失败："+ex.Message+"）");}Text(body,e.Message,"#9A4B30");}
   }));
   w.ShowDialog();
- }
- async void Import(){
-  if(!Ready())return;
-  var d=new Microsoft.Win32.OpenFileDialog{Filter="JSON 或 ICS|*.json;*.ics|JSON|*.json|iCalendar|*.ics",Title="选择日程文件"};
-  if(d.ShowDialog(this)!=true)return;
-  // The size is checked before reading, so oversize files are refused without loading them.
-  if(new FileInfo(d.FileName).Length>maxImportFileBytes){MessageBox.Show(this,"文件超过 8 MiB，请先拆分后再导入。","时光");return;}
-  // The server parses the file; the count includes every recurrence member of each returned event.
-  // At most four warnings are listed and the rest summarised, so six warnings show four lines plus
-  // "2 more".
-  try{string content=ReadImportFile(d.FileName);await RunBusy(async delegate{var batch=await client.Import(content);ApplyRemote(batch.snapshot);Save();List<Entry> created=new List<Entry>();foreach(Entry first in batch.events) foreach(Entry entry in EveryRecurrenceMember(first)) created.Add(entry);if(!await MaterializeRepeats(batch.snapshot,false)) throw new ArgumentException(RepeatHelpDetail);LoadRange();string text="已导入 "+created.Count+" 项日程";foreach(string warning in batch.warnings.Take(4))text+="\n"+warning;if(batch.warnings.Count>4)text+="\n另有 "+(batch.warnings.Count-4)+" 条警告";MessageBox.Show(this,text,"时光");});}
-  catch(Exception e){MessageBox.Show(this,"导入失败："+e.Message,"时光");}
- }
- async void Export(){
-  if(!Ready())return;
-  // A fresh server copy is fetched first; if that fails, the cached mergedSnapshot is exported
-  // after a notice.
-  try{var snapshot=await client.Export();ApplyRemote(snapshot);}catch(Exception e){MessageBox.Show(this,"导出时再次打开连接失败，将使用已显示的缓存："+e.Message,"时光");}
-  if(mergedSnapshot==null){MessageBox.Show(this,"缓存尚未同步，无法导出。","时光");return;}
-  // The default name uses the first seven characters of Key(day), the yyyy-MM part.
-  var d=new Microsoft.Win32.SaveFileDialog{Filter="JSON|*.json|iCalendar|*.ics",FileName="cydalor-"+Key(day).Substring(0,7),DefaultExt=".json",Title="导出日程"};
-  if(d.ShowDialog(this)!=true)return;
-  // FilterIndex is 1-based, so 2 is the iCalendar filter; any other choice writes the raw snapshot
-  // JSON. UTF8Encoding(false) writes no byte-order mark, and the write runs off the UI thread.
-  try{string data=d.FilterIndex==2?ExportCalendar():mergedSnapshot;await Task.Run(()=>File.WriteAllText(d.FileName,data,new UTF8Encoding(false)));MessageBox.Show(this,"已导出当前缓存。彻底删除云端数据请使用账户安全页面。","时光");}
-  catch(Exception e){MessageBox.Show(this,"导出失败："+e.Message,"时光");}
  }
  bool Docked { get { return host != null && host.Docked; } }
  /// <summary>

@@ -55,7 +55,7 @@ namespace Cydalor
             // The flag is flipped before anything redraws, so the reminder window, Render and
             // every privacy callback read the new value.
             cfg.masked = !cfg.masked;
-            if (reminderWindow != null) ShowReminders();
+            if (reminderWindow != null) ShowReminders(new Entry[0]);
             Render();
             // The callbacks run over a copy, so a callback may add to or remove from
             // privacyUpdates without breaking the loop.
@@ -82,7 +82,7 @@ namespace Cydalor
                     // The conditions are checked again when the queued action runs, because the
                     // window may have been hidden or placed in the meantime. A docked window is
                     // re-shown only if its host can no longer present it.
-                    if (desktopReady && !calendarHidden && Content != frame && (!Docked || !host.CanPresent())) ShowOnCurrentScreen();
+                    if (desktopReady && !calendarHidden && Content != frame && (!Docked || !host.CanPresent())) ShowOnCurrentScreen(false);
                 }));
             else if (msg == DesktopHost.WmHotkey)
             {
@@ -363,7 +363,7 @@ namespace Cydalor
                     {
                         // A failure to change login startup does not stop the save. It sets
                         // cfg.loginStart to false and the other settings are still stored.
-                        StartupRegistration.Enabled = startup.IsChecked == true;
+                        StartupRegistration.SetEnabled(startup.IsChecked == true);
                     }
                     catch (Exception ex)
                     {
@@ -550,7 +550,7 @@ namespace Cydalor
                     DateTime.ParseExact(e.date + " " + e.start, "yyyy-MM-dd HH:mm", null)
                         .AddMinutes(-e.reminder) <= DateTime.Now));
                 // The reminder window is redrawn from the pruned list.
-                ShowReminders();
+                ShowReminders(new Entry[0]);
             }
         }
         private void CancelReminderWindows()

@@ -115,7 +115,7 @@ namespace Cydalor
 		/// <summary>
 		/// Ctrl alone is required; held-key repeats are swallowed but only the first press undoes.
 		/// </summary>
-		void WindowKeyDown(object s, KeyEventArgs e) { if (e.Key == Key.Z && Keyboard.Modifiers == ModifierKeys.Control && undoKey != null && !cfg.masked) { e.Handled = true; if (!e.IsRepeat) UndoShortcut(); } }
+		void WindowKeyDown(object s, KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Z && Keyboard.Modifiers == ModifierKeys.Control && undoKey != null && !cfg.masked) { e.Handled = true; if (!e.IsRepeat) UndoShortcut(); } }
 		void PreviousPeriod() { Move(-1); }
 		void GoToday() { SelectDay(DateTime.Today); }
 		void NextPeriod() { Move(1); }
@@ -151,9 +151,9 @@ namespace Cydalor
 		/// </summary>
 		async void WindowShown(object s, EventArgs e) { if (!desktopReady) { InitDesktop(); if (cfg.startHidden && !Environment.GetCommandLineArgs().Contains("--show-updated")) HideCalendar(); UpdateCalendarFeeds(day.Year, false); if (cfg.Token().Length > 0) await Sync(!cfg.startHidden); } }
 		/// <summary>
-		/// Each tick syncs only when a ticket is set.
+		/// Each tick syncs only when a token is stored.
 		/// </summary>
-		async void TimerTick(object s, EventArgs e) { UpdateClock(DateTime.Now); DueReminders(); HolidayNotice(); UpdateCalendarFeeds(day.Year, false); if (!string.IsNullOrEmpty(cfg.ticket)) await Sync(false); }
+		async void TimerTick(object s, EventArgs e) { UpdateClock(DateTime.Now); DueReminders(); HolidayNotice(); UpdateCalendarFeeds(day.Year, false); if (!string.IsNullOrEmpty(cfg.Token())) await Sync(false); }
 		/// <summary>
 		/// Marks quitting so a session end closes instead of hiding to the tray.
 		/// </summary>
@@ -188,8 +188,8 @@ namespace Cydalor
 		/// </summary>
 		static readonly Dictionary<string, SolidColorBrush> themeBrushes = new Dictionary<string, SolidColorBrush>();
 		public class SlotChoice { public string date { get; set; } public string start { get; set; } public string end { get; set; } public string reason { get; set; } }
-		public class SlotHours { public int buffer { get; set; } public string days { get; set; } public string hours { get; set; } }
-		public class CaptureResult { public Entry[] events { get; set; } public string mode { get; set; } public Entry @event { get; set; } public string title { get; set; } public int minutes { get; set; } public string summary { get; set; } public string message { get; set; } public SlotChoice[] slots { get; set; } public SlotHours prefs { get; set; } }
+		public class SlotHours { public int buffer { get; set; } public string days { get; set; } public string hours { get; set; } public string dates { get; set; } }
+		public class CaptureResult { public Entry[] events { get; set; } public string mode { get; set; } public Entry @event { get; set; } public string title { get; set; } public int minutes { get; set; } public string summary { get; set; } public string message { get; set; } public SlotChoice[] slots { get; set; } public SlotHours prefs { get; set; } public string[] warnings { get; set; } public Entry[] reviewItems { get; set; } public Entry[] entries { get; set; } public Entry[] series { get; set; } public ConflictPair[] conflicts { get; set; } public CaptureDigest digest { get; set; } public string serial { get; set; } public int expectedCount { get; set; } public bool? cross { get; set; } public int reminder { get; set; } public int? remind { get; set; } public string action { get; set; } public string key { get; set; } public long movedId { get; set; } public string target { get; set; } public long moveId { get; set; } public int moveVersion { get; set; } public bool moveFollowing { get; set; } public Entry item { get; set; } public bool following { get; set; } }
 		public class ReleaseInfo { public string version { get; set; } public string[] changes { get; set; } public string msi { get; set; } }
 		public sealed class ReleaseNote { public string version { get; set; } public string[] changes { get; set; } }
 		/// <summary>

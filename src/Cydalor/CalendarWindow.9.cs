@@ -29,7 +29,7 @@ namespace Cydalor
         /// the Where lambda pairs each event with its own checkbox. With three events and the
         /// middle one unticked, only events 0 and 2 are sent.
         /// </summary>
-        async System.Threading.Tasks.Task Save()
+        async System.Threading.Tasks.Task SaveTerm()
         {
             Entry[] saved = plan.events.Where((e, i) => picks[i].IsChecked == true).ToArray();
             // The check is signalled by throwing, so nothing is sent when every row is unticked.
@@ -52,14 +52,14 @@ namespace Cydalor
         /// </summary>
         async void RunSave()
         {
-            await RunForm(review, panel, Save);
+            await RunForm(review, panel, SaveTerm);
         }
 
         /// <summary>
         /// Sends the timetable text and week count to the server, then opens a modal review dialog
         /// that lists every class it produced.
         /// </summary>
-        async System.Threading.Tasks.Task Import()
+        async System.Threading.Tasks.Task ImportTerm()
         {
             int count;
             // A non-numeric week count stops here, before any request is made.
@@ -113,7 +113,7 @@ namespace Cydalor
 
         async void RunImport()
         {
-            await RunForm(w, p, Import);
+            await RunForm(w, p, ImportTerm);
         }
 
         /// <summary>

@@ -23,6 +23,7 @@ namespace Cydalor{internal sealed class DesktopHost:IDisposable{const int WS_CHI
 /// not cleared.
 /// </summary>
 public bool Docked=>child!=null&&!child.IsDisposed;
+internal const int WmHotkey=0x0312;
 public IntPtr Handle=>Docked?child.Handle:main;
 public DesktopHost(IntPtr mainWindow){main=mainWindow;}
 /// <summary>
