@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 namespace Cydalor
@@ -14,12 +16,31 @@ namespace Cydalor
   public static readonly JavaScriptSerializer Json=new JavaScriptSerializer{MaxJsonLength=int.MaxValue};
   public string Server{get;private set;}public string Token{get;set;}
   public Client(string server,string token){Server=server;Token=token;}
-  public Task<T> Get<T>(string verb,string path,object body){throw new NotImplementedException("area B");}
-  public Task<string> Call(string verb,string path,object body,byte[] file=null,string fileName=null){throw new NotImplementedException("area B");}
-  public Task<HttpResponseMessage> GetAsync(string path){throw new NotImplementedException("area B");}
-  public Task<HttpResponseMessage> PostAsync(string path){throw new NotImplementedException("area B");}
-  public Task<HttpResponseMessage> PostAsync(string path,string json){throw new NotImplementedException("area B");}
-  public Task<HttpResponseMessage> PatchAsync(string path,string json){throw new NotImplementedException("area B");}
+  /// <summary>
+  /// Sends body as JSON (none when null) with the bearer token and returns the reply text; a reply
+  /// other than 2xx throws with the server's message.
+  /// </summary>
+  public async Task<string> Call(string verb,string path,object body,byte[] file=null,string fileName=null){
+   var response=await Send(verb,path,file!=null?Upload(body,file,fileName):Content(body));
+   var text=await response.Content.ReadAsStringAsync();
+   if(!response.IsSuccessStatusCode)throw new WebException(ErrorOf(text)??("服务器返回 "+(int)response.StatusCode),null,WebExceptionStatus.ProtocolError,null);
+   return text;
+  }
+  public async Task<T> Get<T>(string verb,string path,object body){return Json.Deserialize<T>(await Call(verb,path,body));}
+  public Task<HttpResponseMessage> GetAsync(string path){return Send("GET",path,null);}
+  public Task<HttpResponseMessage> PostAsync(string path){return Send("POST",path,null);}
+  public Task<HttpResponseMessage> PostAsync(string path,string json){return Send("POST",path,new StringContent(json,Encoding.UTF8,"application/json"));}
+  public Task<HttpResponseMessage> PatchAsync(string path,string json){return Send("PATCH",path,new StringContent(json,Encoding.UTF8,"application/json"));}
+  static readonly HttpClient http=new HttpClient{Timeout=TimeSpan.FromSeconds(30)};
+  Task<HttpResponseMessage> Send(string verb,string path,HttpContent content){
+   var request=new HttpRequestMessage(new HttpMethod(verb),Server.TrimEnd('/')+path){Content=content};
+   if(!string.IsNullOrEmpty(Token))request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",Token);
+   return http.SendAsync(request);
+  }
+  static HttpContent Content(object body){return body==null?null:new StringContent(Json.Serialize(body),Encoding.UTF8,"application/json");}
+  static HttpContent Upload(object body,byte[] file,string fileName){var form=new MultipartFormDataContent();if(body!=null)form.Add(Content(body),"body");form.Add(new ByteArrayContent(file),"file",fileName??"file");return form;}
+  /// <summary>The "error" text of a JSON error reply, or null.</summary>
+  public static string ErrorOf(string text){try{var map=Json.Deserialize<Dictionary<string,object>>(text);object e;return map!=null&&map.TryGetValue("error",out e)?e as string:null;}catch(Exception){return null;}}
   public Task Login(string name,string password,out string token,out string data){throw new NotImplementedException("area B");}
   public Task Register(string name,string password,string invite,out string token,out string data){throw new NotImplementedException("area B");}
   public string CommitSpecificWithResolver(Dictionary<string,object> request){throw new NotImplementedException("area B");}

@@ -6,8 +6,8 @@ namespace Cydalor
 {
  public static class SmallJson
  {
-  public static string Stringify(object value){throw new NotImplementedException("area B");}
-  public static string Escape(object value){throw new NotImplementedException("area B");}
+  public static string Stringify(object value){return Client.Json.Serialize(value);}
+  public static string Escape(object value){return Client.Json.Serialize(value);}
  }
  public static class HttpCache
  {
