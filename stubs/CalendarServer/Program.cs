@@ -36,6 +36,8 @@ namespace CalendarServer
         static partial void MapTerm(WebApplication app);
         static partial void MapTrash(WebApplication app);
         static partial void MapSecurity(WebApplication app);
+        /// <summary>The mode "batch" branch of PATCH /api/v1/entries/calendar/save (quick capture).</summary>
+        static partial void SaveCaptureBatch(Account me, JsonObject body, ref IResult result);
 
         /// <summary>The account of the request's bearer token, or null (the caller answers 401).</summary>
         public static Account Me(HttpContext http)
