@@ -160,11 +160,11 @@ public partial class CalendarWindow : Window {
     string token,data;
     // The invite code is trimmed and upper-cased with invariant rules, so " ab12 " is sent as
     // "AB12".
-    if(register) await client.Register(name.Text,pass.Password,invite.Text.Trim().ToUpperInvariant(),out token,out data);
-    else await client.Login(name.Text,pass.Password,out token,out data);
-    // The server is cleared and the new token stored before the returned data is applied and
+    if(register) await new Client(cfg.server,"").Register(name.Text,pass.Password,invite.Text.Trim().ToUpperInvariant(),out token,out data);
+    else await new Client(cfg.server,"").Login(name.Text,pass.Password,out token,out data);
+    // A client and the new token are set, ending the preview, before the returned data is applied and
     // saved; any failure leaves the dialog open with the message appended.
-    cfg.server="";cfg.SetToken(token);ApplyRemote(data);Save();w.Close();LoadRange();
+    preview=false;client=new Client(cfg.server,token);cfg.SetToken(token);ApplyRemote(data);Save();w.Close();LoadRange();
    }catch(Exception e){Text(body,e.Message,"#9A4B30");}
   });
   AccentButton(send);send.IsDefault=true;actions.Children.Add(send);

@@ -6,6 +6,10 @@ namespace Cydalor {
   static async Task<T> JsonValue<T>(HttpResponseMessage response){return Client.Json.Deserialize<T>(await response.Content.ReadAsStringAsync());}
   /// <summary>After an await: true while owner is still the signed-in client.</summary>
   bool Ready(Client owner){return CurrentAccount(owner);}
-  async Task<bool> EnsureIdentity(bool quiet){throw new NotImplementedException("area B");}
+  /// <summary>
+  /// True when an account is signed in here (a stored token, not the preview calendar) and its
+  /// sign-in has not expired: the start-up reminder and planner checks run only for its entries.
+  /// </summary>
+  Task<bool> EnsureIdentity(bool quiet){return Task.FromResult(!preview&&CurrentAccount(client)&&!loginExpired);}
  }
 }

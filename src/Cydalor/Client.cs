@@ -41,12 +41,25 @@ namespace Cydalor
   static HttpContent Upload(object body,byte[] file,string fileName){var form=new MultipartFormDataContent();if(body!=null)form.Add(Content(body),"body");form.Add(new ByteArrayContent(file),"file",fileName??"file");return form;}
   /// <summary>The "error" text of a JSON error reply, or null.</summary>
   public static string ErrorOf(string text){try{var map=Json.Deserialize<Dictionary<string,object>>(text);object e;return map!=null&&map.TryGetValue("error",out e)?e as string:null;}catch(Exception){return null;}}
-  public Task Login(string name,string password,out string token,out string data){throw new NotImplementedException("area B");}
-  public Task Register(string name,string password,string invite,out string token,out string data){throw new NotImplementedException("area B");}
+  public Task Login(string name,string password,out string token,out string data){return SignIn("/api/login",name,password,"",out token,out data);}
+  public Task Register(string name,string password,string invite,out string token,out string data){return SignIn("/api/register",name,password,invite,out token,out data);}
+  /// <summary>
+  /// Posts the sign-in body and waits for the reply here, since out parameters cannot be filled
+  /// after an await: token is the new token and data the JSON text of the account's state (as GET
+  /// /api/events gives it). A refusal or failure comes back as a faulted task with its message.
+  /// </summary>
+  Task SignIn(string path,string name,string password,string invite,out string token,out string data){
+   token=data=null;
+   try{
+    var reply=Json.Deserialize<Dictionary<string,object>>(Task.Run(()=>Call("POST",path,new{platform="Windows",name,password,invite})).GetAwaiter().GetResult());
+    token=reply["token"] as string;data=Json.Serialize(reply["data"]);
+    return Task.FromResult(0);
+   }catch(Exception e){return Task.FromException(e);}
+  }
   public string CommitSpecificWithResolver(Dictionary<string,object> request){throw new NotImplementedException("area B");}
   public Task<string> Events(RemoteSnapshot known){throw new NotImplementedException("area B");}
   public Task<SaveOutcome> SaveEvent(Dictionary<string,object> request){throw new NotImplementedException("area B");}
   public Task<DeleteOutcome> DeleteEventWithResolver(long id){throw new NotImplementedException("area B");}
-  public Task RevokeExternalAccess(){throw new NotImplementedException("area B");}
+  public Task RevokeExternalAccess(){return Call("POST","/api/mcp/revoke",new bv());}
  }
 }

@@ -1,7 +1,6 @@
 /*
- * JSON text for request bodies, and the per-process HTTP cache the /api/v1 reads go through.
+ * JSON text for request bodies, and the reset the /api/v1 writes call for cached replies.
  */
-using System;
 namespace Cydalor
 {
  public static class SmallJson
@@ -11,6 +10,10 @@ namespace Cydalor
  }
  public static class HttpCache
  {
-  public static void Reset(){throw new NotImplementedException("area B");}
+  /// <summary>
+  /// Called after every /api/v1 write and on sign-out. Client keeps no replies: each GET goes to the
+  /// server, so there is nothing to drop.
+  /// </summary>
+  public static void Reset(){}
  }
 }
