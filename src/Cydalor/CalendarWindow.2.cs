@@ -80,6 +80,7 @@ public partial class CalendarWindow : Window {
   if(renderOnly)Demo();else LoadAgenda();Render();
   if(renderOnly)return;
   Loaded+=(s,e)=>Reveal(surface);
+  Loaded+=WindowShown;
   // The tray icon is taken from the running executable and is disposed when the window closes.
   trayIcon=System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
   tray=new WinForms.NotifyIcon{Text="时屿日历 1.22.0",Icon=trayIcon,Visible=true};

@@ -22,15 +22,15 @@ namespace Cydalor {
   public partial class CalendarWindow : Window {
     const double HourHeight = 48, Axis = 48;
     public const string VersionString = "1.22.0";
-    Settings cfg; Client client; List<Entry> events; DateTime day; bool quitting;
-    Icon trayIcon; Grid surface, layout, monthGrid; StackPanel agenda;
+    Settings cfg; Client client; List<Entry> events = new List<Entry>(); DateTime day = DateTime.Today; bool quitting;
+    Icon trayIcon; Grid surface = new Grid(), layout = new Grid(), monthGrid = new Grid(); StackPanel agenda = new StackPanel();
     TextBlock monthTitle, monthSub, dayTitle, daySub, status; Button account, mode;
     ColumnDefinition side;
     Border calendarArea, detailArea;
     bool fullDay, loading, pendingSync, preview;
     DateTime lastCellDate, displayedMonth; bool monthDetailOpen; Button closeDayDetails;
     readonly DispatcherTimer monthLayoutTimer = new DispatcherTimer();
-    DispatcherTimer timer; Forms.NotifyIcon tray;
+    DispatcherTimer timer = new DispatcherTimer(); Forms.NotifyIcon tray;
     long lastRevision; long usedBytes, quotaBytes;
     readonly List<TextBlock> monthLabels = new List<TextBlock>();
     DateTime clockDate; ProgressBar monthClock; Grid timeMarker;
