@@ -113,7 +113,7 @@ namespace Cydalor.Tests
             pending.SetResult("{}");
             Assert.Equal("{}", await second);
             await Task.Delay(100);
-            Refreshes.Run("festival:2030", () => { fetches++; return Task.FromResult("again"); });
+            await Refreshes.Run("festival:2030", () => { fetches++; return Task.FromResult("again"); });
             Assert.Equal(2, fetches);
         }
     }
