@@ -1,9 +1,9 @@
 /*
  * The day marks of the calendar: lunar date, solar term (节气) and mainland holiday or make-up day.
  * The yearly tables the window loads (CalendarFeeds, Holidays) sit in Calendars and Festivals, which
- * are the window's own calendars and festivals dictionaries; where a year has no table, the lunar
- * date comes from ChineseLunisolarCalendar, the terms from the sun's longitude (TermDay) and the holidays from
- * the fixed festival days (内置安排).
+ * are the window's own calendars and festivals dictionaries. The lunar date comes from
+ * ChineseLunisolarCalendar; where a year has no table, the terms come from the sun's longitude
+ * (TermDay) and the holidays from the fixed festival days (内置安排).
  */
 using System;
 using System.Collections.Generic;
