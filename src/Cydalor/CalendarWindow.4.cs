@@ -816,7 +816,7 @@ namespace Cydalor
                             var parsed = DateTime.ParseExact(item.start, "HH:mm", null).AddMinutes(15);
                             // The shifted time of day is added to the entry's own date, so a delay
                             // past midnight keeps the same date.
-                            var saved = await ApplyShortcut(w, item, "move", DateTime.ParseExact(item.date, "yyyy-MM-dd", null).Add(parsed.TimeOfDay), false, key);
+                            var saved = await ApplyShortcut(w, item, "delay", DateTime.ParseExact(item.date, "yyyy-MM-dd", null).Add(parsed.TimeOfDay), false, key);
                             // Closes the dialog with success only if the move was saved and the
                             // dialog is still open.
                             if (saved && IsOpen(w)) w.DialogResult = true;
@@ -968,7 +968,7 @@ namespace Cydalor
             // The start is clamped so a timed entry ends by 1439. Untimed entries count as 15
             // minutes long. An entry 540–600 with anchor 570 and pointer 630 moves to 600–660.
             var start = Math.Max(0, Math.Min(untimed ? 1439 : 1439 - length, from + pointerMinute - anchorMinute));
-            return new[] { pointerDay, start, Math.Min(1440, start + length) };
+            return new[] { pointerDay, start, Math.Min(1439, start + length) };
         }
 
         /// <summary>
@@ -1073,7 +1073,7 @@ namespace Cydalor
                     var block = new Border { Background = BrushOf("#FFFFFF9F"), BorderBrush = BrushOf(activeItem ? "#CA4F45" : item.done ? "#B8BFB6" : bodyColor), BorderThickness = new Thickness(activeItem ? 3 : 1, 1, 1, 1), Width = Math.Max(0, width - 5), Height = Math.Max(22, (until - begin) * 48.0 / 60 - 1), Opacity = item.done ? 0.5 : dragging ? .9 : 1 };
                     block.Child = new Border { Background = BrushOf(item.done ? "#F1F4F0" : bodyColor), Padding = new Thickness(6, 4, 6, 4), Child = new TextBlock { Text = item.end == null ? ClockText(begin) + " " + item.title : ClockText(begin) + "–" + ClockText(until) + " " + item.title, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, Foreground = BrushOf(item.done ? "#66736C" : "#17332C"), FontWeight = dragging || activeItem ? FontWeights.SemiBold : FontWeights.Normal, TextDecorations = item.done ? System.Windows.TextDecorations.Strikethrough : null } };
                     block.ToolTip = item.TimeLabel + "  " + item.title + (string.IsNullOrWhiteSpace(item.note) ? "" : "\n" + item.note);
-                    block.Cursor = Cursors.Hand; BindEntryActions(block, item, true);
+                    block.Cursor = Cursors.Hand; BindEntryActions(block, item, false);
                     Canvas.SetLeft(block, index * width + 2); Canvas.SetTop(block, begin * 48.0 / 60 + 2); Canvas.SetZIndex(block, dragging || activeItem ? 20 : 1);
                     // Releasing the mouse on a block toggles done, except while a drag is active
                     // or an entry is held.
@@ -1104,14 +1104,14 @@ namespace Cydalor
                 ghost.Width = Math.Max(0, canvas.ActualWidth / 7 - 5);
                 // The pointer's y position becomes minutes as y / 48 × 60, held between 0 and
                 // 1439.
-                var selection = WeekSelection((int)Math.Floor(point.X / (canvas.ActualWidth / 7)), Math.Min(1439, Math.Max(0, (int)(point.Y / 48 * 60))), column, from, dragged);
+                var selection = WeekSelection(Math.Min(6, Math.Max(0, (int)Math.Floor(point.X / (canvas.ActualWidth / 7)))), Math.Min(1439, Math.Max(0, (int)(point.Y / 48 * 60))), column, from, dragged);
                 column = selection[0]; var start = selection[1]; to = selection[2];
                 ghost.Height = Math.Max(22, (to - start) * 48.0 / 60 - 1);
                 Canvas.SetLeft(ghost, column * (canvas.ActualWidth / 7) + 2);
                 Canvas.SetTop(ghost, start * 48.0 / 60 + 2);
                 ghost.Visibility = Visibility.Visible;
                 // Entries with a meeting target get a different ghost border colour.
-                ghost.BorderBrush = BrushOf(MeetingTarget(dragged) != null ? "#BF8A4E" : "#4A9C8E");
+                ghost.BorderBrush = BrushOf(dragged != null && MeetingTarget(dragged) != null ? "#BF8A4E" : "#4A9C8E");
                 ghost.Child = new TextBlock { Text = (dragged == null ? "记入 " : "移到 ") + weekFirst.AddDays(column).ToString("M月d日 ") + ClockText(start) + " 开始\n" + (dragged == null ? "留空标题" : dragged.title), Padding = new Thickness(6, 4, 6, 4), TextWrapping = TextWrapping.Wrap, UseLayoutRounding = false };
                 ghost.Tag = start;
             };

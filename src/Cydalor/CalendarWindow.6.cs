@@ -102,7 +102,7 @@ public partial class CalendarWindow : Window {
   return w;
  }
  void Label(StackPanel body,string title,UIElement input){
-  var t=Text(title,12,"#506F70",true);t.Margin=new Thickness(0,9,0,4);body.Children.Add(t);body.Children.Add(input);
+  var t=Text(title,12,"#506F70",true);t.Margin=new Thickness(0,9,0,4);body.Children.Add(t);if(input!=null)body.Children.Add(input);
  }
  /// <summary>
  /// Without a token this goes straight to sign-in. The avatar uses StringInfo's first text element,
