@@ -54,28 +54,29 @@ namespace Cydalor
 
         /// <summary>
         /// Opens the term timetable dialog for a start date, a week count, pasted course lines and
-        /// a reminder choice. Its only action parses the lines and shows a summary of the resulting
-        /// dates through FormError.
+        /// a reminder choice. Its preview action parses the lines and shows a summary of the resulting
+        /// dates through FormError; its second action runs the term import (RunImport, 9.cs).
         /// </summary>
         void School()
         {
             if (cfg.masked || !Ready()) return;
-            var owner = client;
+            owner = client;
             var panel = new StackPanel();
-            var w = BuildDialog("学期课表", panel, 540);
+            w = BuildDialog("学期课表", panel, 540);
+            p = panel;
             // With no semester loaded, the start field defaults to `day`, the date the window is
             // showing.
-            var first = semester == null ? day : DateTime.Parse(semester.start);
+            first = semester == null ? day : DateTime.Parse(semester.start);
             // The DateField callback writes into the captured `first`, so the preview button
             // always parses against the latest pick.
             Label(panel, "开学日期  ·  所在周的周一为第一周起点", DateField(first, value => first = value));
             // Defaults to 16 weeks when no semester exists, otherwise shows the stored count.
-            var count = new TextBox { Text = semester == null ? "16" : semester.weeks.ToString() };
+            count = new TextBox { Text = semester == null ? "16" : semester.weeks.ToString() };
             Label(panel, "学期周数  ·  1 至 52", count);
-            var lines = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinLines = 3, MaxLines = 7, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            lines = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinLines = 3, MaxLines = 7, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             Label(panel, "每行一门，可粘贴表格  ·  课程  星期  时间  周次  地点（选填）", lines);
             panel.Children.Add(Text("数据结构 周二 10:15-11:40 2-16双 天璇楼201\n周次也可写 1-16、1-15单、1,3,5-8", 13, "#526F70", false));
-            var reminder = new ComboBox { ItemsSource = new[] { "不提醒", "提前 5 分钟", "提前 15 分钟", "提前 30 分钟" }, SelectedIndex = 0 };
+            reminder = new ComboBox { ItemsSource = new[] { "不提醒", "提前 5 分钟", "提前 15 分钟", "提前 30 分钟" }, SelectedIndex = 0 };
             Label(panel, "课程提醒  ·  请在设置中开启本机提醒", reminder);
             var preview = Btn("预览上课日期", delegate
             {
@@ -98,6 +99,7 @@ namespace Cydalor
             });
             AccentButton(preview);
             panel.Children.Add(preview);
+            panel.Children.Add(Btn("生成课表并核对", RunImport));
             w.ShowDialog();
         }
 

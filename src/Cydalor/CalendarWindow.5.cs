@@ -221,7 +221,7 @@ public partial class CalendarWindow : Window {
         var w = BuildDialog("查找与跳转", body, 470, true, true);
         DateTime chosen = day;
         Label(body, "跳到日期", DateField(day, d => chosen = d));
-        body.Children.Add(Btn("查看这一天", delegate { Close(); Open(chosen); }));
+        body.Children.Add(Btn("查看这一天", delegate { w.Close(); Open(chosen); }));
         var input = new TextBox { MaxLength = 100 };
         Label(body, "搜索标题或备注", input);
         var period = new ComboBox { ItemsSource = new[] {"全部日期", "今天起", "过去", "自选日期"}, SelectedIndex = 0 };
@@ -271,7 +271,7 @@ public partial class CalendarWindow : Window {
         };
         search();
         // Row tags hold the entry id, which is used to close this dialog and open that entry.
-        Action open = delegate { if (list.SelectedItem is TextBlock row) { Close(); Open((long)row.Tag, filter:false); } };
+        Action open = delegate { if (list.SelectedItem is TextBlock row) { w.Close(); Open((long)row.Tag, filter:false); } };
         input.TextChanged += delegate { limit = 50; search(); };
         list.MouseDoubleClick += delegate { open(); };
         Button open1 = Btn("查看选中日程", open); body.Children.Add(open1);
