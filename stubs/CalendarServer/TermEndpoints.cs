@@ -11,7 +11,7 @@ namespace CalendarServer
     public static partial class Endpoints
     {
         /// <summary>Name, weekday, time range, week list (单 odd / 双 even weeks) and an optional place.</summary>
-        static readonly Regex CourseLine = new Regex(@"^(?<name>.+?)\s+(?:周|星期)(?<day>[一二三四五六日天])\s+(?<from>\d{1,2}:\d{2})\s*[-–~]\s*(?<to>\d{1,2}:\d{2})\s+(?<weeks>\d[\d,，\-单双]*)周?(?:\s+(?<place>.+))?$");
+        static readonly Regex CourseLine = new Regex(@"^(?<name>.+?)\s+(?:周|星期)(?<day>[一二三四五六日天])\s+(?<from>\d{1,2}:\d{2})\s*[-–~]\s*(?<to>\d{1,2}:\d{2})\s+(?<weeks>\d[\d,，、\-单双]*)(?:\s+(?<place>.+))?$");
         static readonly Regex WeekPart = new Regex(@"^(?<a>\d+)(?:-(?<b>\d+))?(?<kind>[单双]?)$");
 
         static partial void MapTerm(WebApplication app)
@@ -76,7 +76,7 @@ namespace CalendarServer
         static List<int> TermWeeks(string text, int last)
         {
             var numbers = new SortedSet<int>();
-            foreach (var part in text.Split(',', '，'))
+            foreach (var part in text.Split(',', '，', '、'))
             {
                 var m = WeekPart.Match(part);
                 if (!m.Success) return null;
