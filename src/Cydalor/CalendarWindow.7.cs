@@ -355,9 +355,9 @@ namespace Cydalor
                     var desktop = host != null; var level = view.SelectedIndex == 0 ? "desktop" : view.SelectedIndex == 2 ? "top" : "normal";
                     var bounds = new System.Drawing.Rectangle(x, y, w, h);
                     // Hotkeys are applied before any setting is written, so a bad or taken key
-                    // aborts the whole save with nothing else changed. The quick key is passed
-                    // through unchanged.
-                    ConfigureKeys(window.Text, contents.Text, cfg.quickKey);
+                    // aborts the whole save with nothing else changed. An empty quick key is
+                    // passed as none.
+                    ConfigureKeys(window.Text, contents.Text, string.IsNullOrWhiteSpace(quick.Text) ? null : quick.Text);
                     string startupMessage = "";
                     try
                     {
@@ -390,7 +390,7 @@ namespace Cydalor
                     dialog.Close();
                     Render();
                     _ = UpdateCalendar(Math.Max(year, DateTime.Today.Year));
-                    if (cfg.notifyEvents && string.IsNullOrEmpty(cfg.Token())) _ = RefreshEvents(true);
+                    if (cfg.notifyEvents && !string.IsNullOrEmpty(cfg.Token())) _ = RefreshEvents(true);
                     // Fitting is queued so it runs after the render above has been processed.
                     Dispatcher.BeginInvoke(new Action(() => FitContent()));
                 }
