@@ -10,8 +10,10 @@ namespace CalendarServer
     {
         public readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
         public readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+        /// <summary>Every token issued, in order, with its account and time (the account's sign-in records).</summary>
+        public readonly List<SignIn> signIns = new List<SignIn>();
         /// <summary>Issues a new token for the account.</summary>
-        public string Issue(Account account) { var token = Guid.NewGuid().ToString("N"); tokens[token] = account.name; return token; }
+        public string Issue(Account account) { var token = Guid.NewGuid().ToString("N"); tokens[token] = account.name; signIns.Add(new SignIn { account = account.name, token = token, time = DateTime.Now }); return token; }
     }
 
     public class Account
@@ -64,6 +66,7 @@ namespace CalendarServer
         public Item Copy() => (Item)MemberwiseClone();
     }
 
+    public class SignIn { public string account, token; public DateTime time; }
     public class TrashItem { public long trashId; public Item item; public DateTime deleted; }
     public class Term { public string start { get; set; } public int weeks { get; set; } }
     /// <summary>One undoable change: undoing puts the `before` copies back (by id) and removes the `added` ids.</summary>
