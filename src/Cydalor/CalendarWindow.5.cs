@@ -64,12 +64,12 @@ public partial class CalendarWindow : Window {
     Action TrackDraft(Window window, long id, Func<PlannerDraft> snapshot) {
         // The baseline is taken at the start, so an editor that is opened and left untouched never
         // creates a file.
-        string file = DraftPath(id); string last = Client.Json.Serialize(snapshot()); bool stopped = false, warned = false;
+        string file = DraftPath(id); string last = DraftJson(snapshot); bool stopped = false, warned = false;
         Action flush = delegate {
             if (stopped) return;
             try {
-                string current = Client.Json.Serialize(snapshot());
-                if (current == last) return;
+                string current = DraftJson(snapshot);
+                if (current == null || current == last) return;
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllBytes(file + ".new", ProtectedData.Protect(Encoding.UTF8.GetBytes(current), null, DataProtectionScope.CurrentUser));
                 // The data is written to a ".new" file first and then swapped in with File.Replace
@@ -92,9 +92,16 @@ public partial class CalendarWindow : Window {
             stopped = true;
             try {
                 if (File.Exists(file)) File.Delete(file);
-                last = Client.Json.Serialize(snapshot());
+                last = DraftJson(snapshot);
             } finally { stopped = false; }
         };
+    }
+    /// <summary>
+    /// The draft's JSON, or null while the form does not validate yet (a blank or half-typed form
+    /// makes snapshot throw ArgumentException): such a form writes nothing and keeps the last draft.
+    /// </summary>
+    static string DraftJson(Func<PlannerDraft> snapshot) {
+        try { return Client.Json.Serialize(snapshot()); } catch (ArgumentException) { return null; }
     }
     /// <summary>
     /// Keeps theme 0 and the listed ink, dark and paper colours as they are; for the other themes

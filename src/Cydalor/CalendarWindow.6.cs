@@ -316,9 +316,10 @@ public partial class CalendarWindow : Window {
     // kept" error, Ambiguous is rethrown as a connection failure, and a revision conflict reloads
     // the server's events.
     RemoteSnapshot updated=null;for(int i=0;i<count;i++){Entry part=new Entry{date=Key(selected),title=item.title,start=item.start,end=item.end,notes=item.notes,color=item.color,reminder=item.reminder,series=item.series,seriesIndex=i,rev=0};string initialData=confirmedFingerprint;RemoteSnapshot shown=mergedSnapshot;try{updated=Apply(accountClient.CommitSpecificWithResolver(MakeCreate(part,"d:"+part.date+":"+requestKey+":"+i)));}catch(WebException unknown){var outcome=await ResolveUnknownWrite(unknown,accountClient,part,null,"d:"+part.date+":"+requestKey+":"+i,initialData,shown);if(outcome.Key==WriteResolution.NotApplied)throw new ArgumentException("连接中断，尚未保存；已保留本机草稿。");updated=outcome.Value.Key;if(outcome.Key==WriteResolution.Ambiguous)throw new WebException(outcome.Value.Value,WebExceptionStatus.ConnectFailure);}catch(RevisionConflictException conflict){updated=Apply(await accountClient.Events(conflict.Server));}}Save();
+    clearDraft();
     // "Save and continue" takes a new request key so the next entry gets new commit keys, then
-    // clears the inputs, resets weeks to 1 and redraws the week.
-    if(keepOpen){requestKey=Guid.NewGuid().ToString("N");input.Text="";start.Text="";end.Text="";if(weeks!=null)weeks.Text="1";input.Focus();notes.Text="";feedback.Text="已保存";feedback.Foreground=BrushOf("#315D61");RenderWeek();}
+    // clears the inputs, resets weeks to 1 and redraws the view.
+    if(keepOpen){requestKey=Guid.NewGuid().ToString("N");input.Text="";start.Text="";end.Text="";if(weeks!=null)weeks.Text="1";input.Focus();notes.Text="";feedback.Text="已保存";feedback.Foreground=BrushOf("#315D61");Render();}
     else {w.Close();}
    }catch(Exception e){try{Save();}catch(Exception ex){e=new ArgumentException(e.Message+"（本机草稿保存失败："+ex.Message+"）");}feedback.Text=e.Message;feedback.Foreground=BrushOf("#9A4B30");input.Focus();}};
   actions.Children.Add(Btn("舍弃草稿",delegate{try{clearDraft();input.Text="";notes.Text="";feedback.Text="草稿已舍弃";input.Focus();}catch(Exception ex){feedback.Text=ex.Message;feedback.Foreground=BrushOf("#9A4B30");}}));
@@ -385,16 +386,17 @@ public partial class CalendarWindow : Window {
     preserveDraftAttempt=false;
     if(String.IsNullOrEmpty(editedItem.series)){
      Entry confirmed=null;string failedFollowData=null;
-     // A single existing entry is committed against confirmedFingerprint with the first key from
+     // A single entry, new or existing, is committed against confirmedFingerprint with the first key from
      // randomUpdateKeys; on a revision conflict the server copy is looked up and the exception
      // rethrown.
-     if(existing!=null)try{Apply(client.CommitSpecificWithResolver(MakeUpdate(editedItem,confirmedFingerprint,randomUpdateKeys(editedItem)[0])));}
+     try{Apply(client.CommitSpecificWithResolver(MakeUpdate(editedItem,confirmedFingerprint,randomUpdateKeys(editedItem)[0])));}
      catch(RevisionConflictException conflict){confirmed=FindRemote(conflict.Server,existing.id);throw;}
      catch(WebException unknown){if(existing!=null)failedFollowData=await AmbiguousRecorded(client,editedItem,randomUpdateKeys(editedItem),20);if(failedFollowData==null&&!(unknown.Response is HttpWebResponse))throw;if(failedFollowData!=null){Entry converged=FindRemote(JsonMap(failedFollowData),existing.id);if(converged!=null&&converged.rev==editedItem.rev+1){confirmed=converged;mergedSnapshot=null;confirmedFingerprint=failedFollowData;}else throw new WebException("写入结果不明且尚未确认。"+unknownWriteSuffix,WebExceptionStatus.ConnectFailure);}}
      Save();
      // Repeats are materialised from the confirmed entry, or from the entry found by id in the
      // current fingerprint; a false result becomes the repeat-help error.
      if(!await MaterializeRepeats(confirmed??FindRemote(JsonMap(confirmedFingerprint),(existing??new Entry()).id),false))throw new ArgumentException(RepeatHelpDetail);
+     clearDraft();
      w.Close();LoadRange();return;
     }
     int affected=0;
@@ -408,8 +410,9 @@ public partial class CalendarWindow : Window {
      affected+=child.id==item.id?(await client.SaveEvent(MakeUpdate(editedItem,editedItem.id.ToString(CultureInfo.InvariantCulture),updateKey))).modified:await SeriesMemberAll(child);
     Save();
     if(!await MaterializeRepeats(mergedSnapshot,following.IsChecked==true))throw new ArgumentException(RepeatHelpDetail);
+    clearDraft();
     w.Close();LoadRange();
-   }catch(Exception e){try{Save();}catch(Exception ex){e=new ArgumentException(e.Message+"（本机草稿保存失败："+ex.Message+"）");}Text(body,e.Message,"#9A4B30");RenderWeek();}}));
+   }catch(Exception e){try{Save();}catch(Exception ex){e=new ArgumentException(e.Message+"（本机草稿保存失败："+ex.Message+"）");}Text(body,e.Message,"#9A4B30");Render();}}));
   actions.Children.Add(Btn("暂存关闭",w.Close));
   actions.Children.Add(Btn("舍弃草稿",delegate{try{clearDraft();Save();w.Close();LoadRange();}catch(Exception e){try{Save();}catch(Exception ex){e=new ArgumentException(e.Message+"（本机草稿保存失败："+ex.Message+"）");}Text(body,e.Message,"#9A4B30");}}));
   if(existing!=null)actions.Children.Add(Btn("删除",async delegate{

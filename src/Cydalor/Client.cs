@@ -43,10 +43,27 @@ namespace Cydalor
   public static string ErrorOf(string text){try{var map=Json.Deserialize<Dictionary<string,object>>(text);object e;return map!=null&&map.TryGetValue("error",out e)?e as string:null;}catch(Exception){return null;}}
   public Task Login(string name,string password,out string token,out string data){throw new NotImplementedException("area B");}
   public Task Register(string name,string password,string invite,out string token,out string data){throw new NotImplementedException("area B");}
-  public string CommitSpecificWithResolver(Dictionary<string,object> request){throw new NotImplementedException("area B");}
-  public Task<string> Events(RemoteSnapshot known){throw new NotImplementedException("area B");}
-  public Task<SaveOutcome> SaveEvent(Dictionary<string,object> request){throw new NotImplementedException("area B");}
-  public Task<DeleteOutcome> DeleteEventWithResolver(long id){throw new NotImplementedException("area B");}
+  /// <summary>
+  /// POST /api/planner/save, waited for on a pool thread so the UI thread may call it; returns the
+  /// reply, which carries the account state. A stale rev throws RevisionConflictException with the
+  /// server's state, an error reply or a lost connection WebException.
+  /// </summary>
+  public string CommitSpecificWithResolver(Dictionary<string,object> request){return Task.Run(()=>Commit(request)).GetAwaiter().GetResult();}
+  async Task<string> Commit(Dictionary<string,object> request){
+   HttpResponseMessage response;
+   try{response=await Send("POST","/api/planner/save",Content(request));}
+   catch(HttpRequestException e){throw e.InnerException as WebException??new WebException(e.Message,WebExceptionStatus.ConnectFailure);}
+   catch(TaskCanceledException){throw new WebException("连接超时。",WebExceptionStatus.Timeout);}
+   var text=await response.Content.ReadAsStringAsync();
+   if(response.StatusCode==HttpStatusCode.Conflict)throw new RevisionConflictException(Json.Deserialize<RemoteSnapshot>(text));
+   if(!response.IsSuccessStatusCode)throw new WebException(ErrorOf(text)??("服务器返回 "+(int)response.StatusCode),null,WebExceptionStatus.ProtocolError,null);
+   return text;
+  }
+  /// <summary>The account's whole state (GET /api/events); known, the state the caller holds, is not sent.</summary>
+  public Task<string> Events(RemoteSnapshot known){return Call("GET","/api/events",null);}
+  public Task<SaveOutcome> SaveEvent(Dictionary<string,object> request){return Get<SaveOutcome>("POST","/api/planner/save",request);}
+  /// <summary>Moves the entry to the trash and returns the account's state after it.</summary>
+  public async Task<DeleteOutcome> DeleteEventWithResolver(long id){await Call("DELETE","/api/events/"+id,null);return new DeleteOutcome{Content=await Events(null)};}
   public Task RevokeExternalAccess(){throw new NotImplementedException("area B");}
  }
 }
