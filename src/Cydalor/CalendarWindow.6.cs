@@ -319,7 +319,7 @@ public partial class CalendarWindow : Window {
     clearDraft();
     // "Save and continue" takes a new request key so the next entry gets new commit keys, then
     // clears the inputs, resets weeks to 1 and redraws the view.
-    if(keepOpen){requestKey=Guid.NewGuid().ToString("N");input.Text="";start.Text="";end.Text="";if(weeks!=null)weeks.Text="1";input.Focus();notes.Text="";feedback.Text="已保存";feedback.Foreground=BrushOf("#315D61");Render();}
+    if(keepOpen){requestKey=Guid.NewGuid().ToString("N");input.Text="";start.Text="";end.Text="";if(weeks!=null)weeks.SelectedIndex=0;input.Focus();notes.Text="";feedback.Text="已保存";feedback.Foreground=BrushOf("#315D61");Render();}
     else {w.Close();}
    }catch(Exception e){try{Save();}catch(Exception ex){e=new ArgumentException(e.Message+"（本机草稿保存失败："+ex.Message+"）");}feedback.Text=e.Message;feedback.Foreground=BrushOf("#9A4B30");input.Focus();}};
   actions.Children.Add(Btn("舍弃草稿",delegate{try{clearDraft();input.Text="";notes.Text="";feedback.Text="草稿已舍弃";input.Focus();}catch(Exception ex){feedback.Text=ex.Message;feedback.Foreground=BrushOf("#9A4B30");}}));
