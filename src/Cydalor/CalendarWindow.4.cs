@@ -131,9 +131,9 @@ namespace Cydalor
                     // Pull reloads `events` from the server before filtering, so the board
                     // reflects the latest data.
                     await Pull();
-                    // Stops if the account changed during the await or the main window is no
+                    // Stops if the account changed during the await or the board is no
                     // longer visible.
-                    if (!Ready(owner) || !IsVisible) return;
+                    if (!Ready(owner) || !w.IsVisible) return;
                     var today = DateTime.Today;
                     // Keeps entries dated today and sorts them by start time. Untimed entries use
                     // "99:99", which sorts after every zero-padded HH:mm value under string
@@ -317,7 +317,7 @@ namespace Cydalor
             var extend = false;
             // Posts the text to the parser. A non-success status becomes a result holding one
             // warning, so the preview still shows something instead of throwing.
-            Func<string, Task<CaptureResult>> parse = delegate (string value) { return owner.PostAsync(CaptureJson(value, key, sequence, minutes, extend)).ContinueWith(task => task.Result.IsSuccessStatusCode ? JsonValue<CaptureResult>(task.Result).Result : new CaptureResult { warnings = new[] { "无法识别这段内容" } }); };
+            Func<string, Task<CaptureResult>> parse = delegate (string value) { return owner.PostAsync(CapturePath, CaptureJson(value, key, sequence, minutes, extend, baseDate)).ContinueWith(task => task.Result.IsSuccessStatusCode ? JsonValue<CaptureResult>(task.Result).Result : new CaptureResult { warnings = new[] { "无法识别这段内容" }, entries = new Entry[0] }); };
             Button save = null;
             Action reload = null;
             var notice = "";
@@ -408,8 +408,9 @@ namespace Cydalor
                 if (notice.Length > 0) { options.Children.Clear(); save.IsEnabled = false; notice = ""; }
                 var current = reviewed;
                 // When there are review items, saves a copy that keeps only the items whose box is
-                // checked, along with the serial, entries, cross and reminder data.
-                if (reviewed != null && reviewed.reviewItems != null) current = new CaptureResult { serial = reviewed.serial, entries = reviewed.entries, reviewItems = reviewed.reviewItems.Where(x => picks.Any(box => box.IsChecked == true && (string)box.Tag == x.index.ToString())).ToArray(), cross = reviewed.cross, reminder = reviewed.reminder };
+                // checked, along with the serial, entries, expected count, conflicts, digest, key,
+                // cross and reminder data.
+                if (reviewed != null && reviewed.reviewItems != null) current = new CaptureResult { serial = reviewed.serial, entries = reviewed.entries, reviewItems = reviewed.reviewItems.Where(x => picks.Any(box => box.IsChecked == true && (string)box.Tag == x.index.ToString())).ToArray(), cross = reviewed.cross, reminder = reviewed.reminder, remind = reviewed.remind, expectedCount = reviewed.expectedCount, conflicts = reviewed.conflicts, digest = reviewed.digest, key = reviewed.key };
                 if (current == null || current.entries.Length == 0 && (current.digest == null || current.entries.Length > 0) && (current.reviewItems == null || current.reviewItems.Length == 0)) { FormError("请先输入可识别的内容。", null); return; }
                 if (current.digest != null && !current.digest.valid) { FormError("这条复制无法保存，请重新从原记录复制。", null); return; }
                 if (current.reviewItems != null && current.reviewItems.Length != current.expectedCount) { FormError("已经取消的提取结果不会保存。", null); return; }
@@ -435,7 +436,7 @@ namespace Cydalor
                     // again with expectedSerial and confirmReview appended to the CaptureJson
                     // text. 412 Precondition Failed means the content changed on the server side.
                     // On success, both `current` and `reviewed` are replaced with the new result.
-                    if (input.Text.Trim() != current.serial) { sequence++; var response = await owner.PostAsync(CaptureJson(input.Text, key, sequence, minutes, extend) + ",\"expectedSerial\":" + SmallJson.Escape(current.serial ?? (object)null) + ",\"confirmReview\":true}"); if (!CurrentAccount(owner) || !IsOpen(w)) return; if (!response.IsSuccessStatusCode) { FormError((response.StatusCode == System.Net.HttpStatusCode.PreconditionFailed ? "内容已变化，请重新确认。" : await ApiClient.CurrentError(response)) ?? "保存失败", null); return; } current = await JsonValue<CaptureResult>(response); reviewed = current; }
+                    if (input.Text.Trim() != current.serial) { sequence++; var response = await owner.PostAsync(CapturePath, CaptureJson(input.Text, key, sequence, minutes, extend, baseDate).TrimEnd('}') + ",\"expectedSerial\":" + SmallJson.Escape(current.serial ?? (object)null) + ",\"confirmReview\":true}"); if (!CurrentAccount(owner) || !IsOpen(w)) return; if (!response.IsSuccessStatusCode) { FormError((response.StatusCode == System.Net.HttpStatusCode.PreconditionFailed ? "内容已变化，请重新确认。" : await ApiClient.CurrentError(response)) ?? "保存失败", null); return; } current = await JsonValue<CaptureResult>(response); reviewed = current; }
                     // Extend path: each conflicting existing entry has its end moved to meet the
                     // new one. Every change is recorded so a failure can post the saved versions
                     // to the import endpoint with a one-off serial as a rollback. If the rollback
