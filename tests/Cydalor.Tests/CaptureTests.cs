@@ -1,0 +1,110 @@
+using System;
+using System.Linq;
+using System.Net;
+using Xunit;
+
+namespace Cydalor.Tests
+{
+    /// <summary>Quick capture, its batch save, the today list and work hours against the stand-in server.</summary>
+    [Collection("server")]
+    public class CaptureTests
+    {
+        readonly StandInServer server;
+        public CaptureTests(StandInServer server) { this.server = server; }
+
+        /// <summary>The parse body CaptureLine sends (CaptureJson), for text read against day.</summary>
+        static string Parse(string text, DateTime day, string extra = "") =>
+            SmallJson.Stringify(new { text, key = "k" + text.GetHashCode(), sequence = 1, minutes = 0, extend = false, today = day.ToString("yyyy-MM-dd"), @base = day.ToString("yyyy-MM-dd"), offset = 480 }).TrimEnd('}') + extra + "}";
+
+        /// <summary>The confirming parse of CaptureLine's save: the same body with expectedSerial and confirmReview.</summary>
+        static string Confirmed(string text, DateTime day, string serial) => Parse(text, day, ",\"expectedSerial\":" + SmallJson.Escape(serial) + ",\"confirmReview\":true");
+
+        /// <summary>The members of CalendarWindow.CaptureResult read here (types nested in the window do not load under Mono).</summary>
+        public class Parsed { public string[] warnings { get; set; } public Entry[] entries { get; set; } public ConflictPair[] conflicts { get; set; } public string serial { get; set; } public string key { get; set; } public string action { get; set; } }
+
+        static Parsed Capture(Client client, string json)
+        {
+            var response = client.PostAsync("/api/v1/capture", json).Result;
+            Assert.True(response.IsSuccessStatusCode);
+            return Client.Json.Deserialize<Parsed>(response.Content.ReadAsStringAsync().Result);
+        }
+
+        static CaptureSave SaveBatch(Client client, Parsed parsed, bool ignoreConflicts)
+        {
+            var request = new SaveRequest { action = parsed.action, mode = "batch", batch = new ForceBatch { ignoreConflicts = ignoreConflicts, key = parsed.key, entries = parsed.entries }, key = parsed.key, items = parsed.entries };
+            var response = client.PatchAsync("/api/v1/entries/calendar/save", request.ToJson()).Result;
+            Assert.True(response.IsSuccessStatusCode);
+            return Client.Json.Deserialize<CaptureSave>(response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void ACaptureParsesATimeRangeAndTitleAgainstTheBaseDateAndPlainTextAsAllDay()
+        {
+            var client = server.NewAccount();
+            var day = new DateTime(2025, 3, 4);
+            var timed = Capture(client, Parse("9:30-11:30 数据结构课", day)).entries.Single();
+            Assert.Equal(new[] { "2025-03-04", "09:30", "11:30", "数据结构课" }, new[] { timed.date, timed.start, timed.end, timed.title });
+            Assert.Equal(5, Capture(client, Parse("每天9点站会，共5次", day)).entries.Select(x => x.date).Distinct().Count());
+            var plain = Capture(client, Parse("买菜", day));
+            Assert.True(plain.entries.Single().IsAllDay);
+            Assert.NotEmpty(plain.warnings);
+        }
+
+        [Fact]
+        public void TheBatchSaveIsListedAndUndoableAndAnOverlapComesBackAsAConflictPair()
+        {
+            var client = server.NewAccount();
+            var day = new DateTime(2025, 3, 4);
+            var saved = SaveBatch(client, Capture(client, Parse("9:30-11:30 数据结构课", day)), false);
+            Assert.Empty(saved.conflicts);
+            Assert.NotNull(saved.undo);
+            var stored = client.Get<Batch>("GET", "/api/events", null).Result.events.Single();
+            Assert.Equal("数据结构课", stored.title);
+
+            var overlap = Capture(client, Parse("10点-12点 讨论", day));
+            var pair = overlap.conflicts.Single();
+            Assert.Equal(1, pair.index);
+            Assert.Equal(stored.id, pair.entryId);
+            Assert.Equal("10:00", pair.conflictStart.ToString("HH:mm"));
+            Assert.Equal("11:30", pair.conflictEnd.ToString("HH:mm"));
+            // Without ignoreConflicts the save is refused and nothing changes; with it, it saves.
+            Assert.Null(SaveBatch(client, overlap, false).undo);
+            Assert.Single(client.Get<Batch>("GET", "/api/events", null).Result.events);
+            Assert.Empty(SaveBatch(client, overlap, true).conflicts);
+            Assert.Equal(2, client.Get<Batch>("GET", "/api/events", null).Result.events.Count);
+        }
+
+        [Fact]
+        public void TheConfirmingParseSavesOnlyWhileTheTextStillGivesTheExpectedSerial()
+        {
+            var client = server.NewAccount();
+            var day = new DateTime(2025, 3, 4);
+            var preview = Capture(client, Parse("9:30 晨读", day));
+            var changed = client.PostAsync("/api/v1/capture", Confirmed("9:45 晨读", day, preview.serial)).Result;
+            Assert.Equal(HttpStatusCode.PreconditionFailed, changed.StatusCode);
+            Assert.Empty(client.Get<Batch>("GET", "/api/events", null).Result.events);
+            Capture(client, Confirmed("9:30 晨读", day, preview.serial));
+            Assert.Equal("晨读", client.Get<Batch>("GET", "/api/events", null).Result.events.Single().title);
+        }
+
+        [Fact]
+        public void TodayListsTodaysEntriesUnderTheirSection()
+        {
+            var client = server.NewAccount();
+            Capture(client, Confirmed("交作业", DateTime.Today, Capture(client, Parse("交作业", DateTime.Today)).serial));
+            var today = client.Get<Batch>("POST", "/api/planner/today", new { offset = (int)DateTimeOffset.Now.Offset.TotalMinutes }).Result;
+            Assert.Equal(new[] { "今天 交作业" }, today.events.Select(x => x.section + " " + x.title).ToArray());
+        }
+
+        [Fact]
+        public void WorkHoursRoundTripAndMalformedSpansAreRefused()
+        {
+            var client = server.NewAccount();
+            client.Call("POST", "/api/planner/work-hours", new { days = "13", hours = "08:30-11:30,13:30-17:30", buffer = 2 }).Wait();
+            var hours = client.Get<System.Collections.Generic.Dictionary<string, object>>("GET", "/api/planner/work-hours", null).Result;
+            Assert.Equal(new object[] { "13", "08:30-11:30,13:30-17:30", 2, "一三" }, new[] { hours["days"], hours["hours"], hours["buffer"], hours["dates"] });
+            var refused = Assert.Throws<AggregateException>(() => client.Call("POST", "/api/planner/work-hours", new { days = "1", hours = "8:30-11:30", buffer = 1 }).Wait());
+            Assert.IsType<WebException>(refused.InnerException);
+        }
+    }
+}
