@@ -18,8 +18,10 @@ namespace CalendarServer
     {
         static partial void MapCapture(WebApplication app)
         {
-            // CaptureLine's parse. With confirmReview it saves what the text gives, unless the text
-            // no longer gives the serial the user confirmed (412).
+            // CaptureLine's parse. Its serial is the text itself when the text overlaps stored
+            // entries (the save-anyway goes on only while the input is that text), else a code naming
+            // the parse. With confirmReview it saves what the text gives, unless the text no longer
+            // gives the serial the user confirmed (412).
             app.MapPost("/api/v1/capture", async (HttpContext http) =>
             {
                 var me = Me(http);
@@ -27,12 +29,12 @@ namespace CalendarServer
                 var body = await Body(http.Request);
                 var text = ((string)body["text"] ?? "").Trim();
                 var day = DateTime.Parse((string)body["base"] ?? (string)body["today"]);
-                var serial = Capture.Serial(text + "|" + Capture.Key(day) + "|" + body["minutes"] + "|" + body["extend"]);
                 lock (Store)
                 {
                     var warnings = new List<string>();
                     var entries = Capture.Parse(text, day, warnings);
                     var conflicts = Capture.Conflicts(me, entries);
+                    var serial = conflicts.Count > 0 ? text : Capture.Serial(text + "|" + Capture.Key(day) + "|" + body["minutes"] + "|" + body["extend"]);
                     if ((bool?)body["confirmReview"] == true)
                     {
                         if ((string)body["expectedSerial"] != serial) return Error("内容已变化，请重新确认。", 412);

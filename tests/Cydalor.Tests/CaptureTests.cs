@@ -62,6 +62,7 @@ namespace Cydalor.Tests
             Assert.Equal("数据结构课", stored.title);
 
             var overlap = Capture(client, Parse("10点-12点 讨论", day));
+            Assert.Equal("10点-12点 讨论", overlap.serial);
             var pair = overlap.conflicts.Single();
             Assert.Equal(1, pair.index);
             Assert.Equal(stored.id, pair.entryId);
