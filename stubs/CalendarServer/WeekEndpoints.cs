@@ -16,6 +16,14 @@ namespace CalendarServer
 
         static partial void MapWeek(WebApplication app)
         {
+            // One entry as stored (the capture extend path reads its version, start and end).
+            app.MapGet("/api/v1/entries/{id:long}", (HttpContext http, long id) =>
+            {
+                var me = Me(http);
+                if (me == null) return Unauthorized();
+                lock (Store) { var item = me.Find(id); return item == null ? Error("日程不存在或已删除。", 404) : Results.Json(item, Json); }
+            });
+
             // Changes the given fields of one entry; a version other than expectedVersion is 412.
             app.MapMethods("/api/v1/entries/{id:long}", new[] { "PATCH" }, async (HttpContext http, long id) =>
             {

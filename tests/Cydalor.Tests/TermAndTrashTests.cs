@@ -64,9 +64,17 @@ namespace Cydalor.Tests
         }
 
         [Fact]
-        public void AnEmptyTrashListsNothingAndRestoringAnUnknownIdIsRefused()
+        public void ADeletedEntryIsListedInTheTrashAndRestoresUnderItsIdButAnUnknownIdIsRefused()
         {
             var client = server.NewAccount();
+            client.CommitSpecificWithResolver(new System.Collections.Generic.Dictionary<string, object> { { "date", "2027-03-01" }, { "title", "组会" }, { "start", "" }, { "end", "" }, { "requestKey", "r" } });
+            var entry = Assert.Single(client.Get<Batch>("GET", "/api/events", null).Result.events);
+            var trashId = client.Get<System.Collections.Generic.Dictionary<string, long>>("DELETE", "/api/events/" + entry.id, new { rev = entry.rev }).Result["trashId"];
+            var listed = Assert.Single(client.Get<Batch>("GET", "/api/trash", null).Result.events);
+            Assert.Equal(trashId, listed.id);
+            Assert.Equal("组会", listed.title);
+            client.Call("POST", "/api/trash/restore", new { id = listed.id }).Wait();
+            Assert.Equal(entry.id, Assert.Single(client.Get<Batch>("GET", "/api/events", null).Result.events).id);
             Assert.Empty(client.Get<Batch>("GET", "/api/trash", null).Result.events);
             var refused = Assert.Throws<AggregateException>(() => client.Call("POST", "/api/trash/restore", new { id = 99 }).Result);
             Assert.Equal("这条日程已不在最近删除中。", refused.InnerException.Message);
