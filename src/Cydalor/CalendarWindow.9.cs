@@ -3,9 +3,9 @@
  * timetable text, shows each returned class as a checkbox row marked with any holiday, and saves
  * only the ticked rows. The second is an agenda for today and tomorrow that fetches again every 40
  * seconds. The third is a security window that lists sessions and sign-in history and changes the
- * password. Import and the agenda refresh drop a server reply if their window has closed or the
- * account has changed. Import must run before Save, because Save reads the plan, picks and key
- * that Import sets up.
+ * password. ImportTerm and the agenda refresh drop a server reply if their window has closed or the
+ * account has changed. ImportTerm must run before SaveTerm, because SaveTerm reads the plan, picks
+ * and key that ImportTerm sets up.
  */
 using System;
 using System.Collections.Generic;
