@@ -225,8 +225,7 @@ namespace CalendarServer
         {
             if (key != null && me.requestKeys.TryGetValue("capture:" + key, out var done)) return ((List<Item>, UndoRecord))done;
             var saved = items.Select(x => me.Add(x)).ToList();
-            var undo = new UndoRecord { id = me.undo.Count == 0 ? 1 : me.undo.Max(x => x.id) + 1, serial = Guid.NewGuid().ToString("N"), label = "速记", added = saved.Select(x => x.id).ToList() };
-            me.undo.Add(undo);
+            var undo = Endpoints.RecordUndo(me, "速记", null, new Item[0], saved.Select(x => x.id));
             if (key != null) me.requestKeys["capture:" + key] = (saved, undo);
             return (saved, undo);
         }

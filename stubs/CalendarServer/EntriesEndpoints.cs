@@ -36,13 +36,13 @@ namespace CalendarServer
                         writes.Add(Edited(stored.Copy(), item, item.date, true));
                         if (scope == "following" && !string.IsNullOrEmpty(stored.series))
                             foreach (var member in me.entries.Where(x => x.series == stored.series && x.seriesIndex > stored.seriesIndex))
-                                writes.Add(Edited(member.Copy(), item, Week(item.date, member.seriesIndex - stored.seriesIndex), false));
+                                writes.Add(Edited(member.Copy(), item, WeekMoved(item.date, 7 * (member.seriesIndex - stored.seriesIndex)), false));
                     }
                     else
                     {
                         int weeks = Math.Max(1, item.weeks);
                         if (weeks > 1 && string.IsNullOrEmpty(item.series)) item.series = Guid.NewGuid().ToString();
-                        for (int k = 0; k < weeks; k++) { var copy = item.Copy(); copy.date = Week(item.date, k); if (weeks > 1) copy.seriesIndex = k; writes.Add(copy); }
+                        for (int k = 0; k < weeks; k++) { var copy = item.Copy(); copy.date = WeekMoved(item.date, 7 * k); if (weeks > 1) copy.seriesIndex = k; writes.Add(copy); }
                     }
                     var conflicts = writes.SelectMany(w => me.Overlaps(w).Where(x => writes.All(y => y.id != x.id)))
                         .Select(x => x.date + " " + x.start + "–" + Item.EndOf(x) + " 「" + x.title + "」").Distinct().ToArray();
@@ -80,7 +80,6 @@ namespace CalendarServer
         /// <summary>409: the write was made against an older rev; the reply carries the current state.</summary>
         static IResult Stale(Account me) { var reply = StateNode(me); reply["error"] = "日程已在其他设备更新，请核对后再保存。"; return Results.Content(reply.ToJsonString(Json), "application/json", null, 409); }
         /// <summary>The yyyy-MM-dd date that lies the given number of weeks after date.</summary>
-        static string Week(string date, int weeks) => DateTime.ParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(7 * weeks).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         /// <summary>Takes the edited fields of from into target on the given date (done only for the entry itself).</summary>
         static Item Edited(Item target, Item from, string date, bool done)
         {

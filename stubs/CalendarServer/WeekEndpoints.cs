@@ -142,9 +142,9 @@ namespace CalendarServer
                 x.date = WeekMoved(x.date, days); x.endDate = WeekMoved(x.endDate, days);
                 if (action == "delay")
                 {
-                    int start = WeekMinutes(x.start), next = (start + 15) % 1440;
-                    if (!string.IsNullOrEmpty(x.end)) x.end = WeekClock(Math.Min(1439, next + WeekMinutes(x.end) - start));
-                    x.start = WeekClock(next);
+                    int start = Capture.Minute(x.start), next = (start + 15) % 1440;
+                    if (!string.IsNullOrEmpty(x.end)) x.end = Capture.Clock(Math.Min(1439, next + Capture.Minute(x.end) - start));
+                    x.start = Capture.Clock(next);
                 }
                 me.Touch(x);
             }
@@ -169,7 +169,7 @@ namespace CalendarServer
             var moved = group.Select(x =>
             {
                 var y = x.Copy(); y.date = WeekMoved(y.date, days); y.endDate = WeekMoved(y.endDate, days);
-                if (timed) { y.start = WeekClock((int?)body["start"] ?? 0); y.end = WeekClock((int?)body["end"] ?? 0); }
+                if (timed) { y.start = Capture.Clock((int?)body["start"] ?? 0); y.end = Capture.Clock((int?)body["end"] ?? 0); }
                 return y;
             }).ToList();
             var conflicts = WeekConflicts(me, moved, group.Select(x => x.id).ToList());
@@ -190,7 +190,5 @@ namespace CalendarServer
         static bool WeekDate(string text, out DateTime date) => DateTime.TryParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
         /// <summary>A "yyyy-MM-dd" date moved by days; null and "" stay as they are.</summary>
         static string WeekMoved(string date, int days) => string.IsNullOrEmpty(date) ? date : DateTime.ParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(days).ToString("yyyy-MM-dd");
-        static int WeekMinutes(string clock) => (int)TimeSpan.ParseExact(clock, @"hh\:mm", CultureInfo.InvariantCulture).TotalMinutes;
-        static string WeekClock(int minutes) => (minutes / 60).ToString("00") + ":" + (minutes % 60).ToString("00");
     }
 }
