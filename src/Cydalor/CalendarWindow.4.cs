@@ -1078,12 +1078,11 @@ namespace Cydalor
                     block.ToolTip = item.TimeLabel + "  " + item.title + (string.IsNullOrWhiteSpace(item.note) ? "" : "\n" + item.note);
                     block.Cursor = Cursors.Hand; BindEntryActions(block, item, false);
                     Canvas.SetLeft(block, index * width + 2); Canvas.SetTop(block, begin * 48.0 / 60 + 2); Canvas.SetZIndex(block, dragging || activeItem ? 20 : 1);
-                    // Releasing the mouse on a block toggles done, except while a drag is active
-                    // or an entry is held.
+                    // Releasing the mouse on a block toggles done when the press began on the
+                    // same entry and did not become a drag; the canvas then ends the press.
                     block.MouseLeftButtonUp += async delegate(object s, MouseButtonEventArgs e)
                     {
-                        if (active || dragged != null) return;
-                        e.Handled = true;
+                        if (active || dragged != item) return;
                         var owner = client;
                         var done = !item.done;
                         // Sends the new done value with expectedVersion. Only on success does it
@@ -1132,8 +1131,8 @@ namespace Cydalor
                 from = minute;
                 to = Math.Min(1440, minute + 15);
                 // Mouse capture keeps move and up events coming to the canvas even when the
-                // pointer leaves it.
-                canvas.CaptureMouse();
+                // pointer leaves it; the subtree mode lets a released block see its click.
+                Mouse.Capture(canvas, CaptureMode.SubTree);
                 target(point);
             };
             // Losing capture during an entry drag hides the ghost and resets the drag state.
