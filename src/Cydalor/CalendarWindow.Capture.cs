@@ -21,8 +21,8 @@ namespace Cydalor {
   void Prepare(){HttpCache.Reset();}
   /// <summary>For FailureMessage: a refused toggle changed nothing on the board (the box was put back before the request), as the move shortcut's failure also reports.</summary>
   bool AfterChange(){return false;}
-  /// <summary>A field caption alone, through the Label helper (the empty Border stands in for the input).</summary>
-  UIElement Label(string text){var p=new StackPanel();Label(p,text,new Border());return p;}
+  /// <summary>A field caption alone, through the Label helper.</summary>
+  UIElement Label(string text){var p=new StackPanel();Label(p,text,null);return p;}
   TextBox Input(string text){return new TextBox{Text=text};}
   static Brush Brush(string hex){return BrushOf(hex);}
   /// <summary>A dialog button: the cancel one answers Esc, the other is accented.</summary>
