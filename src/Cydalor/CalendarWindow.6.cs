@@ -164,7 +164,7 @@ public partial class CalendarWindow : Window {
     else await new Client(cfg.server,"").Login(name.Text,pass.Password,out token,out data);
     // A client and the new token are set, ending the preview, before the returned data is applied and
     // saved; any failure leaves the dialog open with the message appended.
-    preview=false;client=new Client(cfg.server,token);cfg.name=name.Text.Trim();cfg.SetToken(token);ApplyRemote(data);Save();w.Close();LoadRange();
+    preview=false;client=new Client(cfg.server,token);cfg.name=name.Text.Trim();cfg.SetToken(token);SavePreferences();ApplyRemote(data);Save();w.Close();LoadRange();
    }catch(Exception e){Text(body,e.Message,"#9A4B30");}
   });
   AccentButton(send);send.IsDefault=true;actions.Children.Add(send);
