@@ -24,7 +24,7 @@ namespace Cydalor {
   bool EventReminderCandidate(DateTime day){return events.Any(e=>e.date==Key(day)&&!e.done&&e.reminder>0&&!string.IsNullOrEmpty(e.start));}
   /// <summary>Runs today's holiday notice and reminder checks now instead of at the next tick.</summary>
   void Reminder(){HolidayNotice();DueReminders();}
-  /// <summary>Nothing for today: only reminders snoozed earlier can be due.</summary>
-  void CheckDailyPlanner(){DueReminders();}
+  /// <summary>The daily planner: 今日与明日 for the signed-in account.</summary>
+  void CheckDailyPlanner(){owner=client;ShowTodayWindow();}
  }
 }

@@ -48,7 +48,7 @@ namespace Cydalor {
     DesktopHost host; System.Windows.Interop.HwndSource messageSource;
     Border frame; System.Windows.Controls.Primitives.Thumb sizeGrip;
     bool calendarHidden, switching, desktopReady;
-    string shellNotice;
+    string shellNotice = "";
     readonly List<Window> temporarilyHiddenDialogs = new List<Window>();
     readonly List<Action> privacyUpdates = new List<Action>();
     readonly Dictionary<string,int> registrations=new Dictionary<string,int>();
