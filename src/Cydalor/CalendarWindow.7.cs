@@ -358,6 +358,7 @@ namespace Cydalor
                     // aborts the whole save with nothing else changed. An empty quick key is
                     // passed as none.
                     ConfigureKeys(window.Text, contents.Text, string.IsNullOrWhiteSpace(quick.Text) ? null : quick.Text);
+                    if (string.IsNullOrWhiteSpace(quick.Text)) cfg.quickKey = null;
                     string startupMessage = "";
                     try
                     {
@@ -388,6 +389,7 @@ namespace Cydalor
                     ApplyWindow(level, desktop, bounds, opacity);
                     ApplyTheme();
                     dialog.Close();
+                    if (startupMessage != "") MessageBox.Show(this, startupMessage, "时屿设置");
                     Render();
                     _ = UpdateCalendar(Math.Max(year, DateTime.Today.Year));
                     if (cfg.notifyEvents && !string.IsNullOrEmpty(cfg.Token())) _ = RefreshEvents(true);
