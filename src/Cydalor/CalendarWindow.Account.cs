@@ -3,7 +3,8 @@ using System.Net.Http;
 using System.Threading.Tasks;
 namespace Cydalor {
  public partial class CalendarWindow {
-  static async Task<T> JsonValue<T>(HttpResponseMessage response){return Client.Json.Deserialize<T>(await response.Content.ReadAsStringAsync());}
+  /// <summary>The reply as T; a reply other than 2xx throws with the server's message, as Client.Call does.</summary>
+  static async Task<T> JsonValue<T>(HttpResponseMessage response){return Client.Json.Deserialize<T>(await Client.TextOf(response));}
   /// <summary>After an await: true while owner is still the signed-in client.</summary>
   bool Ready(Client owner){return CurrentAccount(owner);}
   /// <summary>

@@ -21,7 +21,10 @@ namespace Cydalor
   /// other than 2xx throws with the server's message.
   /// </summary>
   public async Task<string> Call(string verb,string path,object body,byte[] file=null,string fileName=null){
-   var response=await Send(verb,path,file!=null?Upload(body,file,fileName):Content(body));
+   return await TextOf(await Send(verb,path,file!=null?Upload(body,file,fileName):Content(body)));
+  }
+  /// <summary>The reply text; a reply other than 2xx throws with the server's message.</summary>
+  public static async Task<string> TextOf(HttpResponseMessage response){
    var text=await response.Content.ReadAsStringAsync();
    if(!response.IsSuccessStatusCode)throw new WebException(ErrorOf(text)??("服务器返回 "+(int)response.StatusCode),null,WebExceptionStatus.ProtocolError,null);
    return text;
@@ -69,8 +72,7 @@ namespace Cydalor
    catch(TaskCanceledException){throw new WebException("连接超时。",WebExceptionStatus.Timeout);}
    var text=await response.Content.ReadAsStringAsync();
    if(response.StatusCode==HttpStatusCode.Conflict)throw new RevisionConflictException(Json.Deserialize<RemoteSnapshot>(text));
-   if(!response.IsSuccessStatusCode)throw new WebException(ErrorOf(text)??("服务器返回 "+(int)response.StatusCode),null,WebExceptionStatus.ProtocolError,null);
-   return text;
+   return await TextOf(response);
   }
   /// <summary>The account's whole state (GET /api/events); known, the state the caller holds, is not sent.</summary>
   public Task<string> Events(RemoteSnapshot known){return Call("GET","/api/events",null);}
