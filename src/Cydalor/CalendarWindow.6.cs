@@ -290,13 +290,14 @@ public partial class CalendarWindow : Window {
   body.Children.Add(actions);
   notes.Text=seed.notes??"";feedback.Text=draft==null?"输入自动保留在本机，保存后同步。":"已恢复本机草稿 · 待同步";
   // Builds an entry from the fields and validates it. It is rerun for every draft write and every
-  // save, and with more than one week it makes a fresh series id each time.
+  // save; with more than one week the series id is the attempt's request key, so an unchanged
+  // form gives the same draft.
   Func<Entry> snapshot=delegate{
    var item=new Entry{date=Key(selected),title=input.Text.Trim(),
     start=start.Text.Trim(),end=end.Text.Trim(),notes=notes.Text.Trim(),color=color,reminder=ReminderMinutes(reminder),rev=seed.rev,position=seed.position};
    // When no week field exists the count stays 0, so no series id is set.
    int count=0;if(weeks!=null&&!Int32.TryParse(weeks.Text,out count))throw new ArgumentException("请把重复周数填写为整数。");
-   if(count>1)item.series=Guid.NewGuid().ToString();
+   if(count>1)item.series=requestKey;
    ValidateTiming(item,selected,seed.title??"");
    return item;
   };
