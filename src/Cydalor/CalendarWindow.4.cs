@@ -140,7 +140,7 @@ namespace Cydalor
                     // Keeps entries dated today and sorts them by start time. Untimed entries use
                     // "99:99", which sorts after every zero-padded HH:mm value under string
                     // ordering.
-                    var items = events.Where(x => x.date == today.ToString("yyyy-MM-dd")).OrderBy(x => x.start ?? "99:99").ToList();
+                    var items = events.Where(x => x.date == today.ToString("yyyy-MM-dd")).OrderBy(x => string.IsNullOrEmpty(x.start) ? "99:99" : x.start).ToList();
                     // Because the list is already sorted by start, the first unfinished timed
                     // entry at or after now is the next one due.
                     var next = items.Where(x => !x.done && !string.IsNullOrEmpty(x.start)).FirstOrDefault(x => DateTime.ParseExact(x.date + " " + x.start, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) >= DateTime.Now);
@@ -1117,8 +1117,9 @@ namespace Cydalor
                 ghost.Child = new TextBlock { Text = (dragged == null ? "记入 " : "移到 ") + weekFirst.AddDays(column).ToString("M月d日 ") + ClockText(start) + " 开始\n" + (dragged == null ? "留空标题" : dragged.title), Padding = new Thickness(6, 4, 6, 4), TextWrapping = TextWrapping.Wrap, UseLayoutRounding = false };
                 ghost.Tag = start;
             };
-            // Looks for a timed, single-week entry in the pressed column whose span holds the
-            // pressed minute. With none, the press marks a new slot.
+            // A press on a block takes the block's entry (its Tag). On blank space it looks for a
+            // timed, single-week entry in the pressed column whose span holds the pressed minute.
+            // With none, the press marks a new slot.
             canvas.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e)
             {
                 var point = e.GetPosition(canvas);
@@ -1126,6 +1127,7 @@ namespace Cydalor
                 var index = Math.Min(6, Math.Max(0, (int)Math.Floor(point.X / (canvas.ActualWidth / 7))));
                 var minute = Math.Min(1439, Math.Max(0, (int)(point.Y / 48 * 60)));
                 dragged = rows.FirstOrDefault(x => x.date == weekFirst.AddDays(index).ToString("yyyy-MM-dd") && !x.IsAllDay && x.weeks == 1 && !string.IsNullOrEmpty(x.start) && minute >= Minutes(x.start) && minute < (string.IsNullOrEmpty(x.end) ? Minutes(x.start) + 15 : Minutes(x.end)));
+                dragged = canvas.Children.OfType<FrameworkElement>().FirstOrDefault(x => x.IsMouseOver && x.Tag is Entry)?.Tag as Entry ?? dragged;
                 original = dragged == null ? -1 : index;
                 column = index;
                 from = minute;
@@ -1165,8 +1167,9 @@ namespace Cydalor
                 ghost.Visibility = Visibility.Collapsed; canvas.Cursor = Cursors.Arrow; dragged = null; active = false;
                 var owner = client;
                 // Blank press: opens the editor for that day and start, then posts the new entry.
-                // A conflict reply is shown as an error, and the week is redrawn either way.
-                if (moved == null) { var item = await ShowItemEditor(weekFirst.AddDays(column).ToString("yyyy-MM-dd"), TimeSpan.FromMinutes(start), this, null, null); if (item != null && !cfg.masked && Ready()) { try { var response = await owner.PostAsync("/api/v1/entries/save", SaveRequest.Post("date", owner, new { item })); if (!CurrentAccount(owner)) return; if (response.IsSuccessStatusCode) { if ((await JsonValue<CaptureSave>(response)).conflicts?.Length>0) throw new InvalidOperationException("不能移到已有冲突的时间。"); HttpCache.Reset(); } } catch (Exception err) { Toast(ApiClient.HumanizeError(err)); } RenderWeek(); } return; }
+                // A saved entry reloads the week; a conflict reply is shown as an error and the
+                // week is redrawn.
+                if (moved == null) { var item = await ShowItemEditor(weekFirst.AddDays(column).ToString("yyyy-MM-dd"), TimeSpan.FromMinutes(start), this, null, null); if (item != null && !cfg.masked && Ready()) { try { var response = await owner.PostAsync("/api/v1/entries/save", SaveRequest.Post("date", owner, new { item })); if (!CurrentAccount(owner)) return; if (response.IsSuccessStatusCode) { if ((await JsonValue<CaptureSave>(response)).conflicts?.Length>0) throw new InvalidOperationException("不能移到已有冲突的时间。"); HttpCache.Reset(); await Pull(); return; } } catch (Exception err) { Toast(ApiClient.HumanizeError(err)); } RenderWeek(); } return; }
                 // A press on an entry without movement ends here. The block's own mouse-up handler
                 // deals with clicks.
                 if (!moving) return;
