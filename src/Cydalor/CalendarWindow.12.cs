@@ -1,9 +1,9 @@
 /*
  * Runs the calendar's quick actions (copy, move and postpone) and undoes the last one, and checks
  * for, downloads and installs updates. ShortcutDialog creates one request key per dialog and hands
- * it to ApplyShortcut, which posts the change and can resend it once with conflicts allowed. A
- * saved change records the client that made it and its key in undoOwner and undoKey, which Undo
- * later posts back. The shortcutBusy flag lets only one shortcut or undo run at a time.
+ * it to ApplyShortcut (4.cs), which saves the change; ApplyUndo then records the server's newest
+ * undoable change and its client in undoKey and undoOwner, which Undo posts back. The shortcutBusy
+ * flag lets only one undo run at a time.
  */
 using System;
 using System.Collections.Generic;

@@ -11,8 +11,8 @@ namespace Cydalor {
   static DateTime Day(DateTime value)=>value.Date;
   /// <summary>Shows the date in the day view, as the search dialog's jump does.</summary>
   void Open(DateTime date){fullDay=true;SelectDay(date);}
-  /// <summary>Shows the entry's day and opens it for editing; with filter, an entry the grid hides (done, with hideCompleted) is not opened.</summary>
-  void Open(long id,bool filter){var e=events?.FirstOrDefault(x=>x.id==id&&(!filter||!cfg.hideCompleted||!x.done));if(e==null)return;Open(DateTime.ParseExact(e.date,"yyyy-MM-dd",CultureInfo.InvariantCulture));Edit(e);}
+  /// <summary>Shows the entry's day and opens it for editing (filter is unused; the search dialog's call names it).</summary>
+  void Open(long id,bool filter){var e=events.FirstOrDefault(x=>x.id==id);if(e==null)return;Open(DateTime.ParseExact(e.date,"yyyy-MM-dd",CultureInfo.InvariantCulture));Edit(e);}
   static TextBlock Text(string value)=>Text(value,14,"#244847");
   void OpenTrash()=>RecentlyDeleted();
  }

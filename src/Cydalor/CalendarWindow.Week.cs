@@ -4,7 +4,6 @@
  */
 using System;
 using System.Globalization;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -47,7 +46,7 @@ namespace Cydalor {
    var cancel=Btn("取消",w.Close);cancel.IsCancel=true;body.Children.Add(Row(cancel,save));
    w.ShowDialog();
    var text=place.Text.Trim();if(!ok||text.Length==0)return ok;
-   var owner=client;var number=Regex.IsMatch(text,@"\A[0-9]{9,11}\z");
+   var owner=client;var number=MeetingTarget(new Entry{meetingNumber=text})!=null;
    var response=await owner.PatchAsync("/api/v1/entries/"+item.id,SmallJson.Stringify(new{values=number?(object)new{meetingNumber=text}:new{meetingUrl=text},expectedVersion=item.version}));
    if(!Ready(owner))return false;
    if(!response.IsSuccessStatusCode){Toast(await ApiClient.CurrentError(response)??"会议信息未能保存");return false;}

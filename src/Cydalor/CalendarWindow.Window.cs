@@ -29,9 +29,9 @@ namespace Cydalor {
    if(desktop){SetDock(level=="desktop");host.Place(DesktopHost.Accessible(pendingBounds??bounds));if(Docked&&!host.CanPresent())ShowOnCurrentScreen(false);}
    pendingBounds=null;if(!Docked)Topmost=cfg.pinned;Backdrop();RememberBounds();SavePreferences();
   }
-  /// <summary>Gives a window built by hand what BuildDialog gives its dialogs: owner, font, theme resources, and the main frame disabled while it is open.</summary>
+  /// <summary>Gives a window built by hand what BuildDialog gives its dialogs (its callers set the owner): font, theme resources, and the main frame disabled while it is open.</summary>
   void ApplyWindow(Window dialog){
-   dialog.Owner=this;dialog.FontFamily=FontFamily;dialog.ShowInTaskbar=false;dialog.Resources.MergedDictionaries.Add(Resources.MergedDictionaries[0]);
+   dialog.FontFamily=FontFamily;dialog.ShowInTaskbar=false;dialog.Resources.MergedDictionaries.Add(Resources.MergedDictionaries[0]);
    if(Docked)dialog.WindowStartupLocation=WindowStartupLocation.CenterScreen;
    dialog.Loaded+=delegate{frame.IsEnabled=false;};dialog.Closed+=delegate{frame.IsEnabled=true;};
   }
@@ -42,8 +42,8 @@ namespace Cydalor {
   void SetWorkArea(){Pending(System.Windows.Forms.Screen.FromRectangle(host.ReadBounds()).WorkingArea);}
   /// <summary>Keeps bounds for the open settings dialog's save; closing that dialog drops them.</summary>
   void Pending(Rectangle bounds){pendingBounds=bounds;foreach(Window dialog in OwnedWindows)dialog.Closed+=delegate{pendingBounds=null;};}
-  /// <summary>After a re-render, brings the calendar back within reach of its screen; true when it had to move or grow.</summary>
-  bool FitContent(){if(host==null||calendarHidden)return false;var now=host.ReadBounds();var fit=DesktopHost.Accessible(now);if(fit==now)return false;host.Place(fit);return true;}
+  /// <summary>After a re-render, brings the calendar back within reach of its screen.</summary>
+  void FitContent(){if(host==null||calendarHidden)return;var now=host.ReadBounds();var fit=DesktopHost.Accessible(now);if(fit!=now)host.Place(fit);}
   /// <summary>The background of plain owned windows, the same paper BuildDialog gives its dialogs.</summary>
   Brush Paper{get{return BrushOf("#F3F7F2");}}
   /// <summary>The update service; CheckUpdate accepts this host only.</summary>

@@ -21,7 +21,7 @@ namespace Cydalor
   /// other than 2xx throws with the server's message.
   /// </summary>
   public async Task<string> Call(string verb,string path,object body,byte[] file=null,string fileName=null){
-   var response=await Send(verb,path,file!=null?Upload(body,file,fileName):Content(body));
+   var response=await Send(verb,path,file!=null?Upload(file,fileName):Content(body));
    var text=await response.Content.ReadAsStringAsync();
    if(!response.IsSuccessStatusCode)throw new WebException(ErrorOf(text)??("服务器返回 "+(int)response.StatusCode),null,WebExceptionStatus.ProtocolError,null);
    return text;
@@ -38,7 +38,7 @@ namespace Cydalor
    return http.SendAsync(request);
   }
   static HttpContent Content(object body){return body==null?null:new StringContent(Json.Serialize(body),Encoding.UTF8,"application/json");}
-  static HttpContent Upload(object body,byte[] file,string fileName){var form=new MultipartFormDataContent();if(body!=null)form.Add(Content(body),"body");form.Add(new ByteArrayContent(file),"file",fileName??"file");return form;}
+  static HttpContent Upload(byte[] file,string fileName){var form=new MultipartFormDataContent();form.Add(new ByteArrayContent(file),"file",fileName??"file");return form;}
   /// <summary>The "error" text of a JSON error reply, or null.</summary>
   public static string ErrorOf(string text){try{var map=Json.Deserialize<Dictionary<string,object>>(text);object e;return map!=null&&map.TryGetValue("error",out e)?e as string:null;}catch(Exception){return null;}}
   public Task Login(string name,string password,out string token,out string data){return SignIn("/api/login",name,password,"",out token,out data);}

@@ -12,7 +12,7 @@ namespace Cydalor
  {
   public class RawSource{public string RawData{get;set;}}
   public class Parsed:Cache.FestivalYear{public RawSource Source{get;set;}}
-  class HolidayFile{public int year{get;set;}public string[] papers{get;set;}public HolidayDay[] days{get;set;}}
+  class HolidayFile{public HolidayDay[] days{get;set;}}
   class HolidayDay{public string name{get;set;}public string date{get;set;}public bool isOffDay{get;set;}}
   /// <summary>Every listed day with its name; make-up workdays also go to Workdays. Both times are now: the table is new as of this fetch.</summary>
   public static Parsed Build(int year,string json){
