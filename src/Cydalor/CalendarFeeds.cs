@@ -10,7 +10,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 namespace Cydalor
 {
@@ -59,6 +61,14 @@ namespace Cydalor
  }
  public static class App
  {
-  public static readonly HttpClient Http=new HttpClient();
+  /// <summary>The tables' and the holiday JSON's client. A reply naming no charset is read as Big5 (code page 950): the Observatory serves its tables so, the holiday JSON names utf-8.</summary>
+  public static readonly HttpClient Http=new HttpClient(new Big5Replies{InnerHandler=new HttpClientHandler()});
+  class Big5Replies:DelegatingHandler{
+   protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,CancellationToken cancel){
+    var reply=await base.SendAsync(request,cancel);var headers=reply.Content.Headers;
+    if(headers.ContentType?.CharSet==null)headers.ContentType=new MediaTypeHeaderValue(headers.ContentType?.MediaType??"text/plain"){CharSet="big5"};
+    return reply;
+   }
+  }
  }
 }

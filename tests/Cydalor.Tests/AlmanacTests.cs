@@ -74,6 +74,25 @@ namespace Cydalor.Tests
         }
 
         [Fact]
+        public async Task ATableServedInBig5WithoutACharsetIsReadThroughAppHttp()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); free.Start();
+            string address = "http://127.0.0.1:" + ((System.Net.IPEndPoint)free.LocalEndpoint).Port + "/"; free.Stop();
+            using (var listener = new System.Net.HttpListener())
+            {
+                listener.Prefixes.Add(address); listener.Start();
+                var served = listener.GetContextAsync().ContinueWith(t =>
+                {
+                    byte[] big5 = System.Text.Encoding.GetEncoding(950).GetBytes(Table);
+                    t.Result.Response.ContentType = "text/plain"; t.Result.Response.OutputStream.Write(big5, 0, big5.Length); t.Result.Response.Close();
+                });
+                string text = await App.Http.GetStringAsync(address + "T2030c.txt");
+                Assert.Equal("惊蛰", CalendarFeeds.Build(text, 2030, System.Linq.Enumerable.First(CalendarFeeds.Sources)).Calendar.Terms[new DateTime(2030, 3, 5)]);
+                await served;
+            }
+        }
+
+        [Fact]
         public void CachedTablesReadBackAndGrowStale()
         {
             string before = Cache.Folder;
