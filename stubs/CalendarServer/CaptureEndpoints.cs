@@ -160,8 +160,8 @@ namespace CalendarServer
         }
 
         /// <summary>
-        /// Quick capture's forced save: the request's items are saved unless they overlap stored
-        /// entries and batch.ignoreConflicts is not set; the reply lists the conflicts and the undo
+        /// Quick capture's forced save: the request's items are saved even where they overlap stored
+        /// entries (the program always sets batch.ignoreConflicts); the reply carries the undo
         /// record of the save.
         /// </summary>
         static partial void SaveCaptureBatch(Account me, JsonObject body, ref IResult result)
@@ -170,8 +170,6 @@ namespace CalendarServer
             var items = As<List<Item>>(body["items"]) ?? new List<Item>();
             lock (Store)
             {
-                var conflicts = Capture.Conflicts(me, items);
-                if (conflicts.Count > 0 && (bool?)batch?["ignoreConflicts"] != true) { result = Results.Json(new { conflicts, undo = (UndoRecord)null }, Json); return; }
                 var (saved, undo) = Capture.Save(me, (string)body["key"] ?? (string)batch?["key"], items);
                 result = Results.Json(new { conflicts = new List<CaptureConflict>(), undo, entries = saved }, Json);
             }

@@ -79,7 +79,6 @@ namespace CalendarServer
         static JsonObject StateNode(Account me) { var state = State(me); return JsonSerializer.SerializeToNode(state, state.GetType(), Json).AsObject(); }
         /// <summary>409: the write was made against an older rev; the reply carries the current state.</summary>
         static IResult Stale(Account me) { var reply = StateNode(me); reply["error"] = "日程已在其他设备更新，请核对后再保存。"; return Results.Content(reply.ToJsonString(Json), "application/json", null, 409); }
-        /// <summary>The yyyy-MM-dd date that lies the given number of weeks after date.</summary>
         /// <summary>Takes the edited fields of from into target on the given date (done only for the entry itself).</summary>
         static Item Edited(Item target, Item from, string date, bool done)
         {

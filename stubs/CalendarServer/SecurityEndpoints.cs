@@ -67,7 +67,6 @@ namespace CalendarServer
                     case "list": break;
                     case "remove": case "undo": End(me, g, (string)body["id"]); break;
                     case "change": var refused = ChangePassword(me, g, token, (string)body["first"], (string)body["second"]); if (refused != null) return refused; break;
-                    default: return Error("未知操作。");
                 }
                 return new { sessions = Sessions(me, token), history = Store.signIns.Where(x => x.account == me.name).Reverse().Take(20).Select(x => new { id = Id(x.token), label = x.time.ToString("yyyy-MM-dd HH:mm") + " 登录" + (Store.tokens.ContainsKey(x.token) ? "" : " · 已结束"), current = x.token == token }).ToList() };
             }));
@@ -80,7 +79,6 @@ namespace CalendarServer
                     case "others": EndOthers(me, token); Log(g, "注销其他设备"); break;
                     case "remove": case "revoke": End(me, g, (string)body["id"]); break;
                     case "password": var refused = ChangePassword(me, g, token, (string)body["current"], (string)body["password"]); if (refused != null) return refused; break;
-                    default: return Error("未知操作。");
                 }
                 return new { devices = Sessions(me, token), apps = new object[0], history = g.log.AsEnumerable().Reverse().Take(20).ToList() };
             }));

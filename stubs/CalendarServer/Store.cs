@@ -29,7 +29,7 @@ namespace CalendarServer
         public List<TemplateRecord> templates = new List<TemplateRecord>();
         public WorkHours workHours = new WorkHours();
 
-        /// <summary>Adds a copy of item with a new id, rev 1 and version 1, and bumps the revision.</summary>
+        /// <summary>Stores item itself (not a copy) with a new id, rev 1 and version 1, and bumps the revision.</summary>
         public Item Add(Item item) { item.id = nextId++; item.rev = 1; item.version = 1; entries.Add(item); revision++; return item; }
         /// <summary>Marks a stored entry as changed.</summary>
         public void Touch(Item item) { item.rev++; item.version++; revision++; }

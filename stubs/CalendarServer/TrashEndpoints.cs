@@ -25,7 +25,7 @@ namespace CalendarServer
                 if (me == null) return Unauthorized();
                 lock (Store)
                 {
-                    var listed = me.trash.Where(x => x.deleted >= DateTime.UtcNow.AddDays(-30)).Take(500).Select(x => { var copy = x.item.Copy(); copy.id = x.trashId; return copy; }).ToList();
+                    var listed = me.trash.Where(x => x.deleted >= DateTime.UtcNow.AddDays(-30)).Select(x => { var copy = x.item.Copy(); copy.id = x.trashId; return copy; }).ToList();
                     return Results.Json(new { events = listed }, Json);
                 }
             });
@@ -61,8 +61,7 @@ namespace CalendarServer
                 {
                     JsonNode root;
                     try { root = JsonNode.Parse(text); } catch (System.Text.Json.JsonException) { return Error("文件不是有效的 JSON。"); }
-                    var list = root is JsonArray ? root : root?["events"];
-                    foreach (var item in As<List<Item>>(list) ?? new List<Item>())
+                    foreach (var item in As<List<Item>>(root?["events"]) ?? new List<Item>())
                         if (Readable(item)) found.Add(item); else issues.Add($"无法识别：{item.date} {item.title}");
                 }
                 else if (kind == ".csv" || kind == ".tsv" || kind == ".txt") ReadLines(text, kind, found, issues);

@@ -46,13 +46,12 @@ namespace CalendarServer
                 if (me == null) return Unauthorized();
                 var body = await Body(http.Request);
                 var name = ((string)body["name"] ?? "").Trim();
-                if (name.Length == 0) return Error("请填写模板名称。");
                 lock (Store)
                 {
                     var template = me.templates.FirstOrDefault(x => x.name == name);
                     if (template == null) me.templates.Add(template = new TemplateRecord { id = me.templates.Select(x => x.id).DefaultIfEmpty(0).Max() + 1, name = name });
                     template.title = (string)body["title"] ?? ""; template.notes = (string)body["note"] ?? "";
-                    template.duration = Math.Max(0, (int?)body["duration"] ?? 0); template.reminder = (int?)body["reminder"] ?? 0;
+                    template.duration = (int?)body["duration"] ?? 0; template.reminder = (int?)body["reminder"] ?? 0;
                     return Results.Json(template, Json);
                 }
             });
@@ -92,7 +91,6 @@ namespace CalendarServer
                 lock (Store)
                 {
                     if (action == null) return Results.Json(new { events = me.templates.Select(x => new Item { title = x.title, notes = x.notes, reminder = x.reminder }).ToList() }, Json);
-                    if (action != "remove") return Error("不支持的操作。");
                     var name = (string)body["name"];
                     me.templates.RemoveAll(x => x.name == name || x.title == name);
                     return Results.Json(new { ok = true }, Json);

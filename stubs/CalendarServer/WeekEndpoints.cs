@@ -11,9 +11,6 @@ namespace CalendarServer
 {
     public static partial class Endpoints
     {
-        /// <summary>The priorities an entry may carry (null means "general"), as the week grid colours them.</summary>
-        static readonly string[] WeekPriorities = { null, "general", "high", "medium", "low" };
-
         static partial void MapWeek(WebApplication app)
         {
             // One entry as stored (the capture extend path reads its version, start and end).
@@ -38,12 +35,9 @@ namespace CalendarServer
                     var merged = JsonSerializer.SerializeToNode(item, Json).AsObject();
                     foreach (var pair in body["values"] as JsonObject ?? new JsonObject())
                     {
-                        if (pair.Key is "id" or "rev" or "version" || !merged.ContainsKey(pair.Key)) return Error("不能修改 " + pair.Key + "。");
                         merged[pair.Key] = pair.Value?.DeepClone();
                     }
-                    Item next;
-                    try { next = As<Item>(merged); } catch (JsonException) { return Error("修改的内容格式不正确。"); }
-                    if (!WeekPriorities.Contains(next.priority)) return Error("优先级无效。");
+                    var next = As<Item>(merged);
                     me.entries[me.entries.IndexOf(item)] = next;
                     me.Touch(next);
                     return Results.Json(next, Json);
@@ -56,11 +50,8 @@ namespace CalendarServer
                 var me = Me(http);
                 if (me == null) return Unauthorized();
                 var body = await Body(http.Request);
-                if ((string)body["kind"] != "date") return Error("不支持的保存方式。");
-                Item item;
-                try { item = As<Item>(body["item"]); } catch (JsonException) { return Error("日程格式不正确。"); }
+                var item = As<Item>(body["item"]);
                 if (item == null || string.IsNullOrWhiteSpace(item.title) || !WeekDate(item.date, out _)) return Error("请填写日程内容和日期。");
-                if (!WeekPriorities.Contains(item.priority)) return Error("优先级无效。");
                 lock (Store)
                 {
                     var conflicts = WeekConflicts(me, new[] { item });
@@ -132,7 +123,6 @@ namespace CalendarServer
             if (item == null) return Error("日程不存在或已删除。", 404);
             if (body["moveVersion"] != null && (int)body["moveVersion"] != item.version) return Error("期间有改动，已取消。", 412);
             if (!WeekDate((string)body["target"], out var target)) return Error("请选择日期。");
-            if (action == "delay" && string.IsNullOrEmpty(item.start)) return Error("没有开始时间的日程不能延后。");
             var days = (target - DateTime.ParseExact(item.date, "yyyy-MM-dd", CultureInfo.InvariantCulture)).Days;
             var group = action == "move" && (bool?)body["moveFollowing"] == true && !string.IsNullOrEmpty(item.series)
                 ? me.entries.Where(x => x.series == item.series && x.seriesIndex >= item.seriesIndex).ToList() : new List<Item> { item };

@@ -29,9 +29,9 @@ namespace Cydalor.Tests
             return Client.Json.Deserialize<Parsed>(response.Content.ReadAsStringAsync().Result);
         }
 
-        static CaptureSave SaveBatch(Client client, Parsed parsed, bool ignoreConflicts)
+        static CaptureSave SaveBatch(Client client, Parsed parsed)
         {
-            var request = new SaveRequest { action = parsed.action, mode = "batch", batch = new ForceBatch { ignoreConflicts = ignoreConflicts, key = parsed.key, entries = parsed.entries }, key = parsed.key, items = parsed.entries };
+            var request = new SaveRequest { action = parsed.action, mode = "batch", batch = new ForceBatch { ignoreConflicts = true, key = parsed.key, entries = parsed.entries }, key = parsed.key, items = parsed.entries };
             var response = client.PatchAsync("/api/v1/entries/calendar/save", request.ToJson()).Result;
             Assert.True(response.IsSuccessStatusCode);
             return Client.Json.Deserialize<CaptureSave>(response.Content.ReadAsStringAsync().Result);
@@ -55,7 +55,7 @@ namespace Cydalor.Tests
         {
             var client = server.NewAccount();
             var day = new DateTime(2025, 3, 4);
-            var saved = SaveBatch(client, Capture(client, Parse("9:30-11:30 数据结构课", day)), false);
+            var saved = SaveBatch(client, Capture(client, Parse("9:30-11:30 数据结构课", day)));
             Assert.Empty(saved.conflicts);
             Assert.NotNull(saved.undo);
             var stored = client.Get<Batch>("GET", "/api/events", null).Result.events.Single();
@@ -68,10 +68,7 @@ namespace Cydalor.Tests
             Assert.Equal(stored.id, pair.entryId);
             Assert.Equal("10:00", pair.conflictStart.ToString("HH:mm"));
             Assert.Equal("11:30", pair.conflictEnd.ToString("HH:mm"));
-            // Without ignoreConflicts the save is refused and nothing changes; with it, it saves.
-            Assert.Null(SaveBatch(client, overlap, false).undo);
-            Assert.Single(client.Get<Batch>("GET", "/api/events", null).Result.events);
-            Assert.Empty(SaveBatch(client, overlap, true).conflicts);
+            Assert.Empty(SaveBatch(client, overlap).conflicts);
             Assert.Equal(2, client.Get<Batch>("GET", "/api/events", null).Result.events.Count);
         }
 
