@@ -1,9 +1,9 @@
 /*
  * STAND-IN quick capture and today board of the calendar account server: a plain parser for the
- * forms the program's hints show (a leading time or range and a title, "每天9点站会，共5次", "这周找
- * 90 分钟看论文"), conflicts from the stored entries, the capture saves with their undo record, the
- * today list, free slots within the account's work hours, and the rollback import of the capture's
- * extend path.
+ * forms the program's hints show (a leading time or range and a title, "每天9点站会，共5次",
+ * "每月15日对账，共6次", "这周找 90 分钟看论文", a pasted Tencent Meeting invite), conflicts from
+ * the stored entries, the capture saves with their undo record, the today list, free slots within
+ * the account's work hours, and the rollback import of the capture's extend path.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -21,7 +21,7 @@ namespace CalendarServer
             // CaptureLine's parse. Its serial is the text itself when the text overlaps stored
             // entries (the save-anyway goes on only while the input is that text), else a code naming
             // the parse. With confirmReview it saves what the text gives, unless the text no longer
-            // gives the serial the user confirmed (412).
+            // gives the serial the user confirmed (412). A pasted invite comes back as one review item.
             app.MapPost("/api/v1/capture", async (HttpContext http) =>
             {
                 var me = Me(http);
@@ -29,10 +29,12 @@ namespace CalendarServer
                 var body = await Body(http.Request);
                 var text = ((string)body["text"] ?? "").Trim();
                 var day = DateTime.Parse((string)body["base"] ?? (string)body["today"]);
+                var offset = (int?)body["offset"] ?? 0;
                 lock (Store)
                 {
                     var warnings = new List<string>();
-                    var entries = Capture.Parse(text, day, warnings);
+                    var (invite, review) = Capture.Invite(text, offset);
+                    var entries = invite != null ? new List<Item> { invite } : Capture.Book(me, text, day, DateTime.UtcNow.AddMinutes(offset), warnings) ?? Capture.Parse(text, day, warnings);
                     var conflicts = Capture.Conflicts(me, entries);
                     var serial = conflicts.Count > 0 ? text : Capture.Serial(text + "|" + Capture.Key(day) + "|" + body["minutes"] + "|" + body["extend"]);
                     if ((bool?)body["confirmReview"] == true)
@@ -40,7 +42,7 @@ namespace CalendarServer
                         if ((string)body["expectedSerial"] != serial) return Error("内容已变化，请重新确认。", 412);
                         entries = Capture.Save(me, (string)body["key"], entries).saved;
                     }
-                    return Results.Json(new { warnings, entries, conflicts, serial, key = (string)body["key"], action = "capture" }, Json);
+                    return Results.Json(new { warnings, entries, conflicts, serial, key = (string)body["key"], action = "capture", reviewItems = review == null ? null : new[] { review }, expectedCount = review == null ? 0 : 1 }, Json);
                 }
             });
             // CaptureDialog's parse: "slots" for a search for free time, "batch" for several entries,
@@ -55,7 +57,7 @@ namespace CalendarServer
                 var now = DateTime.UtcNow.AddMinutes((int?)body["offset"] ?? 0);
                 lock (Store)
                 {
-                    var find = Regex.Match(text, @"^(?<when>今天|明天|这周|本周|下周)?找\s*(?:(?<min>\d+)\s*分钟)?(?<title>.*)$");
+                    var find = Capture.Find.Match(text);
                     if (!find.Success)
                     {
                         var warnings = new List<string>();
@@ -63,17 +65,9 @@ namespace CalendarServer
                         return Results.Json(new { mode = items.Count > 1 ? "batch" : "single", events = items, @event = items.FirstOrDefault(), message = string.Join("\n", warnings) }, Json);
                     }
                     var minutes = (int?)body["minutes"] > 0 ? (int)body["minutes"] : find.Groups["min"].Success ? int.Parse(find.Groups["min"].Value) : 0;
-                    var title = find.Groups["title"].Value.Trim();
-                    if (title.Length == 0) title = "专注时间";
-                    // 今天 and 明天 search one day; 下周 next Monday to Sunday; otherwise the rest of this
-                    // week. "延到下周" (extend) moves the search to the following week.
-                    var when = find.Groups["when"].Value;
-                    var from = when == "明天" ? today.AddDays(1) : when == "下周" ? today.AddDays(8 - Capture.Weekday(today)) : today;
-                    var days = when == "今天" || when == "明天" ? 1 : 8 - Capture.Weekday(from);
-                    if ((bool?)body["extend"] == true) { from = from.AddDays(8 - Capture.Weekday(from)); days = 7; }
-                    var slots = minutes == 0 ? new List<object>() : Enumerable.Range(0, days).Select(i => from.AddDays(i))
-                        .SelectMany(d => Capture.Gaps(me, d, d == now.Date ? now.Hour * 60 + now.Minute : 0).Where(g => g.to - g.from >= minutes)
-                            .Select(g => (object)new { date = Capture.Key(d), start = Capture.Clock(g.from), end = Capture.Clock(g.from + minutes), reason = "作息内空档 " + Capture.Clock(g.from) + "–" + Capture.Clock(g.to) }))
+                    var title = Capture.Title(find);
+                    var slots = minutes == 0 ? new List<object>() : Capture.Free(me, find, today, now, minutes, (bool?)body["extend"] == true)
+                        .Select(g => (object)new { date = Capture.Key(g.day), start = Capture.Clock(g.from), end = Capture.Clock(g.from + minutes), reason = "作息内空档 " + Capture.Clock(g.from) + "–" + Capture.Clock(g.to) })
                         .Take(3).ToList();
                     var summary = minutes == 0 ? "「" + title + "」需要多长时间？" : slots.Count == 0 ? "没有找到 " + minutes + " 分钟的空档。" : "为「" + title + "」找到 " + slots.Count + " 个空档。";
                     return Results.Json(new { mode = "slots", title, minutes, summary, message = slots.Count == 0 && minutes > 0 ? "可以延到下周，或调整作息。" : "", slots, prefs = Capture.Hours(me) }, Json);
@@ -179,26 +173,88 @@ namespace CalendarServer
     /// <summary>The stand-in's capture parser and its free-time and conflict helpers (call inside lock(Store)).</summary>
     public static class Capture
     {
-        static readonly Regex Timed = new Regex(@"^(?<every>每天)?(?<day>今天|明天|后天)?\s*(?<half>上午|下午|晚上)?\s*(?<h1>\d{1,2})(?::(?<m1>\d{2})|点(?<p1>半)?)(?:\s*[-–~到]\s*(?<h2>\d{1,2})(?::(?<m2>\d{2})|点(?<p2>半)?)?)?\s*(?<title>.+?)(?:\s*[，,]\s*共(?<n>\d+)次)?$");
+        static readonly Regex Timed = new Regex(@"^(?:(?<every>每天)|每月(?<mday>[1-9]|[12]\d|3[01])日)?(?<day>今天|明天|后天)?\s*(?:(?<half>上午|下午|晚上)?\s*(?<h1>\d{1,2})(?::(?<m1>\d{2})|点(?<p1>半)?)(?:\s*[-–~到]\s*(?<h2>\d{1,2})(?::(?<m2>\d{2})|点(?<p2>半)?)?)?)?\s*(?<title>.+?)(?:\s*[，,]\s*共(?<n>\d+)次)?$");
+        /// <summary>"[今天|明天|这周|本周|下周]找[ N 分钟]标题": a search for free time.</summary>
+        public static readonly Regex Find = new Regex(@"^(?<when>今天|明天|这周|本周|下周)?找\s*(?:(?<min>\d+)\s*分钟)?(?<title>.*)$");
+        static readonly Regex Invitation = new Regex(@"会议主题：(?<title>[^\r\n]+)[\s\S]*?会议时间：(?<date>\d{4}/\d{1,2}/\d{1,2})\s+(?<start>\d{1,2}:\d{2})\s*-\s*(?<end>\d{1,2}:\d{2})\s*\((?<zone>GMT(?<sign>[+-])(?<zh>\d{2}):(?<zm>\d{2}))\)[\s\S]*?(?<url>https://\S+)[\s\S]*?#腾讯会议：(?<number>[\d-]+)");
 
         /// <summary>
-        /// "[每天][今天|明天|后天][上午|下午|晚上]9:30[-11:30] 标题[，共N次]" gives one timed entry per
-        /// day from the base date; any other text gives one all-day entry titled with it and a warning.
+        /// "[每天|每月D日][今天|明天|后天][上午|下午|晚上]9:30[-11:30] 标题[，共N次]" gives one timed entry
+        /// per day from the base date (每月D日: one on day D of each month from the base date, the
+        /// month's last day where it is shorter; all-day when no time is given); any other text
+        /// gives one all-day entry titled with it and a warning.
         /// </summary>
         public static List<Item> Parse(string text, DateTime day, List<string> warnings)
         {
             if (text.Length == 0) return new List<Item>();
             var m = Timed.Match(text);
-            string start = m.Success ? Time(m, "1") : null, end = m.Success && m.Groups["h2"].Success ? Time(m, "2") : "";
+            var monthly = m.Groups["mday"].Success;
+            string start = !m.Success ? null : m.Groups["h1"].Success ? Time(m, "1") : monthly ? "" : null, end = m.Success && m.Groups["h2"].Success ? Time(m, "2") : "";
             if (start == null || end == null)
             {
                 warnings.Add("没有识别到时间，已记为全天日程。");
                 return new List<Item> { new Item { date = Key(day), title = text } };
             }
             var first = day.AddDays(m.Groups["day"].Value == "明天" ? 1 : m.Groups["day"].Value == "后天" ? 2 : 0);
-            var count = m.Groups["every"].Success && m.Groups["n"].Success ? int.Parse(m.Groups["n"].Value) : 1;
+            var count = (m.Groups["every"].Success || monthly) && m.Groups["n"].Success ? int.Parse(m.Groups["n"].Value) : 1;
             var series = count > 1 ? Guid.NewGuid().ToString("N") : null;
-            return Enumerable.Range(0, count).Select(i => new Item { date = Key(first.AddDays(i)), start = start, end = end, title = m.Groups["title"].Value, series = series, seriesIndex = i }).ToList();
+            return Enumerable.Range(0, count).Select(i => new Item { date = Key(monthly ? Monthly(first, int.Parse(m.Groups["mday"].Value), i) : first.AddDays(i)), start = start, end = end, title = m.Groups["title"].Value, series = series, seriesIndex = i }).ToList();
+        }
+
+        /// <summary>The i-th day numbered mday (a shorter month's last day) on or after day.</summary>
+        static DateTime Monthly(DateTime day, int mday, int i)
+        {
+            var month = new DateTime(day.Year, day.Month, 1).AddMonths(day.Day > mday ? i + 1 : i);
+            return month.AddDays(Math.Min(mday, DateTime.DaysInMonth(month.Year, month.Month)) - 1);
+        }
+
+        /// <summary>
+        /// "这周找 90 分钟看论文" (any Find form naming its minutes) gives one entry of that length in
+        /// the first free slot, or none and a warning; null for any other text.
+        /// </summary>
+        public static List<Item> Book(Account me, string text, DateTime day, DateTime now, List<string> warnings)
+        {
+            var find = Find.Match(text);
+            if (!find.Success || !find.Groups["min"].Success) return null;
+            var minutes = int.Parse(find.Groups["min"].Value);
+            var booked = Free(me, find, day, now, minutes, false).Take(1).Select(g => new Item { date = Key(g.day), start = Clock(g.from), end = Clock(g.from + minutes), title = Title(find) }).ToList();
+            if (booked.Count == 0) warnings.Add("没有找到 " + minutes + " 分钟的空档。");
+            return booked;
+        }
+
+        /// <summary>
+        /// The free spans of at least minutes for a Find match from today: 今天 and 明天 search one
+        /// day; 下周 next Monday to Sunday; otherwise the rest of this week. extend ("延到下周") moves
+        /// the search to the following week. Nothing before now counts.
+        /// </summary>
+        public static IEnumerable<(DateTime day, int from, int to)> Free(Account me, Match find, DateTime today, DateTime now, int minutes, bool extend)
+        {
+            var when = find.Groups["when"].Value;
+            var from = when == "明天" ? today.AddDays(1) : when == "下周" ? today.AddDays(8 - Weekday(today)) : today;
+            var days = when == "今天" || when == "明天" ? 1 : 8 - Weekday(from);
+            if (extend) { from = from.AddDays(8 - Weekday(from)); days = 7; }
+            return Enumerable.Range(0, days).Select(i => from.AddDays(i))
+                .SelectMany(d => Gaps(me, d, d == now.Date ? now.Hour * 60 + now.Minute : 0).Where(g => g.to - g.from >= minutes).Select(g => (d, g.from, g.to)));
+        }
+
+        /// <summary>The title a Find match names, or 专注时间.</summary>
+        public static string Title(Match find) { var title = find.Groups["title"].Value.Trim(); return title.Length == 0 ? "专注时间" : title; }
+
+        /// <summary>
+        /// A pasted Tencent Meeting invite (会议主题：…, 会议时间：yyyy/M/d HH:mm-HH:mm (GMT±hh:mm), its
+        /// https link, #腾讯会议：123-456-789) as the entry it gives, in the client's offset (minutes
+        /// east of UTC), with the link and number, and as the review item CaptureLine shows; (null,
+        /// null) for any other text.
+        /// </summary>
+        public static (Item entry, object review) Invite(string text, int offset)
+        {
+            var m = Invitation.Match(text);
+            if (!m.Success) return (null, null);
+            var shift = offset - (m.Groups["sign"].Value == "-" ? -1 : 1) * (int.Parse(m.Groups["zh"].Value) * 60 + int.Parse(m.Groups["zm"].Value));
+            DateTime start = At(m.Groups["date"].Value, m.Groups["start"].Value).AddMinutes(shift), end = At(m.Groups["date"].Value, m.Groups["end"].Value).AddMinutes(shift);
+            var entry = new Item { date = Key(start), start = start.ToString("HH:mm"), end = end.ToString("HH:mm"), endDate = end.Date > start.Date ? Key(end) : null, title = m.Groups["title"].Value.Trim(), meetingUrl = m.Groups["url"].Value, meetingNumber = m.Groups["number"].Value.Replace("-", "") };
+            var candidate = new { entry.date, entry.start, entry.end, timeZone = m.Groups["zone"].Value, valid = end > start };
+            return (entry, new { index = 1, entry.title, entry.date, entry.start, entry.end, entry.endDate, entry.meetingUrl, entry.meetingNumber, candidates = new[] { candidate } });
         }
 
         /// <summary>"HH:mm" of the start (n "1") or end (n "2") in the match; 下午 and 晚上 move hours before 12 to the afternoon; null when out of range.</summary>

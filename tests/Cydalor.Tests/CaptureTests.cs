@@ -20,7 +20,7 @@ namespace Cydalor.Tests
         static string Confirmed(string text, DateTime day, string serial) => Parse(text, day, ",\"expectedSerial\":" + SmallJson.Escape(serial) + ",\"confirmReview\":true");
 
         /// <summary>The members of CalendarWindow.CaptureResult read here (types nested in the window do not load under Mono).</summary>
-        public class Parsed { public string[] warnings { get; set; } public Entry[] entries { get; set; } public ConflictPair[] conflicts { get; set; } public string serial { get; set; } public string key { get; set; } public string action { get; set; } }
+        public class Parsed { public string[] warnings { get; set; } public Entry[] entries { get; set; } public ConflictPair[] conflicts { get; set; } public string serial { get; set; } public string key { get; set; } public string action { get; set; } public Entry[] reviewItems { get; set; } public int expectedCount { get; set; } }
 
         static Parsed Capture(Client client, string json)
         {
@@ -48,6 +48,32 @@ namespace Cydalor.Tests
             var plain = Capture(client, Parse("买菜", day));
             Assert.True(plain.entries.Single().IsAllDay);
             Assert.NotEmpty(plain.warnings);
+        }
+
+        [Fact]
+        public void AMonthlyFormGivesTheDayInSuccessiveMonthsAndAFindFormTheFirstFreeSlot()
+        {
+            var client = server.NewAccount();
+            var day = new DateTime(2025, 3, 20);
+            Assert.Equal(new[] { "2025-04-15", "2025-05-15", "2025-06-15" }, Capture(client, Parse("每月15日对账，共3次", day)).entries.Select(x => x.date + x.start));
+            SaveBatch(client, Capture(client, Parse("9:00-11:00 组会", day)));
+            var found = Capture(client, Parse("这周找 90 分钟看论文", day)).entries.Single();
+            Assert.Equal(new[] { "2025-03-20", "14:00", "15:30", "看论文" }, new[] { found.date, found.start, found.end, found.title });
+        }
+
+        [Fact]
+        public void APastedInviteComesBackForReviewAndTheConfirmedSaveKeepsItsLinkAndNumber()
+        {
+            var client = server.NewAccount();
+            var invite = "会议主题：项目周会\n会议时间：2026/12/20 14:00-15:00 (GMT+08:00) 中国标准时间 - 北京\n\n点击链接入会：\nhttps://meeting.tencent.com/dm/abc123\n\n#腾讯会议：123-456-789";
+            var day = new DateTime(2026, 12, 1);
+            var parsed = Capture(client, Parse(invite, day));
+            var review = parsed.reviewItems.Single();
+            var candidate = review.candidates.Single();
+            Assert.Equal(new object[] { 1, 1, "项目周会", "2026-12-20", "14:00", "15:00", "GMT+08:00", true }, new object[] { parsed.expectedCount, review.index, review.title, candidate.date, candidate.start, candidate.end, candidate.timeZone, candidate.valid });
+            Capture(client, Confirmed(invite, day, parsed.serial));
+            var stored = client.Get<Batch>("GET", "/api/events", null).Result.events.Single();
+            Assert.Equal(new[] { "2026-12-20", "14:00", "https://meeting.tencent.com/dm/abc123", "123456789" }, new[] { stored.date, stored.start, stored.meetingUrl, stored.meetingNumber });
         }
 
         [Fact]
