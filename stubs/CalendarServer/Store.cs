@@ -69,7 +69,7 @@ namespace CalendarServer
     public class SignIn { public string account, token; public DateTime time; }
     public class TrashItem { public long trashId; public Item item; public DateTime deleted; }
     public class Term { public string start { get; set; } public int weeks { get; set; } }
-    /// <summary>One undoable change: undoing puts the `before` copies back (by id) and removes the `added` ids.</summary>
+    /// <summary>One undoable change: undoing puts back the times and dates of the `before` copies (by id) and removes the `added` ids.</summary>
     public class UndoRecord { public long id { get; set; } public string serial { get; set; } public string label { get; set; } [JsonIgnore] public List<Item> before = new List<Item>(); [JsonIgnore] public List<long> added = new List<long>(); }
     public class TemplateRecord { public long id { get; set; } public string name { get; set; } public string title { get; set; } public string notes { get; set; } public int duration { get; set; } public int reminder { get; set; } }
     public class WorkHours { public string days { get; set; } = "12345"; public string hours { get; set; } = "09:00-12:00,14:00-18:00"; public int buffer { get; set; } = 10; }

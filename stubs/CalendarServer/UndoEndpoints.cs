@@ -99,8 +99,9 @@ namespace CalendarServer
         }
 
         /// <summary>
-        /// Records an undoable change (call inside lock(Store), after the change): undoing puts the
-        /// before copies back and removes the added ids. serial is the request key, or a new one.
+        /// Records an undoable change (call inside lock(Store), after the change): undoing puts back
+        /// the date, endDate, start and end of the before copies (the whole copy where the entry is
+        /// gone) and removes the added ids. serial is the request key, or a new one.
         /// </summary>
         public static UndoRecord RecordUndo(Account me, string label, string serial, IEnumerable<Item> before, IEnumerable<long> added)
         {
@@ -115,9 +116,9 @@ namespace CalendarServer
             if (record == null) return Error("没有可撤销的操作。", 404);
             foreach (var kept in record.before)
             {
-                var back = kept.Copy(); var now = me.Find(kept.id);
-                if (now != null) { back.rev = now.rev; back.version = now.version; me.entries[me.entries.IndexOf(now)] = back; }
-                else { me.trash.RemoveAll(x => x.item.id == kept.id); me.entries.Add(back); }
+                var back = me.Find(kept.id);
+                if (back != null) { back.date = kept.date; back.endDate = kept.endDate; back.start = kept.start; back.end = kept.end; }
+                else { me.trash.RemoveAll(x => x.item.id == kept.id); me.entries.Add(back = kept.Copy()); }
                 me.Touch(back);
             }
             foreach (var id in record.added) { var item = me.Find(id); if (item != null) { me.entries.Remove(item); me.revision++; } }

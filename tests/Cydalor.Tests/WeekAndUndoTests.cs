@@ -68,10 +68,11 @@ namespace Cydalor.Tests
             Assert.True(client.PatchAsync("/api/v1/entries/calendar/save", Shortcut("move", 2)).Result.IsSuccessStatusCode);
             var moved = Entries(client).Single();
             Assert.Equal(new[] { "2030-05-07", "09:15", "10:15" }, new[] { moved.date, moved.start, moved.end });
+            client.PatchAsync("/api/v1/entries/" + item.id, SmallJson.Stringify(new { values = new { title = "周会（改）" } })).Wait();
             var undo = client.Get<UndoAction>("GET", "/api/v1/undo", null).Result;
             client.Call("POST", "/api/planner/undo", new { requestKey = undo.serial }).Wait();
             Assert.Equal("2030-05-06", Entries(client).Single().date);
-            Assert.Equal("09:15", Entries(client).Single().start);
+            Assert.Equal(new[] { "09:15", "周会（改）" }, new[] { Entries(client).Single().start, Entries(client).Single().title });
         }
 
         [Fact]
