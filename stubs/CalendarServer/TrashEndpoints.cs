@@ -1,7 +1,7 @@
 /*
  * STAND-IN recently deleted, import and export of the calendar account server: the trash listing
- * and restore, a plain import of json/csv/tsv/txt files (preview, then store without duplicates),
- * and the export as JSON or as a one-sheet workbook.
+ * and restore, a plain import of json/csv/tsv/txt files and of the exported workbook (preview,
+ * then store without duplicates), and the export as JSON or as a one-sheet workbook.
  */
 using System.Globalization;
 using System.IO.Compression;
@@ -65,6 +65,7 @@ namespace CalendarServer
                         if (Readable(item)) found.Add(item); else issues.Add($"无法识别：{item.date} {item.title}");
                 }
                 else if (kind == ".csv" || kind == ".tsv" || kind == ".txt") ReadLines(text, kind, found, issues);
+                else if (kind == ".xlsx") ReadWorkbook(file.OpenReadStream(), found, issues);
                 else return Error("暂不支持导入这种文件，请使用 json、csv、tsv 或 txt。");
                 return Results.Json(new { events = found, issues }, Json);
             });
@@ -138,10 +139,23 @@ namespace CalendarServer
             }
         }
 
+        /// <summary>The rows after the heading of the sheet Workbook writes: date, start, end, title, notes and done (是); a row that does not read becomes an issue.</summary>
+        static void ReadWorkbook(Stream stream, List<Item> found, List<string> issues)
+        {
+            using var zip = new ZipArchive(stream, ZipArchiveMode.Read);
+            foreach (var row in XDocument.Load(zip.GetEntry("xl/worksheets/sheet1.xml").Open()).Descendants(Sheet + "row").Skip(1))
+            {
+                var cells = row.Elements(Sheet + "c").Select(c => c.Value).ToArray();
+                var item = cells.Length < 6 ? null : new Item { date = cells[0], start = cells[1], end = cells[2], title = cells[3], notes = cells[4], done = cells[5] == "是" };
+                if (Readable(item)) found.Add(item); else issues.Add($"第 {row.Attribute("r").Value} 行：{string.Join(",", cells)}");
+            }
+        }
+
+        static readonly XNamespace Sheet = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         /// <summary>The plainest workbook: one sheet of date, start, end, title, notes and done, as inline strings.</summary>
         static byte[] Workbook(List<Item> rows)
         {
-            XNamespace main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main", rel = "http://schemas.openxmlformats.org/package/2006/relationships";
+            XNamespace main = Sheet, rel = "http://schemas.openxmlformats.org/package/2006/relationships";
             XNamespace r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships", types = "http://schemas.openxmlformats.org/package/2006/content-types";
             var table = new[] { new[] { "日期", "开始", "结束", "标题", "备注", "完成" } }
                 .Concat(rows.Select(x => new[] { x.date, x.start, x.end, x.title, x.notes ?? "", x.done ? "是" : "" })).ToList();

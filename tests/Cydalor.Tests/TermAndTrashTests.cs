@@ -99,6 +99,11 @@ namespace Cydalor.Tests
             var exported = Client.Json.Deserialize<Batch>(client.Call("GET", "/api/export", null).Result);
             Assert.Equal(new[] { "2025-03-01", "2025-03-02" }, exported.events.Select(e => e.date));
             Assert.Equal("带打印稿", exported.events[1].notes);
+            var workbook = Convert.FromBase64String(client.Get<System.Collections.Generic.Dictionary<string, string>>("GET", "/api/export.xlsx", null).Result["file"]);
+            var back = Client.Json.Deserialize<Batch>(client.Call("POST", "/api/import/preview", null, workbook, "日程.xlsx").Result);
+            Assert.Equal(new[] { "2025-03-01 09:00 组会", "2025-03-02  交报告 带打印稿" }, back.events.Select(e => e.date + " " + e.start + " " + e.title + (e.notes == "" ? "" : " " + e.notes)));
+            Assert.Empty(back.issues);
+            Assert.Equal("暂不支持导入这种文件，请使用 json、csv、tsv 或 txt。", Assert.Throws<AggregateException>(() => client.Call("POST", "/api/import/preview", null, workbook, "备份.db").Result).InnerException.Message);
         }
     }
 }
