@@ -13,7 +13,7 @@ namespace CalendarServer
             app.MapPost("/api/register", async (HttpRequest request) =>
             {
                 var body = await Body(request);
-                string name = (string)body["name"] ?? "", password = (string)body["password"] ?? "", invite = (string)body["invite"] ?? "";
+                string name = ((string)body["name"] ?? "").Trim(), password = (string)body["password"] ?? "", invite = (string)body["invite"] ?? "";
                 if (name.Trim().Length == 0) return Error("请填写用户名。");
                 if (password.Length < 10) return Error("密码至少 10 个字符。");
                 if (invite.Trim().Length == 0) return Error("需要邀请码。");
@@ -27,7 +27,7 @@ namespace CalendarServer
             app.MapPost("/api/login", async (HttpRequest request) =>
             {
                 var body = await Body(request);
-                string name = (string)body["name"] ?? "", password = (string)body["password"] ?? "";
+                string name = ((string)body["name"] ?? "").Trim(), password = (string)body["password"] ?? "";
                 lock (Store)
                 {
                     if (!Store.accounts.TryGetValue(name, out var account) || account.password != password) return Error("用户名或密码不正确。", 401);

@@ -27,7 +27,7 @@ namespace Cydalor.Tests
         {
             string name = "t" + Guid.NewGuid().ToString("N"), token, data, again, state;
             var session = new Client(server.Address, "");
-            await session.Register(name, "password-123", "AB12", out token, out data);
+            await session.Register(" " + name, "password-123", "AB12", out token, out data);
             await session.Login(name, "password-123", out again, out state);
             var remote = await new Client(server.Address, again).Get<Batch>("GET", "/api/events", null);
             var given = Client.Json.Deserialize<Batch>(state);
