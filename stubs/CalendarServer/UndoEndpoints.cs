@@ -46,13 +46,12 @@ namespace CalendarServer
                 if (me == null) return Unauthorized();
                 var body = await Body(http.Request);
                 var name = ((string)body["name"] ?? "").Trim();
-                if (name.Length == 0) return Error("请填写模板名称。");
                 lock (Store)
                 {
                     var template = me.templates.FirstOrDefault(x => x.name == name);
                     if (template == null) me.templates.Add(template = new TemplateRecord { id = me.templates.Select(x => x.id).DefaultIfEmpty(0).Max() + 1, name = name });
                     template.title = (string)body["title"] ?? ""; template.notes = (string)body["note"] ?? "";
-                    template.duration = Math.Max(0, (int?)body["duration"] ?? 0); template.reminder = (int?)body["reminder"] ?? 0;
+                    template.duration = (int?)body["duration"] ?? 0; template.reminder = (int?)body["reminder"] ?? 0;
                     return Results.Json(template, Json);
                 }
             });
@@ -92,7 +91,6 @@ namespace CalendarServer
                 lock (Store)
                 {
                     if (action == null) return Results.Json(new { events = me.templates.Select(x => new Item { title = x.title, notes = x.notes, reminder = x.reminder }).ToList() }, Json);
-                    if (action != "remove") return Error("不支持的操作。");
                     var name = (string)body["name"];
                     me.templates.RemoveAll(x => x.name == name || x.title == name);
                     return Results.Json(new { ok = true }, Json);
@@ -101,8 +99,9 @@ namespace CalendarServer
         }
 
         /// <summary>
-        /// Records an undoable change (call inside lock(Store), after the change): undoing puts the
-        /// before copies back and removes the added ids. serial is the request key, or a new one.
+        /// Records an undoable change (call inside lock(Store), after the change): undoing puts back
+        /// the date, endDate, start and end of the before copies (the whole copy where the entry is
+        /// gone) and removes the added ids. serial is the request key, or a new one.
         /// </summary>
         public static UndoRecord RecordUndo(Account me, string label, string serial, IEnumerable<Item> before, IEnumerable<long> added)
         {
@@ -117,9 +116,9 @@ namespace CalendarServer
             if (record == null) return Error("没有可撤销的操作。", 404);
             foreach (var kept in record.before)
             {
-                var back = kept.Copy(); var now = me.Find(kept.id);
-                if (now != null) { back.rev = now.rev; back.version = now.version; me.entries[me.entries.IndexOf(now)] = back; }
-                else { me.trash.RemoveAll(x => x.item.id == kept.id); me.entries.Add(back); }
+                var back = me.Find(kept.id);
+                if (back != null) { back.date = kept.date; back.endDate = kept.endDate; back.start = kept.start; back.end = kept.end; }
+                else { me.trash.RemoveAll(x => x.item.id == kept.id); me.entries.Add(back = kept.Copy()); }
                 me.Touch(back);
             }
             foreach (var id in record.added) { var item = me.Find(id); if (item != null) { me.entries.Remove(item); me.revision++; } }
