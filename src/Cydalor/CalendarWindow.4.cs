@@ -386,7 +386,10 @@ namespace Cydalor
                 // Empty input resets the preview, clears `reviewed` and disables save without
                 // calling the server.
                 if (string.IsNullOrWhiteSpace(text)) { reviewed = null; options.Children.Clear(); save.IsEnabled = false; previewText.Text = "例如：每天9点站会，共5次；每月15日对账，共6次\n也可输入「这周找 90 分钟看论文」"; return; }
-                var parsed = await parse(text);
+                // A request that fails to reach the server shows why in the hint line. A reply
+                // without an entries array is read as one with none.
+                CaptureResult parsed; try { parsed = await parse(text); } catch (Exception err) { previewText.Text = ApiClient.HumanizeError(err.GetBaseException()); return; }
+                parsed.entries = parsed.entries ?? new Entry[0];
                 // Throws away the reply if the dialog closed or the text changed while the request
                 // was in flight, so an older parse never overwrites a newer one.
                 if (!w.IsVisible || input.Text.TrimEnd(' ', '\u3000', '\n', '\r', '\t') != text) return;
@@ -434,11 +437,12 @@ namespace Cydalor
                 save.IsEnabled = false;
                 try
                 {
-                    // When the input no longer matches the confirmed serial, the text is posted
-                    // again with expectedSerial and confirmReview appended to the CaptureJson
-                    // text. 412 Precondition Failed means the content changed on the server side.
-                    // On success, both `current` and `reviewed` are replaced with the new result.
-                    if (input.Text.Trim() != current.serial) { sequence++; var response = await owner.PostAsync(CapturePath, CaptureJson(input.Text, key, sequence, minutes, extend, baseDate).TrimEnd('}') + ",\"expectedSerial\":" + SmallJson.Escape(current.serial ?? (object)null) + ",\"confirmReview\":true}"); if (!CurrentAccount(owner) || !IsOpen(w)) return; if (!response.IsSuccessStatusCode) { FormError((response.StatusCode == System.Net.HttpStatusCode.PreconditionFailed ? "内容已变化，请重新确认。" : await ApiClient.CurrentError(response)) ?? "保存失败", null); return; } current = await JsonValue<CaptureResult>(response); reviewed = current; }
+                    // With no conflicts (the plain save has no other request), or when the input
+                    // no longer matches the confirmed serial, the text is posted again with
+                    // expectedSerial and confirmReview appended to the CaptureJson text. 412
+                    // Precondition Failed means the content changed on the server side. On
+                    // success, both `current` and `reviewed` are replaced with the new result.
+                    if (conflicts.Length == 0 || input.Text.Trim() != current.serial) { sequence++; var response = await owner.PostAsync(CapturePath, CaptureJson(input.Text, key, sequence, minutes, extend, baseDate).TrimEnd('}') + ",\"expectedSerial\":" + SmallJson.Escape(current.serial ?? (object)null) + ",\"confirmReview\":true}"); if (!CurrentAccount(owner) || !IsOpen(w)) return; if (!response.IsSuccessStatusCode) { FormError((response.StatusCode == System.Net.HttpStatusCode.PreconditionFailed ? "内容已变化，请重新确认。" : await ApiClient.CurrentError(response)) ?? "保存失败", null); return; } current = await JsonValue<CaptureResult>(response); reviewed = current; }
                     // Extend path: each conflicting existing entry has its end moved to meet the
                     // new one. Every change is recorded so a failure can post the saved versions
                     // to the import endpoint with a one-off serial as a rollback. If the rollback
@@ -513,7 +517,9 @@ namespace Cydalor
                     if (!Ready(owner) || !IsOpen(w)) return;
                     Close(w);
                 }
-                catch (OperationCanceledException) { throw; }
+                // A save cancelled because the dialog closed or the account changed ends quietly;
+                // a request that timed out is shown like any other failure.
+                catch (OperationCanceledException) when (!Ready(owner) || !IsOpen(w)) { }
                 catch (Exception err) { if (Ready(owner)) FormError(ApiClient.HumanizeError(err), null); }
                 finally { if (Ready(owner) && IsOpen(w)) save.IsEnabled = true; }
             });
@@ -559,7 +565,7 @@ namespace Cydalor
                 // A null from Prompt means the user cancelled, and nothing is saved.
                 if (name == null) return;
                 // The duration sent is WeekDuration(item).total.
-                await owner.PostAsync("/api/v1/templates/save", SmallJson.Stringify(new { name, title = item.title, note = item.note, duration = WeekDuration(item).total, reminder = item.reminder }));
+                await Client.TextOf(await owner.PostAsync("/api/v1/templates/save", SmallJson.Stringify(new { name, title = item.title, note = item.note, duration = WeekDuration(item).total, reminder = item.reminder })));
                 if (CurrentAccount(owner)) Toast("模板已保存");
             }
             catch (Exception err) { if (Ready(owner)) Toast(ApiClient.HumanizeError(err), null, 15000); }
@@ -738,7 +744,9 @@ namespace Cydalor
                 Action copyClick = async delegate
                 {
                     var payload = new CopyPayload { target = copyDate, key = key };
-                    await owner.PostAsync("/api/v1/entries/" + item.id + "/copy", payload.ToJson() as string);
+                    // A refused or failed copy shows why and leaves the picker open.
+                    try { await Client.TextOf(await owner.PostAsync("/api/v1/entries/" + item.id + "/copy", payload.ToJson() as string)); }
+                    catch (Exception err) { if (CurrentAccount(owner)) FormError(ApiClient.HumanizeError(err), null); return; }
                     // Setting DialogResult closes the picker with true, which is what lets the
                     // method report success.
                     if (CurrentAccount(owner)) dialog.DialogResult = true;
@@ -855,7 +863,7 @@ namespace Cydalor
                 panel.Children.Add(Btn("取消", w.Close));
                 w.ShowDialog();
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (!Ready(owner)) { }
             catch (Exception err) { if (Ready(owner)) Toast(ApiClient.HumanizeError(err), null, 15000); }
         }
 
@@ -935,7 +943,8 @@ namespace Cydalor
                     info.Text = "当前已经是官方最新版本" + update.version;
                 }
             }
-            catch (OperationCanceledException) { throw; }
+            // A check whose window or account is gone ends quietly; a timeout is shown as a failure.
+            catch (OperationCanceledException) when (!CurrentAccount(owner) || !IsOpen(this)) { }
             catch (Exception err) { if (CurrentAccount(owner) && interactive && IsOpen(this)) System.Windows.MessageBox.Show(this, ApiClient.HumanizeError(err), "更新检查", MessageBoxButton.OK, MessageBoxImage.Warning); if (Ready(owner)) info.Text = ApiClient.HumanizeError(err); }
             finally { if (Ready(owner)) button.IsEnabled = true; }
         }
