@@ -228,6 +228,8 @@ namespace Cydalor
         /// </summary>
         public async void ShowSecurity()
         {
+            // The requests below go through `owner`, the account signed in now.
+            owner = client;
             Window w = new Window();
             w.Title = "密码与登录设备";
             w.Width = 620;
@@ -271,7 +273,7 @@ namespace Cydalor
                         {
                             // Nothing is sent unless the user answers Yes.
                             if (MessageBox.Show(w, "确认" + text + " " + item.label + "？", "账户安全", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-                            await refresh(new { action = action, id = item.id });
+                            await RunForm(w, p, () => refresh(new { action = action, id = item.id }));
                         });
                         DockPanel.SetDock(remove, Dock.Right);
                         row.Children.Add(remove);
@@ -314,13 +316,14 @@ namespace Cydalor
                 foreach (SecurityItem item in info.history) addRow(item, "undo");
                 StackPanel tools = Row();
                 // The list action only fetches, redrawing the same view with current data.
-                tools.Children.Add(Btn("刷新", delegate { refresh(new { action = "list" }); }));
+                tools.Children.Add(Btn("刷新", async delegate { await RunForm(w, p, () => refresh(new { action = "list" })); }));
                 tools.Children.Add(SoftAction("关闭", w.Close));
                 body.Children.Add(tools);
             };
             p.Children.Add(body);
-            // The first fetch completes before ShowDialog, so the window opens already filled.
-            await refresh(new { action = "list" });
+            // The first fetch completes before ShowDialog, so the window opens already filled; a
+            // failed one is reported and the window is not opened.
+            try { await refresh(new { action = "list" }); } catch (Exception e) { MessageBox.Show(this, e.Message, "账户安全"); return; }
             w.ShowDialog();
         }
     }
