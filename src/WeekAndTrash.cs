@@ -31,10 +31,10 @@ using System; using System.Collections.Generic; using System.Linq; using System.
  Canvas.SetZIndex(ghost,4);canvas.Children.Add(ghost);};
  // Column width depends on `ActualWidth`, so any resize needs a full relayout.
  canvas.SizeChanged+=(s,e)=>paint();
- // The scroll offset in pixels is minutes since midnight minus 120; for example, at 14:00 it is
- // 720, which is the 15:00 line. The timer moves only the clock bar every 10 seconds and does not
- // repaint.
- scroll.Loaded+=(s,e)=>scroll.ScrollToVerticalOffset(Math.Max(0,(int)(DateTime.Now.TimeOfDay.TotalMinutes-120))); DispatcherTimer clock=new DispatcherTimer{Interval=TimeSpan.FromSeconds(10)};clock.Tick+=(s,e)=>PositionWeekClock(DateTime.Now);clock.Start();
+ // The scroll offset is two hours before now at 48 pixels an hour; for example, at 14:00 it is
+ // 576, which is the 12:00 line. The timer moves only the clock bar every 10 seconds and does not
+ // repaint; it stops once another page has replaced this one.
+ scroll.Loaded+=(s,e)=>scroll.ScrollToVerticalOffset(Math.Max(0,(DateTime.Now.TimeOfDay.TotalMinutes-120)*48/60)); DispatcherTimer clock=new DispatcherTimer{Interval=TimeSpan.FromSeconds(10)};clock.Tick+=(s,e)=>{if(bodyHost.Content!=root){clock.Stop();return;}PositionWeekClock(DateTime.Now);};clock.Start();
  // Maps a pointer to a day column clamped to 0–6 and a 15-minute slot clamped to 0–1425, so a slot
  // never starts at midnight of the next day. For example, Y=250 gives 312.5 minutes, which snaps
  // to 300 (05:00). A slot is flagged as a conflict when another unfinished entry on that day has
@@ -55,7 +55,7 @@ using System; using System.Collections.Generic; using System.Linq; using System.
  canvas.MouseLeftButtonUp+=async(s,e)=>{if(!active)return;var releaseAnchor=e.GetPosition(canvas);target(releaseAnchor);canvas.ReleaseMouseCapture();e.Handled=true;var date=weekFirst.AddDays(column);if(date.Year<1901||date.Year>2099)return;if(dragged==null){if(Ready()){var n=new Entry{date=Key(date),start=ClockText(from),end=ClockText(to),color=Colors[0]};EditForm(null,n);}return;}if((releaseAnchor-anchor).Length<4||!Ready()||dragged.id<=0)return;var n2=Client.Json.Deserialize<Entry>(Client.Json.Serialize(dragged));n2.date=Key(date);n2.start=ClockText(from);n2.end=string.IsNullOrEmpty(dragged.end)?"":ClockText(to);try{var saved=await SavePlanner(this,client,n2,1,Guid.NewGuid().ToString("N"),false);if(saved)await Sync(false);}catch(Exception ex){MessageBox.Show(this,ex.Message,"移动日程");}};
  // `ContinueWith` runs off the UI thread, so the first paint and scroll are marshalled back
  // through `Dispatcher.Invoke`.
- nav.SelectedIndex=1;bodyHost.Content=root;Task.Delay(80).ContinueWith(x=>Dispatcher.Invoke(()=>{paint();scroll.ScrollToVerticalOffset(Math.Max(0,(int)(DateTime.Now.TimeOfDay.TotalMinutes-120)));}));}
+ nav.SelectedIndex=1;bodyHost.Content=root;Task.Delay(80).ContinueWith(x=>Dispatcher.Invoke(()=>{paint();scroll.ScrollToVerticalOffset(Math.Max(0,(DateTime.Now.TimeOfDay.TotalMinutes-120)*48/60));}));}
  /// <summary>
  /// `owner` holds the client that fetched the trash, so the restore call goes through that same
  /// client. List positions match `removed.events` one-to-one, because items are added in order,
