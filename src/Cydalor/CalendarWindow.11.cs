@@ -21,7 +21,7 @@ namespace Cydalor
    var res=await owner.Get<PlannerResult>("POST","/api/planner/batch",new{term=term,events=items,requestKey=key});
    if(res.saved) return true;
    // Conflicts are listed one per line; answering No returns false without a second request.
-   if(MessageBox.Show(parent,string.Join("\n",res.conflicts)+"\n仍然保存选中日程吗？","时间冲突",MessageBoxButton.YesNo)!=MessageBoxResult.Yes) return false;
+   if(MessageBox.Show(parent,string.Join("\n",res.conflicts??new string[0])+"\n仍然保存选中日程吗？","时间冲突",MessageBoxButton.YesNo)!=MessageBoxResult.Yes) return false;
    // The retry resends the same events and requestKey, adding allowConflict, and the answer's
    // saved flag decides the result.
    res=await owner.Get<PlannerResult>("POST","/api/planner/batch",new{term=term,events=items,requestKey=key,allowConflict=true});
@@ -68,7 +68,7 @@ namespace Cydalor
    var owner=client;
    var body=new StackPanel();var d=BuildDialog("上课时间设置",body,380,true,false);var cur=await client.Get<SlotHours>("GET","/api/planner/work-hours",null);
    var hdr=new Grid();for(int i=0;i<3;i++)hdr.ColumnDefinitions.Add(new ColumnDefinition{Width=new System.Windows.GridLength(1,System.Windows.GridUnitType.Star)});body.Children.Add(hdr);for(int i=0;i<4;i++)hdr.RowDefinitions.Add(new RowDefinition{Height=System.Windows.GridLength.Auto});
-   foreach(string d2 in new[]{"一","二","三"})hdr.Children.Add(Text(d2,13,"#765F49",true));
+   foreach(string d2 in new[]{"一","二","三"}){var head=Text(d2,13,"#765F49",true);Grid.SetColumn(head,hdr.Children.Count);hdr.Children.Add(head);}
    // Checkbox i stands for day number i+1 and starts checked when that digit appears in the saved
    // days.
    var checks="一二三".Select((c,i)=>new CheckBox{Content=c.ToString(),IsChecked=cur.days.Contains((i+1).ToString()),Margin=new Thickness(2,6,2,6)}).ToArray();for(int i=0;i<checks.Length;i++){Grid.SetColumn(checks[i],i);Grid.SetRow(checks[i],1);hdr.Children.Add(checks[i]);}

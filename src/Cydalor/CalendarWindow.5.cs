@@ -250,7 +250,7 @@ public partial class CalendarWindow : Window {
             string text = input.Text.Trim().ToLower();
             int mode = period.SelectedIndex;
             list.Items.Clear();
-            if (mode == 3 && until < from) status.Text = "结束日期需要晚于开始日期";
+            if (mode == 3 && until < from) { status.Text = "结束日期需要晚于开始日期"; more.Visibility = Visibility.Collapsed; return; }
             // "All dates" (mode 0) still limits results to 183 days either side of the current
             // day. "From today" includes today and "Past" excludes it.
             matches = events.Where(e => (mode != 0 || Math.Abs((DateTime.ParseExact(e.date, "yyyy-MM-dd", CultureInfo.InvariantCulture).Date - Day(day)).TotalDays) <= 183)
