@@ -392,7 +392,7 @@ public partial class CalendarWindow : Window {
      // rethrown.
      try{Apply(client.CommitSpecificWithResolver(MakeUpdate(editedItem,confirmedFingerprint,randomUpdateKeys(editedItem)[0])));}
      catch(RevisionConflictException conflict){confirmed=FindRemote(conflict.Server,existing.id);throw;}
-     catch(WebException unknown){if(existing!=null)failedFollowData=await AmbiguousRecorded(client,editedItem,randomUpdateKeys(editedItem),20);if(failedFollowData==null)throw;if(failedFollowData!=null){Entry converged=FindRemote(JsonMap(failedFollowData),existing.id);if(converged!=null&&converged.rev==editedItem.rev+1){confirmed=converged;mergedSnapshot=null;confirmedFingerprint=failedFollowData;}else throw new WebException("写入结果不明且尚未确认。"+unknownWriteSuffix,WebExceptionStatus.ConnectFailure);}}
+     catch(WebException unknown){if(existing!=null)failedFollowData=await AmbiguousRecorded(client,editedItem,randomUpdateKeys(editedItem),20);if(failedFollowData==null)throw;Entry converged=FindRemote(JsonMap(failedFollowData),existing.id);if(converged!=null&&converged.rev==editedItem.rev+1){confirmed=converged;mergedSnapshot=null;confirmedFingerprint=failedFollowData;}else throw new WebException("写入结果不明且尚未确认。"+unknownWriteSuffix,WebExceptionStatus.ConnectFailure);}
      Save();
      // Repeats are materialised from the confirmed entry, or from the entry found by id in the
      // current fingerprint; a false result becomes the repeat-help error.
