@@ -1,7 +1,7 @@
 /*
  * New, edit and delete entries: the request bodies the 记日程 composer and EditForm send, how an
  * interrupted write is resolved, the series helpers, and the small builders of the modal planner
- * and editor (14.cs).
+ * and editor (CalendarWindow.ModalDialogs.cs).
  */
 using System;
 using System.Collections.Generic;
@@ -93,8 +93,8 @@ namespace Cydalor {
   /// <summary>The minutes of the lead chosen in a ReminderField.</summary>
   int ReminderMinutes(ComboBox box){return leads[Math.Max(0,box.SelectedIndex)];}
   static void SetCaretToEnd(TextBox box){box.CaretIndex=box.Text.Length;}
-  // The modal planner and editor (14.cs) and the sign-in form: each makes its panel first and then
-  // its window, which shows the panel made last.
+  // The modal planner and editor (CalendarWindow.ModalDialogs.cs) and the sign-in form: each makes
+  // its panel first and then its window, which shows the panel made last.
   static StackPanel modalPanel;
   static StackPanel ModalPanel(){return modalPanel=new StackPanel();}
   static Window ModalWindow(Window owner,string title,string detail){var w=((CalendarWindow)owner).BuildDialog(title,modalPanel,440);if(!string.IsNullOrEmpty(detail))modalPanel.Children.Add(Help(detail));return w;}

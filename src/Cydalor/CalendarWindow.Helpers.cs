@@ -1,6 +1,6 @@
 /*
- * The shapes of the small builders that callers use beside the ones in CalendarWindow.cs and 6.cs,
- * each handing on to the existing helper.
+ * The shapes of the small builders that callers use beside the ones in CalendarWindow.cs and
+ * CalendarWindow.DialogsAndDocking.cs, each handing on to the existing helper.
  */
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,6 @@
 /*
- * The term timetable's shared state and its local preview parse. School (4.cs) fills the fields
- * below; ImportTerm, SaveTerm, RunSave and RunImport (9.cs) read them.
+ * The term timetable's shared state and its local preview parse. School fills the fields below;
+ * ImportTerm, SaveTerm, RunSave and RunImport read them.
  */
 using System;
 using System.Collections.Generic;

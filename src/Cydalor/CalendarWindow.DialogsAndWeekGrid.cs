@@ -55,7 +55,7 @@ namespace Cydalor
         /// <summary>
         /// Opens the term timetable dialog for a start date, a week count, pasted course lines and
         /// a reminder choice. Its preview action parses the lines and shows a summary of the resulting
-        /// dates through FormError; its second action runs the term import (RunImport, 9.cs).
+        /// dates through FormError; its second action runs the term import (RunImport).
         /// </summary>
         void School()
         {

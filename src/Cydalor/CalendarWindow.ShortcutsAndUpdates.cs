@@ -1,7 +1,7 @@
 /*
  * Runs the calendar's quick actions (copy, move and postpone) and undoes the last one, and checks
  * for, downloads and installs updates. ShortcutDialog creates one request key per dialog and hands
- * it to ApplyShortcut (4.cs), which saves the change; ApplyUndo then records the server's newest
+ * it to ApplyShortcut, which saves the change; ApplyUndo then records the server's newest
  * undoable change and its client in undoKey and undoOwner, which Undo posts back. The shortcutBusy
  * flag lets only one undo run at a time.
  */
