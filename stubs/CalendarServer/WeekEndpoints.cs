@@ -61,7 +61,7 @@ namespace CalendarServer
                 }
             });
 
-            // The calendar save: the capture batch (area G's partial), move, delay and recurring-day.
+            // The calendar save: the capture batch (SaveCaptureBatch, CaptureEndpoints.cs), move, delay and recurring-day.
             app.MapMethods("/api/v1/entries/calendar/save", new[] { "PATCH" }, async (HttpContext http) =>
             {
                 var me = Me(http);

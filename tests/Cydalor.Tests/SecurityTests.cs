@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Cydalor.Tests
 {
-    /// <summary>Account security (area L) through Client against the stand-in server.</summary>
+    /// <summary>Account security through Client against the stand-in server.</summary>
     [Collection("server")]
     public class SecurityTests
     {

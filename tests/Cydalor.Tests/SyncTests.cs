@@ -1,5 +1,5 @@
 /*
- * Area C (sync and local state): the rules Sync, Apply, ApplyRemote and Save rest on outside the
+ * Sync and local state: the rules Sync, Apply, ApplyRemote and Save rest on outside the
  * window (CalendarWindow itself does not load under Mono).
  */
 using System.Collections.Generic;
