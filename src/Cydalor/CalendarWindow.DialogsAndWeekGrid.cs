@@ -986,7 +986,7 @@ namespace Cydalor
         /// <summary>
         /// At 48 pixels per hour, 13:30 puts the clock line at 648.
         /// </summary>
-        void PositionWeekClock(DateTime now) { if (weekClock != null) Canvas.SetTop(weekClock, now.TimeOfDay.TotalHours * 48); }
+        void PositionWeekClock(DateTime now) { if (weekClock != null) Canvas.SetTop(weekClock, now.TimeOfDay.TotalHours * HourHeight); }
 
         /// <summary>
         /// Rebuilds the week view: header rows with dates and chips for all-day or multi-week
@@ -1042,7 +1042,7 @@ namespace Cydalor
             }
             Place(frame, grid, 0, 0);
             // 24 hours × 48 pixels = 1152 pixels tall.
-            var canvas = new Canvas { Height = 48 * 24, Background = Brushes.Transparent, ClipToBounds = true };
+            var canvas = new Canvas { Height = HourHeight * 24, Background = Brushes.Transparent, ClipToBounds = true };
             var scroll = new ScrollViewer { Style = (Style)FindResource("CalendarScroll"), Content = canvas, VerticalScrollBarVisibility = ScrollBarVisibility.Visible };
             var offset = weekScroll;
             // Restores the saved scroll position on load. Only positive offsets are saved, so a
@@ -1062,8 +1062,8 @@ namespace Cydalor
                 canvas.Children.Clear();
                 for (var h = 0; h < 24; h++)
                 {
-                    var line = new Border { BorderBrush = BrushOf("#66CBD5C7"), BorderThickness = new Thickness(0, 0, 0, 1), Height = 48, Width = Math.Max(0, canvas.ActualWidth - 4) };
-                    Canvas.SetTop(line, h * 48);
+                    var line = new Border { BorderBrush = BrushOf("#66CBD5C7"), BorderThickness = new Thickness(0, 0, 0, 1), Height = HourHeight, Width = Math.Max(0, canvas.ActualWidth - 4) };
+                    Canvas.SetTop(line, h * HourHeight);
                     canvas.Children.Add(line);
                 }
                 var width = canvas.ActualWidth / 7;
@@ -1082,11 +1082,11 @@ namespace Cydalor
                     var bodyColor = Priority[Array.IndexOf(PriorityValues, item.priority ?? "general")];
                     // Height is minutes × 48 / 60 minus 1, at least 22 pixels: a 60-minute block
                     // is 47. The dragged entry gets a red, thicker left edge.
-                    var block = new Border { Background = BrushOf("#FFFFFF9F"), BorderBrush = BrushOf(activeItem ? "#CA4F45" : item.done ? "#B8BFB6" : bodyColor), BorderThickness = new Thickness(activeItem ? 3 : 1, 1, 1, 1), Width = Math.Max(0, width - 5), Height = Math.Max(22, (until - begin) * 48.0 / 60 - 1), Opacity = item.done ? 0.5 : dragging ? .9 : 1 };
+                    var block = new Border { Background = BrushOf("#FFFFFF9F"), BorderBrush = BrushOf(activeItem ? "#CA4F45" : item.done ? "#B8BFB6" : bodyColor), BorderThickness = new Thickness(activeItem ? 3 : 1, 1, 1, 1), Width = Math.Max(0, width - 5), Height = Math.Max(22, (until - begin) * HourHeight / 60 - 1), Opacity = item.done ? 0.5 : dragging ? .9 : 1 };
                     block.Child = new Border { Background = BrushOf(item.done ? "#F1F4F0" : bodyColor), Padding = new Thickness(6, 4, 6, 4), Child = new TextBlock { Text = item.end == null ? ClockText(begin) + " " + item.title : ClockText(begin) + "–" + ClockText(until) + " " + item.title, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, Foreground = BrushOf(item.done ? "#66736C" : "#17332C"), FontWeight = dragging || activeItem ? FontWeights.SemiBold : FontWeights.Normal, TextDecorations = item.done ? System.Windows.TextDecorations.Strikethrough : null } };
                     block.ToolTip = item.TimeLabel + "  " + item.title + (string.IsNullOrWhiteSpace(item.note) ? "" : "\n" + item.note);
                     block.Cursor = Cursors.Hand; BindEntryActions(block, item, false);
-                    Canvas.SetLeft(block, index * width + 2); Canvas.SetTop(block, begin * 48.0 / 60 + 2); Canvas.SetZIndex(block, dragging || activeItem ? 20 : 1);
+                    Canvas.SetLeft(block, index * width + 2); Canvas.SetTop(block, begin * HourHeight / 60 + 2); Canvas.SetZIndex(block, dragging || activeItem ? 20 : 1);
                     // Releasing the mouse on a block toggles done when the press began on the
                     // same entry and did not become a drag; the canvas then ends the press.
                     block.MouseLeftButtonUp += async delegate(object s, MouseButtonEventArgs e)
@@ -1115,11 +1115,11 @@ namespace Cydalor
                 ghost.Width = Math.Max(0, canvas.ActualWidth / 7 - 5);
                 // The pointer's y position becomes minutes as y / 48 × 60, held between 0 and
                 // 1439.
-                var selection = WeekSelection(Math.Min(6, Math.Max(0, (int)Math.Floor(point.X / (canvas.ActualWidth / 7)))), Math.Min(1439, Math.Max(0, (int)(point.Y / 48 * 60))), column, from, dragged);
+                var selection = WeekSelection(Math.Min(6, Math.Max(0, (int)Math.Floor(point.X / (canvas.ActualWidth / 7)))), Math.Min(1439, Math.Max(0, (int)(point.Y / HourHeight * 60))), column, from, dragged);
                 column = selection[0]; var start = selection[1]; to = selection[2];
-                ghost.Height = Math.Max(22, (to - start) * 48.0 / 60 - 1);
+                ghost.Height = Math.Max(22, (to - start) * HourHeight / 60 - 1);
                 Canvas.SetLeft(ghost, column * (canvas.ActualWidth / 7) + 2);
-                Canvas.SetTop(ghost, start * 48.0 / 60 + 2);
+                Canvas.SetTop(ghost, start * HourHeight / 60 + 2);
                 ghost.Visibility = Visibility.Visible;
                 // Entries with a meeting target get a different ghost border colour.
                 ghost.BorderBrush = BrushOf(dragged != null && MeetingTarget(dragged) != null ? "#BF8A4E" : "#4A9C8E");
@@ -1134,7 +1134,7 @@ namespace Cydalor
                 var point = e.GetPosition(canvas);
                 anchor = point;
                 var index = Math.Min(6, Math.Max(0, (int)Math.Floor(point.X / (canvas.ActualWidth / 7))));
-                var minute = Math.Min(1439, Math.Max(0, (int)(point.Y / 48 * 60)));
+                var minute = Math.Min(1439, Math.Max(0, (int)(point.Y / HourHeight * 60)));
                 dragged = rows.FirstOrDefault(x => x.date == weekFirst.AddDays(index).ToString("yyyy-MM-dd") && !x.IsAllDay && x.weeks == 1 && !string.IsNullOrEmpty(x.start) && minute >= Minutes(x.start) && minute < (string.IsNullOrEmpty(x.end) ? Minutes(x.start) + 15 : Minutes(x.end)));
                 dragged = canvas.Children.OfType<FrameworkElement>().FirstOrDefault(x => x.IsMouseOver && x.Tag is Entry)?.Tag as Entry ?? dragged;
                 original = dragged == null ? -1 : index;
