@@ -83,7 +83,7 @@ public partial class CalendarWindow : Window {
   Loaded+=WindowShown;
   // The tray icon is taken from the running executable and is disposed when the window closes.
   trayIcon=System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
-  tray=new WinForms.NotifyIcon{Text="时屿日历 1.22.0",Icon=trayIcon,Visible=true};
+  tray=new WinForms.NotifyIcon{Text="时屿日历 "+VersionString,Icon=trayIcon,Visible=true};
   WinForms.ContextMenuStrip trayMenu=new WinForms.ContextMenuStrip();
   trayMenu.Items.Add("显示日历",null,delegate{Restore();});
   trayMenu.Items.Add("找回日历到当前屏幕",null,delegate{ShowOnCurrentScreen(true);});

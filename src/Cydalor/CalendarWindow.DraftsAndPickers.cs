@@ -493,11 +493,11 @@ public partial class CalendarWindow : Window {
     void AboutPane(StackPanel panel) {
         var title = Row();
         title.Children.Add(AppMark(44));
-        var titleText = Text("时屿日历   1.22.0", 21, "#244E48", true);
+        var titleText = Text("时屿日历   " + VersionString, 21, "#244E48", true);
         titleText.Margin = new Thickness(12, 0, 0, 0);
         title.Children.Add(titleText);
         panel.Children.Add(title);
-        var info = Text("本机 1.22.0", 13, "#315D61");
+        var info = Text("本机 " + VersionString, 13, "#315D61");
         info.TextWrapping = TextWrapping.Wrap;
         panel.Children.Add(info);
         var check = new Button { Content = "检查更新", HorizontalAlignment = HorizontalAlignment.Left };

@@ -71,7 +71,7 @@ namespace Cydalor
                 start = Key(first),
                 weeks = count,
                 text = lines.Text,
-                reminder = new[] { 0, 5, 15, 30 }[reminder.SelectedIndex]
+                reminder = leads[reminder.SelectedIndex]
             });
             // The user may close the window or switch account while the request is in flight; the
             // result is then discarded and no dialog opens.
