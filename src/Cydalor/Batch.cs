@@ -9,5 +9,5 @@ namespace Cydalor
  public class LoginResult{public string warning{get;set;}public string token{get;set;}public string name{get;set;}}
  public class SaveOutcome{public int modified{get;set;}}
  public class DeleteOutcome{public string Content{get;set;}}
- public class bv{}
+ public class EmptyBody{}
 }

@@ -45,7 +45,7 @@ public partial class CalendarWindow : Window {
   // The four surface rows are, in order, the title band, the toolbar strip, the calendar layout
   // and the status row.
   surface.Margin=new Thickness(22,13,22,12);AutoRow(surface);AutoRow(surface);FillRow(surface);AutoRow(surface);
-  DockPanel band=new DockPanel();StackPanel actions=Row();DockPanel.SetDock(actions,Dock.Right);actions.Children.Add(ToolbarAction("设置",Appearance));account=ToolbarAction("登录 / 注册",Account);actions.Children.Add(account);actions.Children.Add(ToolbarAction("—",HideCalendar,"隐藏到托盘"));actions.Children.Add(ToolbarAction("×",Close,"关闭窗口"));band.Children.Add(actions);StackPanel brand=Row();brand.Children.Add(AppMark(28));TextBlock title=Text("时屿日历",16,"#F1FBF6",true);title.Margin=new Thickness(10,0,0,0);brand.Children.Add(title);
+  DockPanel band=new DockPanel();StackPanel actions=Row();DockPanel.SetDock(actions,Dock.Right);actions.Children.Add(ToolbarAction("设置",OpenSettings));account=ToolbarAction("登录 / 注册",Account);actions.Children.Add(account);actions.Children.Add(ToolbarAction("—",HideCalendar,"隐藏到托盘"));actions.Children.Add(ToolbarAction("×",Close,"关闭窗口"));band.Children.Add(actions);StackPanel brand=Row();brand.Children.Add(AppMark(28));TextBlock title=Text("时屿日历",16,"#F1FBF6",true);title.Margin=new Thickness(10,0,0,0);brand.Children.Add(title);
   // Double-clicking the title toggles maximized; a single press starts a drag. Both are skipped
   // while Docked.
   brand.Background=Brushes.Transparent;brand.Cursor=Cursors.SizeAll;brand.ToolTip="拖动调整位置";WireDrag(brand,false);brand.MouseLeftButtonDown+=(s,e)=>{if(!Docked){if(e.ClickCount==2){WindowState=WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized;return;}DragMove();}};band.Children.Add(brand);Place(surface,band,0,0);
@@ -89,7 +89,7 @@ public partial class CalendarWindow : Window {
   trayMenu.Items.Add("找回日历到当前屏幕",null,delegate{ShowOnCurrentScreen(true);});
   trayMenu.Items.Add("隐藏日历",null,delegate{HideCalendar();});
   trayMenu.Items.Add("显示 / 隐藏日程内容",null,delegate{ToggleContents();});
-  trayMenu.Items.Add("设置…",null,delegate{Appearance();});
+  trayMenu.Items.Add("设置…",null,delegate{OpenSettings();});
   trayMenu.Items.Add("关于与帮助",null,delegate{ShowHelp();});
   // Setting quitting first makes the Closing handler let the window close even when close-to-tray
   // is on.
@@ -110,7 +110,7 @@ public partial class CalendarWindow : Window {
  /// <summary>
  /// The backdrop opacity is clamped to between 0.45 and 1, so a setting of 0.2 renders at 0.45.
  /// </summary>
- void Backdrop() {SolidColorBrush fill=new SolidColorBrush(ColorsFrom("#203C37"));fill.Opacity=Math.Max(.45,Math.Min(1,cfg.opacity));frame.Background=fill;}
- static System.Windows.Media.Color ColorsFrom(string x) {return ThemeColor(x);}
+ void Backdrop() {SolidColorBrush fill=new SolidColorBrush(ColorOf("#203C37"));fill.Opacity=Math.Max(.45,Math.Min(1,cfg.opacity));frame.Background=fill;}
+ static System.Windows.Media.Color ColorOf(string x) {return ThemeColor(x);}
 }
 }

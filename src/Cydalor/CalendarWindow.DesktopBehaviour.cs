@@ -236,7 +236,7 @@ namespace Cydalor
             element.LostMouseCapture += (s, e) => { if (dragging) { dragging = false; QueueGeometry(); } };
         }
 
-        private void Appearance()
+        private void OpenSettings()
         {
             // If a settings dialog is already open it is brought forward instead of building a
             // second one.

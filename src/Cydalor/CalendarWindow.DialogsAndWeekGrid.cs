@@ -670,7 +670,7 @@ namespace Cydalor
             // A right-click first gives the element focus, so the glow and keyboard shortcuts
             // follow the entry the menu is for.
             view.PreviewMouseRightButtonDown += delegate (object s, MouseButtonEventArgs e) { view.Focus(); };
-            view.GotKeyboardFocus += delegate { view.Effect = new DropShadowEffect { BlurRadius = 5, ShadowDepth = 0, Color = ColorsFrom("#379DB2") }; };
+            view.GotKeyboardFocus += delegate { view.Effect = new DropShadowEffect { BlurRadius = 5, ShadowDepth = 0, Color = ColorOf("#379DB2") }; };
             view.LostKeyboardFocus += delegate { view.Effect = null; };
             // A double-click opens the editor. With handleClick set, single clicks are also marked
             // handled so ancestor elements do not receive them.
@@ -1011,7 +1011,7 @@ namespace Cydalor
             layout.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star); side.Width = new GridLength(0);
             detailArea.Visibility = Visibility.Collapsed;
             // The paper opacity follows cfg.opacity, held between 0.45 and 1.
-            var paper = new SolidColorBrush(ColorsFrom("#F7F8F2")) { Opacity = Math.Max(0.45, Math.Min(1, cfg.opacity)) };
+            var paper = new SolidColorBrush(ColorOf("#F7F8F2")) { Opacity = Math.Max(0.45, Math.Min(1, cfg.opacity)) };
             var frame = new Grid { Background = paper }; AutoRow(frame); FillRow(frame);
             calendarArea.Child = frame;
             var grid = new Grid { Margin = new Thickness(48, 0, 12, 0) };
@@ -1079,7 +1079,7 @@ namespace Cydalor
                     var until = rawEnd <= begin ? begin + 15 : Math.Min(rawEnd, 1439);
                     var dragging = dragged == item && active;
                     var activeItem = dragged == item;
-                    var bodyColor = Priority[Array.IndexOf(PriorityValues, item.priority ?? "general")];
+                    var bodyColor = PriorityColors[Array.IndexOf(PriorityValues, item.priority ?? "general")];
                     // Height is minutes × 48 / 60 minus 1, at least 22 pixels: a 60-minute block
                     // is 47. The dragged entry gets a red, thicker left edge.
                     var block = new Border { Background = BrushOf("#FFFFFF9F"), BorderBrush = BrushOf(activeItem ? "#CA4F45" : item.done ? "#B8BFB6" : bodyColor), BorderThickness = new Thickness(activeItem ? 3 : 1, 1, 1, 1), Width = Math.Max(0, width - 5), Height = Math.Max(22, (until - begin) * HourHeight / 60 - 1), Opacity = item.done ? 0.5 : dragging ? .9 : 1 };

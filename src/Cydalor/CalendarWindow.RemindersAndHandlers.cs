@@ -137,7 +137,7 @@ namespace Cydalor
 		void TrayShowHere(object s, EventArgs e) { ShowOnCurrentScreen(true); }
 		void TrayHide(object s, EventArgs e) { HideCalendar(); }
 		void TrayToggleContents(object s, EventArgs e) { ToggleContents(); }
-		void TrayAppearance(object s, EventArgs e) { Appearance(); }
+		void TraySettings(object s, EventArgs e) { OpenSettings(); }
 		void TrayHelp(object s, EventArgs e) { ShowHelp(); }
 		/// <summary>
 		/// Setting quitting first stops WindowClosing from cancelling into the tray.

@@ -154,13 +154,13 @@ public partial class CalendarWindow:Window{
   }
   public async Task Revoke(){
    if(MessageBox.Show(w,"撤销后，所有已连接的外部应用都需要重新授权。","外部应用授权",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;
-   await new Client(owner.cfg.server,owner.cfg.Token()).Call("POST","/api/mcp/revoke",new bv(),null,null);
+   await new Client(owner.cfg.server,owner.cfg.Token()).Call("POST","/api/mcp/revoke",new EmptyBody(),null,null);
    MessageBox.Show(w,"已撤销外部应用授权。","我的账户");
   }
   public async Task Logout(){
    if(MessageBox.Show(w,"退出这台电脑上的日历账户？","我的账户",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;
    try{
-    await new Client(owner.cfg.server,owner.cfg.Token()).Call("POST","/api/logout",new bv(),null,null);
+    await new Client(owner.cfg.server,owner.cfg.Token()).Call("POST","/api/logout",new EmptyBody(),null,null);
    }catch(Exception ex){
     if(MessageBox.Show(w,"服务未确认注销。仍要清除此设备上的登录信息吗？\n"+ex.Message,"退出账户",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;
    }
@@ -180,18 +180,18 @@ public partial class CalendarWindow:Window{
    owner.Render();
   }
  }
- private sealed partial class ef{
+ private sealed partial class CredentialsDialog{
   public StackPanel p;
   public Window w;
   public TextBox name;
   public PasswordBox password;
   public TextBox invite;
-  public CalendarWindow adt;
+  public CalendarWindow owner;
   public bool register;
-  public void adv(){
+  public void SwitchMode(){
   w.Close();
   // Passes the negation of register to SignIn.
-  adt.SignIn(!register);
+  owner.SignIn(!register);
   }
  }
 }

@@ -56,18 +56,18 @@ namespace Cydalor {
   UIElement Field(string label,PasswordBox box){var field=new StackPanel();Label(field,label,box);return field;}
   private sealed partial class SecurityView{CalendarWindow my;Window w;StackPanel p,body;Client owner;
    Task refresh(object request){return ShowSecurity(request);}
-   Task nb(){return refresh(new{action="list"});}
-   internal sealed partial class SecurityForm{internal SecurityView nc;internal PasswordBox old,next,again;
+   Task LoadList(){return refresh(new{action="list"});}
+   internal sealed partial class SecurityForm{internal SecurityView view;internal PasswordBox old,next,again;
     /// <summary>A section heading in the view's body.</summary>
-    internal void nd(string text){var t=CalendarWindow.Text(text,15,"#245A57",true);t.Margin=new Thickness(0,12,0,6);nc.body.Children.Add(t);}
+    internal void AddSection(string text){var t=CalendarWindow.Text(text,15,"#245A57",true);t.Margin=new Thickness(0,12,0,6);view.body.Children.Add(t);}
     /// <summary>One device or authorisation row; all but the current session get a button that sends action with the row's id.</summary>
-    internal void ne(SecurityItem item,string action){
+    internal void AddRow(SecurityItem item,string action){
      var row=new DockPanel{Margin=new Thickness(0,4,0,4)};
-     if(!item.current){var end=CalendarWindow.SoftAction(action=="remove"?"注销":"撤销",new SecurityRow{nl=nc,item=item,action=action}.Remove);DockPanel.SetDock(end,Dock.Right);row.Children.Add(end);}
-     var line=CalendarWindow.Text(item.label,13,"#334E4F");line.TextWrapping=TextWrapping.Wrap;row.Children.Add(line);nc.body.Children.Add(row);
+     if(!item.current){var end=CalendarWindow.SoftAction(action=="remove"?"注销":"撤销",new SecurityRow{view=view,item=item,action=action}.Remove);DockPanel.SetDock(end,Dock.Right);row.Children.Add(end);}
+     var line=CalendarWindow.Text(item.label,13,"#334E4F");line.TextWrapping=TextWrapping.Wrap;row.Children.Add(line);view.body.Children.Add(row);
     }
-    internal sealed partial class SecurityRow{internal SecurityView nl;internal SecurityItem item;internal string action;
-     async Task nn(){if(MessageBox.Show(nl.w,"确认"+(action=="remove"?"注销":"撤销")+" "+item.label+"？","账户安全",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;await nl.refresh(new{action,id=item.id});}}}}
+    internal sealed partial class SecurityRow{internal SecurityView view;internal SecurityItem item;internal string action;
+     async Task ConfirmAndSend(){if(MessageBox.Show(view.w,"确认"+(action=="remove"?"注销":"撤销")+" "+item.label+"？","账户安全",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;await view.refresh(new{action,id=item.id});}}}}
  }
  public class SecurityStatus{public string email{get;set;}public int recoveryCodes{get;set;}public bool mfa{get;set;}}
  public class SecurityInfo{public SecurityItem[] sessions{get;set;}public SecurityItem[] history{get;set;}}

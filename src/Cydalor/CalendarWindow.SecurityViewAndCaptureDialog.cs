@@ -27,7 +27,7 @@ namespace Cydalor
                 {
                     internal async void Remove()
                     {
-                        await nl.my.RunForm(nl.w, nl.p, new Func<Task>(nn));
+                        await view.my.RunForm(view.w, view.p, new Func<Task>(ConfirmAndSend));
                     }
                 }
 
@@ -37,8 +37,8 @@ namespace Cydalor
                 /// </summary>
                 internal async Task LogoutOthers()
                 {
-                    if (MessageBox.Show(nc.w, "其他设备需重新登录，未同步的内容请先同步。", "注销其他设备", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
-                    await nc.refresh(new { action = "others" });
+                    if (MessageBox.Show(view.w, "其他设备需重新登录，未同步的内容请先同步。", "注销其他设备", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
+                    await view.refresh(new { action = "others" });
                 }
 
                 /// <summary>
@@ -47,7 +47,7 @@ namespace Cydalor
                 /// </summary>
                 internal async void ChangePasswordClicked()
                 {
-                    await nc.my.RunForm(nc.w, nc.p, new Func<Task>(ChangePassword));
+                    await view.my.RunForm(view.w, view.p, new Func<Task>(ChangePassword));
                 }
 
                 internal async Task ChangePassword()
@@ -58,28 +58,28 @@ namespace Cydalor
                     // The prompt warns that other devices are signed out and all MCP
                     // authorisations revoked. Any answer but Yes returns and keeps the typed
                     // passwords.
-                    if (MessageBox.Show(nc.w, "将注销其他设备并撤销所有 MCP 授权。继续吗？", "修改密码", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-                    await nc.refresh(new { action = "password", current = old.Password, password = next.Password });
+                    if (MessageBox.Show(view.w, "将注销其他设备并撤销所有 MCP 授权。继续吗？", "修改密码", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+                    await view.refresh(new { action = "password", current = old.Password, password = next.Password });
                     // The boxes are cleared only after refresh completes without throwing, so a
                     // failed request leaves the input in place for another try.
                     old.Clear();
                     next.Clear();
                     again.Clear();
-                    MessageBox.Show(nc.w, "已修改密码。");
+                    MessageBox.Show(view.w, "已修改密码。");
                 }
 
                 internal async void LogoutOthersClicked()
                 {
-                    await nc.my.RunForm(nc.w, nc.p, new Func<Task>(LogoutOthers));
+                    await view.my.RunForm(view.w, view.p, new Func<Task>(LogoutOthers));
                 }
             }
 
             internal async Task ShowSecurity(object request)
             {
-                // The form is built first and given this view through nc, so its handlers can
+                // The form is built first and given this view (form.view), so its handlers can
                 // reach the window and refresh later.
                 SecurityForm form = new SecurityForm();
-                form.nc = this;
+                form.view = this;
                 SecurityList list = await owner.Get<SecurityList>("POST", "/api/security", request);
                 // Checked after the await: if the window was hidden or the account changed while
                 // the request ran, the old body is left as it was.
@@ -88,11 +88,11 @@ namespace Cydalor
                 // previous content on screen.
                 body.Children.Clear();
                 my.lastWarning = "";
-                Action<string> label = new Action<string>(form.nd);
-                Action<SecurityItem, string> device = new Action<SecurityItem, string>(form.ne);
+                Action<string> label = new Action<string>(form.AddSection);
+                Action<SecurityItem, string> device = new Action<SecurityItem, string>(form.AddRow);
                 label("登录设备  ·  北京时间");
                 // Devices get the "remove" action string, while authorised apps below get
-                // "revoke"; both rows are built by the same ne callback.
+                // "revoke"; both rows are built by the same AddRow callback.
                 foreach (SecurityItem i in list.devices) device(i, "remove");
                 body.Children.Add(CalendarWindow.SoftAction("注销其他所有设备", new Action(form.LogoutOthersClicked), null));
                 label("MCP 授权");
@@ -116,7 +116,7 @@ namespace Cydalor
 
             internal async void Open()
             {
-                await my.RunForm(w, p, new Func<Task>(nb));
+                await my.RunForm(w, p, new Func<Task>(LoadList));
             }
         }
 

@@ -10,7 +10,7 @@ using System.Windows.Controls;
 namespace Cydalor {
  public partial class CalendarWindow {
   /// <summary>Block colours by priority; PriorityValues holds every priority the server lets an entry carry.</summary>
-  static readonly string[] Priority={"#D5E8DF","#F3D2CC","#F5E3C0","#D6E4F0"};
+  static readonly string[] PriorityColors={"#D5E8DF","#F3D2CC","#F5E3C0","#D6E4F0"};
   static readonly string[] PriorityValues={"general","high","medium","low"};
   TabControl nav=new TabControl(); ContentControl bodyHost=new ContentControl();
   /// <summary>
@@ -56,7 +56,7 @@ namespace Cydalor {
   static int DaysBetween(string date,string endDate){return string.IsNullOrEmpty(endDate)?0:(DateTime.ParseExact(endDate,"yyyy-MM-dd",CultureInfo.InvariantCulture)-DateTime.ParseExact(date,"yyyy-MM-dd",CultureInfo.InvariantCulture)).Days;}
   Border Card(Thickness margin,Thickness padding){return new Border{Margin=margin,Padding=padding,Background=BrushOf("#F7F8F2"),CornerRadius=new CornerRadius(10)};}
   /// <summary>Adds a column to the week page's nine parts: the task list (0) takes two, the seven days (7) seven.</summary>
-  void NineCustom(Grid grid,int column){grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(column==0?2:7,GridUnitType.Star)});}
+  void AddWeekColumn(Grid grid,int column){grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(column==0?2:7,GridUnitType.Star)});}
   /// <summary>Moves the shown week by days; 999999 goes back to this week.</summary>
   void WeekMove(int days){SelectDay(days==999999?DateTime.Today:day.AddDays(days));}
   /// <summary>Opens an entry in the editor, or the composer for a new one.</summary>

@@ -79,6 +79,6 @@ namespace Cydalor
   public Task<SaveOutcome> SaveEvent(Dictionary<string,object> request){return Get<SaveOutcome>("POST","/api/planner/save",request);}
   /// <summary>Moves the entry to the trash and returns the account's state after it.</summary>
   public async Task<DeleteOutcome> DeleteEventWithResolver(long id){await Call("DELETE","/api/events/"+id,null);return new DeleteOutcome{Content=await Events(null)};}
-  public Task RevokeExternalAccess(){return Call("POST","/api/mcp/revoke",new bv());}
+  public Task RevokeExternalAccess(){return Call("POST","/api/mcp/revoke",new EmptyBody());}
  }
 }
