@@ -14,7 +14,7 @@ namespace Cydalor {
   const string CapturePath="/api/v1/capture";
   /// <summary>One parse request: the text read against day (the day capture was opened for). A JSON object whose last member is a number, so the confirming save can append members before its closing brace.</summary>
   string CaptureJson(string text,string key,int sequence,int minutes,bool extend,DateTime day){return SmallJson.Stringify(new{text,key,sequence,minutes,extend,today=Key(DateTime.Today),@base=Key(day),offset=(int)DateTimeOffset.Now.Offset.TotalMinutes});}
-  readonly Completion all=new Completion();
+  readonly Completion completion=new Completion();
   /// <summary>Marks one entry done or not, guarded by the version it was loaded with (as the week view's toggle sends it).</summary>
   public class Completion{public Task<HttpResponseMessage> SetCompletion(CompletionRequest request,bool done){return request.owner.PatchAsync("/api/v1/entries/"+request.item.id,SmallJson.Stringify(new{values=new{done},expectedVersion=request.item.version}));}}
   /// <summary>After a saved change: drops cached replies so the next reads are fresh, as the week view's toggle does.</summary>

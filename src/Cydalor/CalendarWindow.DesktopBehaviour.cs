@@ -308,14 +308,14 @@ namespace Cydalor
             var r = host.ReadBounds();
             var geometry = new UniformGrid { Columns = 4 };
             var edits = new List<TextBox>();
-            string[] names2 = { "左侧 X", "顶部 Y", "宽度", "高度" };
+            string[] geometryLabels = { "左侧 X", "顶部 Y", "宽度", "高度" };
             int[] values = { r.X, r.Y, r.Width, r.Height };
             for (int i = 0; i < 4; i++)
             {
                 var cell = new StackPanel { Margin = new Thickness(0, 0, 5, 0) };
                 // Invariant culture is used, so coordinates show without group separators.
                 var box = new TextBox { Text = values[i].ToString(System.Globalization.CultureInfo.InvariantCulture) };
-                edits.Add(box); Label(cell, names2[i], box); geometry.Children.Add(cell);
+                edits.Add(box); Label(cell, geometryLabels[i], box); geometry.Children.Add(cell);
             }
             Label(display, "位置与大小（屏幕像素）", geometry);
             display.Children.Add(SoftAction("使用紧凑尺寸", CompactSize));
@@ -336,10 +336,10 @@ namespace Cydalor
             var quick = new TextBox { Text = cfg.quickKey }; Label(hotkeysPane, "全局速记", quick);
             var msg = Text(shellNotice, 12, "#A03A30", false); msg.TextWrapping = TextWrapping.Wrap;
             msg.Margin = new Thickness(0, 8, 0, 0); content.Children.Add(msg);
-            var actionsAssist = Row(); actionsAssist.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            actionsAssist.Margin = new Thickness(0, 12, 0, 0);
-            content.Children.Add(actionsAssist);
-            actionsAssist.Children.Add(SoftAction("取消", dialog.Close));
+            var actions = Row(); actions.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            actions.Margin = new Thickness(0, 12, 0, 0);
+            content.Children.Add(actions);
+            actions.Children.Add(SoftAction("取消", dialog.Close));
             var save = Btn("保存设置", () =>
             {
                 try
@@ -397,7 +397,7 @@ namespace Cydalor
                     Dispatcher.BeginInvoke(new Action(() => FitContent()));
                 }
                 catch (Exception ex) { msg.Text = ex.Message; }
-            }); AccentButton(save); actionsAssist.Children.Add(save);
+            }); AccentButton(save); actions.Children.Add(save);
             // Modal: the call returns when the dialog closes, either through Cancel or after a
             // successful save.
             dialog.ShowDialog();

@@ -67,12 +67,12 @@ public partial class CalendarWindow : Window {
    var root=new Grid();AutoRow(root);FillRow(root);
    var top=new DockPanel{Margin=new Thickness(20,14,14,10),Background=Brushes.Transparent};
    var close=Btn("×",w.Close,"关闭");DockPanel.SetDock(close,Dock.Right);top.Children.Add(close);
-   var presenter=Row();presenter.Children.Add(AppMark(28));
-   var heading=Text(title,22,"#F4FAF6",true);heading.Margin=new Thickness(10,0,0,0);presenter.Children.Add(heading);
-   top.Children.Add(presenter);
+   var headingRow=Row();headingRow.Children.Add(AppMark(28));
+   var heading=Text(title,22,"#F4FAF6",true);heading.Margin=new Thickness(10,0,0,0);headingRow.Children.Add(heading);
+   top.Children.Add(headingRow);
    // With WindowStyle None there is no system title bar, so dragging the heading row is how the
    // dialog is moved.
-   presenter.MouseLeftButtonDown+=delegate(object sender,MouseButtonEventArgs e){w.DragMove();};
+   headingRow.MouseLeftButtonDown+=delegate(object sender,MouseButtonEventArgs e){w.DragMove();};
    Place(root,top,0,0);
    var surface=Box(scroll,"#F7F8F2",6,0);surface.Margin=new Thickness(12,0,12,12);Place(root,surface,1,0);
    body.Margin=new Thickness(18,12,18,14);
@@ -386,13 +386,13 @@ public partial class CalendarWindow : Window {
     string updateKey=preserveDraftAttempt?"":Guid.NewGuid().ToString("N");
     preserveDraftAttempt=false;
     if(String.IsNullOrEmpty(editedItem.series)){
-     Entry confirmed=null;string failedFollowData=null;
+     Entry confirmed=null;string resentState=null;
      // A single entry, new or existing, is committed against confirmedFingerprint with the first key from
      // randomUpdateKeys; on a revision conflict the server copy is looked up and the exception
      // rethrown.
      try{Apply(client.CommitSpecificWithResolver(MakeUpdate(editedItem,confirmedFingerprint,randomUpdateKeys(editedItem)[0])));}
      catch(RevisionConflictException conflict){confirmed=FindRemote(conflict.Server,existing.id);throw;}
-     catch(WebException unknown){if(existing!=null)failedFollowData=await AmbiguousRecorded(client,editedItem,randomUpdateKeys(editedItem),20);if(failedFollowData==null)throw;Entry converged=FindRemote(JsonMap(failedFollowData),existing.id);if(converged!=null&&converged.rev==editedItem.rev+1){confirmed=converged;mergedSnapshot=null;confirmedFingerprint=failedFollowData;}else throw new WebException("写入结果不明且尚未确认。"+unknownWriteSuffix,WebExceptionStatus.ConnectFailure);}
+     catch(WebException unknown){if(existing!=null)resentState=await AmbiguousRecorded(client,editedItem,randomUpdateKeys(editedItem),20);if(resentState==null)throw;Entry converged=FindRemote(JsonMap(resentState),existing.id);if(converged!=null&&converged.rev==editedItem.rev+1){confirmed=converged;mergedSnapshot=null;confirmedFingerprint=resentState;}else throw new WebException("写入结果不明且尚未确认。"+unknownWriteSuffix,WebExceptionStatus.ConnectFailure);}
      Save();
      // Repeats are materialised from the confirmed entry, or from the entry found by id in the
      // current fingerprint; a false result becomes the repeat-help error.
@@ -401,13 +401,13 @@ public partial class CalendarWindow : Window {
      w.Close();LoadRange();return;
     }
     int affected=0;
-    var firstAll=new Entry{date=editedItem.date,title=editedItem.title,start=editedItem.start,end=editedItem.end,notes=editedItem.notes,color=editedItem.color,reminder=editedItem.reminder,series=editedItem.series,seriesIndex=editedItem.seriesIndex};
+    var seriesTemplate=new Entry{date=editedItem.date,title=editedItem.title,start=editedItem.start,end=editedItem.end,notes=editedItem.notes,color=editedItem.color,reminder=editedItem.reminder,series=editedItem.series,seriesIndex=editedItem.seriesIndex};
     // With "following" checked, each member from EveryRecurrenceMember of the edited entry goes
     // through SeriesMemberFollowing; otherwise a copy without id or rev enumerates the whole
     // series. affected sums what each call reports.
     if(following.IsChecked==true)
      foreach(var child in EveryRecurrenceMember(editedItem))affected+=SeriesMemberFollowing(child,editedItem);
-    else foreach(var child in EveryRecurrenceMember(firstAll))
+    else foreach(var child in EveryRecurrenceMember(seriesTemplate))
      affected+=child.id==item.id?(await client.SaveEvent(MakeUpdate(editedItem,editedItem.id.ToString(CultureInfo.InvariantCulture),updateKey))).modified:await SeriesMemberAll(child);
     Save();
     if(!await MaterializeRepeats(mergedSnapshot,following.IsChecked==true))throw new ArgumentException(RepeatHelpDetail);

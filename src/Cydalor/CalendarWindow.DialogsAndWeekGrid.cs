@@ -62,8 +62,8 @@ namespace Cydalor
             if (cfg.masked || !Ready()) return;
             owner = client;
             var panel = new StackPanel();
-            w = BuildDialog("学期课表", panel, 540);
-            p = panel;
+            termWindow = BuildDialog("学期课表", panel, 540);
+            termPanel = panel;
             // With no semester loaded, the start field defaults to `day`, the date the window is
             // showing.
             first = semester == null ? day : DateTime.Parse(semester.start);
@@ -100,7 +100,7 @@ namespace Cydalor
             AccentButton(preview);
             panel.Children.Add(preview);
             panel.Children.Add(Btn("生成课表并核对", RunImport));
-            w.ShowDialog();
+            termWindow.ShowDialog();
         }
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace Cydalor
                             // the account is unchanged, it still refreshes. On success it calls
                             // Prepare and refreshes. On failure it toasts FailureMessage, reading
                             // task.Result only when the task did not fault.
-                            all.SetCompletion(ApiClient.EntryRequest(owner, item), target).ContinueWith(task => Dispatcher.Invoke(delegate { if (!Ready(owner) || !IsOpen(w)) { if (Ready(owner)) refresh(); return; } if (!task.IsFaulted && task.Result.IsSuccessStatusCode) { Prepare(); refresh(); } else Toast(FailureMessage("保存失败", task.IsFaulted ? null : task.Result, AfterChange)); }));
+                            completion.SetCompletion(ApiClient.EntryRequest(owner, item), target).ContinueWith(task => Dispatcher.Invoke(delegate { if (!Ready(owner) || !IsOpen(w)) { if (Ready(owner)) refresh(); return; } if (!task.IsFaulted && task.Result.IsSuccessStatusCode) { Prepare(); refresh(); } else Toast(FailureMessage("保存失败", task.IsFaulted ? null : task.Result, AfterChange)); }));
                         };
                         row.Children.Add(check);
                         var label = Text(CaptureLabel(item), 13.5, "#243E35", false);
@@ -293,7 +293,7 @@ namespace Cydalor
             if (cfg.masked) { System.Windows.MessageBox.Show("请先恢复日程内容显示。", "速记"); return; }
             if (ActivateExistingDialog() || !Ready()) return;
             // Remembers which window had focus so it can be brought back after this dialog closes.
-            var host = DesktopHost.GetForegroundWindow();
+            var previousForeground = DesktopHost.GetForegroundWindow();
             var owner = client;
             var panel = new StackPanel();
             var w = BuildDialog("速记", panel, 450);
@@ -538,7 +538,7 @@ namespace Cydalor
             w.Closed += delegate { debounce.Stop(); captureWindow = null; };
             w.ShowDialog();
             // Brings back the window that had focus before, if it still exists and is visible.
-            if (host != IntPtr.Zero && DesktopHost.IsWindowVisible(host)) DesktopHost.SetForegroundWindow(host);
+            if (previousForeground != IntPtr.Zero && DesktopHost.IsWindowVisible(previousForeground)) DesktopHost.SetForegroundWindow(previousForeground);
         }
 
         /// <summary>
@@ -559,9 +559,9 @@ namespace Cydalor
             try
             {
                 // A failing template listing becomes an empty list, so the prompt still opens.
-                var response = (await owner.GetAsync("/api/v1/templates")).IsSuccessStatusCode ? await JsonValue<Template[]>(await owner.GetAsync("/api/v1/templates")) : new Template[0];
+                var templates = (await owner.GetAsync("/api/v1/templates")).IsSuccessStatusCode ? await JsonValue<Template[]>(await owner.GetAsync("/api/v1/templates")) : new Template[0];
                 if (!CurrentAccount(owner)) return;
-                var name = Prompt("模板名称", response.FirstOrDefault(x => x.title == item.title)?.name ?? item.title, alert: false);
+                var name = Prompt("模板名称", templates.FirstOrDefault(x => x.title == item.title)?.name ?? item.title, alert: false);
                 // A null from Prompt means the user cancelled, and nothing is saved.
                 if (name == null) return;
                 // The duration sent is WeekDuration(item).total.
@@ -1185,10 +1185,10 @@ namespace Cydalor
                 var oldEnd = string.IsNullOrEmpty(moved.end) ? Minutes(moved.start) + 15 : Minutes(moved.end);
                 // A change is any difference in column, start or end. Entries spanning several
                 // weeks need a choice between the whole series and one occurrence.
-                var changed = !moved.IsAllDay && (original != column || Minutes(moved.start) != start || oldEnd != to); var complicated = moved.weeks > 1;
+                var changed = !moved.IsAllDay && (original != column || Minutes(moved.start) != start || oldEnd != to); var recurring = moved.weeks > 1;
                 // ShowSegmentChoice returns Yes for the series, No for this occurrence, or Cancel.
-                var answer = changed && complicated ? ShowSegmentChoice(this, moved) : MessageBoxResult.No;
-                if (changed && answer != MessageBoxResult.Cancel && complicated)
+                var answer = changed && recurring ? ShowSegmentChoice(this, moved) : MessageBoxResult.No;
+                if (changed && answer != MessageBoxResult.Cancel && recurring)
                 {
                         if (MeetingTarget(moved) == null && await SaveMeetingLocation(moved, weekFirst.AddDays(column))) { moved.date = weekFirst.AddDays(column).ToString("yyyy-MM-dd"); moved.start = ClockText(start); moved.end = ClockText(to); moved.version++; }
                         // Recurring move: sends the target date, start and end minutes, whether

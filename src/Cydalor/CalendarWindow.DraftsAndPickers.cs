@@ -109,17 +109,17 @@ public partial class CalendarWindow : Window {
     /// </summary>
     static Color ThemeColor(string text)
     {
-        var hexColors = (Color)ColorConverter.ConvertFromString(text);
+        var color = (Color)ColorConverter.ConvertFromString(text);
         if (currentTheme == 0 || Ink.Contains(text) || Dark.Contains(text) || EventPapers.Contains(text)) {
-            return hexColors;
+            return color;
         }
-        var drawColor = System.Drawing.Color.FromArgb(hexColors.R, hexColors.G, hexColors.B);
+        var drawColor = System.Drawing.Color.FromArgb(color.R, color.G, color.B);
         double hue = drawColor.GetHue();
         double saturation = drawColor.GetSaturation();
         double brightness = drawColor.GetBrightness();
         // Only hues from 85 to 210 with saturation of at least 0.04 are moved, so greys and warm
         // colours stay the same in every theme.
-        if (hue < 85 || hue > 210 || saturation < 0.04) return hexColors;
+        if (hue < 85 || hue > 210 || saturation < 0.04) return color;
         // Hue 172 lands exactly on ThemeHues[currentTheme], and other hues keep 27% of their
         // distance from it; for example 200 becomes the theme hue plus 7.56. Adding 360 before the
         // modulo keeps the result positive.
@@ -137,7 +137,7 @@ public partial class CalendarWindow : Window {
         else if (adapted < 240) { green = secondary; blue = chroma; }
         else if (adapted < 300) { red = secondary; blue = chroma; }
         else { red = chroma; blue = secondary; }
-        return Color.FromArgb(hexColors.A,
+        return Color.FromArgb(color.A,
             (byte)Math.Round((red + match) * 255), (byte)Math.Round((green + match) * 255), (byte)Math.Round((blue + match) * 255));
     }
     /// <summary>
@@ -336,7 +336,7 @@ public partial class CalendarWindow : Window {
             else { jump.ToolTip = "请输入 1901–2099 年内的 yyyy-MM-dd 日期"; jump.SelectAll(); jump.Focus(); }
         };
         controls.Children.Add(Btn("跳转", go));
-        jump.KeyDown += delegate(object keysTextInput, KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Return) { e.Handled = true; go(); } };
+        jump.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Return) { e.Handled = true; go(); } };
         draw = delegate {
             toggle.Content = selected.ToString("yyyy年M月d日  ddd", Chinese) + "  ▾";
             jump.Text = Key(selected);

@@ -210,15 +210,15 @@ namespace Cydalor
                 // reload.
                 if (review.result.minutes == 0)
                 {
-                    StackPanel larger = CalendarWindow.Row();
-                    options.Children.Add(larger);
+                    StackPanel lengths = CalendarWindow.Row();
+                    options.Children.Add(lengths);
                     foreach (int n in new[] { 30, 60, 90 })
                     {
                         LengthChoice choice = new LengthChoice();
                         choice.review = review;
                         choice.dialog = this;
                         choice.length = n;
-                        larger.Children.Add(CalendarWindow.SoftAction(n + " 分钟", new Action(choice.Choose), null));
+                        lengths.Children.Add(CalendarWindow.SoftAction(n + " 分钟", new Action(choice.Choose), null));
                     }
                 }
 

@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 namespace Cydalor {
  public partial class CalendarWindow {
-  Window w, review; StackPanel p, panel; DateTime first; TextBox count, lines; ComboBox reminder; Client owner; Batch plan; List<CheckBox> picks; string key;
+  Window termWindow, review; StackPanel termPanel, panel; DateTime first; TextBox count, lines; ComboBox reminder; Client owner; Batch plan; List<CheckBox> picks; string key;
   public class CourseRow{public string name{get;set;}public bool error{get;set;}public string[] due{get;set;}}
   /// <summary>
   /// One row per non-empty line «课程 星期 时间 周次 [地点]» (spaces or tabs): the name is every word

@@ -42,7 +42,7 @@ namespace Cydalor
             // and the view resyncs.
             day = DateTime.Parse(saved[0].date);
             review.Close();
-            w.Close();
+            termWindow.Close();
             await Sync(false);
         }
 
@@ -75,10 +75,10 @@ namespace Cydalor
             });
             // The user may close the window or switch account while the request is in flight; the
             // result is then discarded and no dialog opens.
-            if (!w.IsVisible || !CurrentAccount(owner)) return;
+            if (!termWindow.IsVisible || !CurrentAccount(owner)) return;
             panel = new StackPanel();
             review = BuildDialog("确认课表", panel, 555, true, true);
-            review.Owner = w;
+            review.Owner = termWindow;
             panel.Children.Add(Text("第 1 周从 " + plan.term.start + " 开始  ·  取消勾选可跳过停课日", 14, "#245A57", true));
             panel.Children.Add(Text("请核对校历与休假日。保存后以这个学期显示教学周，原日程保留。", 12, "#526F70"));
             StackPanel rows = new StackPanel();
@@ -113,7 +113,7 @@ namespace Cydalor
 
         async void RunImport()
         {
-            await RunForm(w, p, ImportTerm);
+            await RunForm(termWindow, termPanel, ImportTerm);
         }
 
         /// <summary>
