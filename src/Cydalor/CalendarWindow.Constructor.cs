@@ -67,7 +67,7 @@ public partial class CalendarWindow : Window {
     // Render rebuilds the month labels, so the focused entry's label is found again by matching
     // its Tag and refocused. Calendar feeds are refreshed for the new year only once desktopReady
     // is set.
-    if(displayedMonth!=MonthStart(day)){TextBlock preserved=Keyboard.FocusedElement as TextBlock;Entry target=monthLabels.Contains(preserved as TextBlock)?preserved.Tag as Entry:null;Render();if(target!=null){TextBlock replacement=monthLabels.FirstOrDefault(t=>t.Tag==target);if(replacement!=null)replacement.Focus();}if(desktopReady)UpdateCalendarFeeds(day.Year,false);}
+    if(displayedMonth!=MonthStart(day)){TextBlock preserved=Keyboard.FocusedElement as TextBlock;Entry target=monthLabels.Contains(preserved)?preserved.Tag as Entry:null;Render();if(target!=null){TextBlock replacement=monthLabels.FirstOrDefault(t=>t.Tag==target);if(replacement!=null)replacement.Focus();}if(desktopReady)UpdateCalendarFeeds(day.Year,false);}
     else ApplyDayLayout();
   };Closed+=(s,e)=>monthLayoutTimer.Stop();
   detailArea=Box(dayPane,"#F2EFF5ED",12,18);Place(layout,detailArea,0,1);
@@ -102,7 +102,7 @@ public partial class CalendarWindow : Window {
   ContentRendered+=async(s,e)=>{if(await EnsureIdentity(false)){DonationNotice();if(CountdownAlertDay(DateTime.Today)||EventReminderCandidate(DateTime.Today))Reminder();else CheckDailyPlanner();}};
   timer.Interval=TimeSpan.FromSeconds(15);timer.Tick+=async(s,e)=>await PollAsync();timer.Start();
   // Ending the Windows session sets quitting so a close-to-tray setting cannot block shutdown.
-  Application app=Application.Current;app.SessionEnding+=(s,e)=>quitting=true;
+  Application.Current.SessionEnding+=(s,e)=>quitting=true;
   // Closed releases the tray icon and reminder windows and saves preferences. Closing only stops
   // polling and releases the desktop when the close is not redirected to the tray.
   Closing+=(s,e)=>{if(cfg.closeToTray&&!quitting){e.Cancel=true;HideCalendar();}else{timer.Stop();ReleaseDesktop();}};Closed+=(s,e)=>{CancelReminderWindows();tray.Visible=false;tray.Dispose();trayIcon.Dispose();SavePreferences();};

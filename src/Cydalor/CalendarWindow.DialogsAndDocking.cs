@@ -93,7 +93,7 @@ public partial class CalendarWindow : Window {
    var privacyCard=Box(privacy,"#EFF5EF",10,4);
    // Each call re-reads cfg.masked, so running the actions in privacyUpdates flips every open
    // sensitive dialog between the card and its content.
-   Action update=delegate{w.Content=cfg.masked?(UIElement)privacyCard:content;};
+   Action update=delegate{w.Content=cfg.masked?privacyCard:content;};
    privacyUpdates.Add(update);
    update();
    // Unregistering on close keeps the shared list from holding closed windows.

@@ -442,7 +442,7 @@ namespace Cydalor
                     // expectedSerial and confirmReview appended to the CaptureJson text. 412
                     // Precondition Failed means the content changed on the server side. On
                     // success, both `current` and `reviewed` are replaced with the new result.
-                    if (conflicts.Length == 0 || input.Text.Trim() != current.serial) { sequence++; var response = await owner.PostAsync(CapturePath, CaptureJson(input.Text, key, sequence, minutes, extend, baseDate).TrimEnd('}') + ",\"expectedSerial\":" + SmallJson.Escape(current.serial ?? (object)null) + ",\"confirmReview\":true}"); if (!CurrentAccount(owner) || !IsOpen(w)) return; if (!response.IsSuccessStatusCode) { FormError((response.StatusCode == System.Net.HttpStatusCode.PreconditionFailed ? "内容已变化，请重新确认。" : await ApiClient.CurrentError(response)) ?? "保存失败", null); return; } current = await JsonValue<CaptureResult>(response); reviewed = current; }
+                    if (conflicts.Length == 0 || input.Text.Trim() != current.serial) { sequence++; var response = await owner.PostAsync(CapturePath, CaptureJson(input.Text, key, sequence, minutes, extend, baseDate).TrimEnd('}') + ",\"expectedSerial\":" + SmallJson.Escape(current.serial) + ",\"confirmReview\":true}"); if (!CurrentAccount(owner) || !IsOpen(w)) return; if (!response.IsSuccessStatusCode) { FormError((response.StatusCode == System.Net.HttpStatusCode.PreconditionFailed ? "内容已变化，请重新确认。" : await ApiClient.CurrentError(response)) ?? "保存失败", null); return; } current = await JsonValue<CaptureResult>(response); reviewed = current; }
                     // Extend path: each conflicting existing entry has its end moved to meet the
                     // new one. Every change is recorded so a failure can post the saved versions
                     // to the import endpoint with a one-off serial as a rollback. If the rollback
@@ -469,7 +469,7 @@ namespace Cydalor
                                 var saveStart = pair.action == "save-start"; var nextDate = saveStart ? pair.conflictEnd.Date : pair.conflictStart.Date; var nextTime = saveStart ? pair.conflictEnd.ToString("HH:mm") : pair.conflictStart.ToString("HH:mm");
                                 // Patches only when the end actually changes. A failed patch
                                 // throws so the catch can roll back earlier changes.
-                                if (item.endDate != nextDate.ToString("yyyy-MM-dd") || item.end != nextTime) { item.endDate = nextDate.ToString("yyyy-MM-dd"); item.end = nextTime; var response = await item.PatchAsync(owner); if (!CurrentAccount(owner) || !IsOpen(w)) return; if (!response.IsSuccessStatusCode) throw new InvalidOperationException(await ApiClient.CurrentError(response)); var change = new { id = item.id, version = item.version, start = item.start, end = item.end }; changes.Add(change); adjusted = true; }
+                                if (item.endDate != nextDate.ToString("yyyy-MM-dd") || item.end != nextTime) { item.endDate = nextDate.ToString("yyyy-MM-dd"); item.end = nextTime; var response = await item.PatchAsync(owner); if (!CurrentAccount(owner) || !IsOpen(w)) return; if (!response.IsSuccessStatusCode) throw new InvalidOperationException(await ApiClient.CurrentError(response)); changes.Add(new { id = item.id, version = item.version, start = item.start, end = item.end }); adjusted = true; }
                             }
                         }
                         catch (OperationCanceledException) { throw; }
@@ -745,7 +745,7 @@ namespace Cydalor
                 {
                     var payload = new CopyPayload { target = copyDate, key = key };
                     // A refused or failed copy shows why and leaves the picker open.
-                    try { await Client.TextOf(await owner.PostAsync("/api/v1/entries/" + item.id + "/copy", payload.ToJson() as string)); }
+                    try { await Client.TextOf(await owner.PostAsync("/api/v1/entries/" + item.id + "/copy", payload.ToJson())); }
                     catch (Exception err) { if (CurrentAccount(owner)) FormError(ApiClient.HumanizeError(err), null); return; }
                     // Setting DialogResult closes the picker with true, which is what lets the
                     // method report success.
@@ -773,11 +773,10 @@ namespace Cydalor
             if (!CurrentAccount(owner) || !IsOpen(w)) return false;
             if (!response.IsSuccessStatusCode)
             {
-                var code = response.StatusCode;
                 // 412 Precondition Failed means the entry changed since it was loaded. Otherwise
                 // the server's error text is shown, with a generic retry message as fallback. Pull
                 // then reloads the entries.
-                Toast(FailureMessage((code == System.Net.HttpStatusCode.PreconditionFailed ? "期间有改动，已取消。" : null) ?? await ApiClient.CurrentError(response) ?? "保存失败，请重试。", response, () => false), null, 7000);
+                Toast(FailureMessage((response.StatusCode == System.Net.HttpStatusCode.PreconditionFailed ? "期间有改动，已取消。" : null) ?? await ApiClient.CurrentError(response) ?? "保存失败，请重试。", response, () => false), null, 7000);
                 await Pull();
                 return false;
             }
@@ -962,7 +961,7 @@ namespace Cydalor
         /// <summary>
         /// Converts minutes to "HH:mm": 570 gives "09:30" and 1440 gives "24:00".
         /// </summary>
-        static string ClockText(int m) { var hour = m / 60; return hour.ToString("00") + ":" + (m % 60).ToString("00"); }
+        static string ClockText(int m) { return (m / 60).ToString("00") + ":" + (m % 60).ToString("00"); }
         /// <summary>
         /// Returns {day column, start minute, end minute} for the ghost box. With no entry it marks
         /// a new slot in the anchor column. With an entry it keeps the entry's length and shifts

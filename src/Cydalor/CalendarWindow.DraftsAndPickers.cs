@@ -281,7 +281,7 @@ public partial class CalendarWindow : Window {
         Action open = delegate { if (list.SelectedItem is TextBlock row) { w.Close(); Open((long)row.Tag, filter:false); } };
         input.TextChanged += delegate { limit = 50; search(); };
         list.MouseDoubleClick += delegate { open(); };
-        Button open1 = Btn("查看选中日程", open); body.Children.Add(open1);
+        body.Children.Add(Btn("查看选中日程", open));
         input.KeyDown += delegate(object sender, KeyEventArgs e) {
             // Down moves focus into the results and selects the first row; Enter opens the
             // selected row, or the first one if none is selected.
@@ -346,7 +346,7 @@ public partial class CalendarWindow : Window {
             next.IsEnabled = shown < new DateTime(2099, 12, 1);
             cells.Children.Clear();
             string weekdays = "一二三四五六日";
-            for (int i = 0; i < weekdays.Length; i++) { char week = weekdays[i]; var headerCell = Text(week.ToString(), 11, "#51716C"); headerCell.TextAlignment = TextAlignment.Center; cells.Children.Add(headerCell); }
+            for (int i = 0; i < weekdays.Length; i++) { var headerCell = Text(weekdays[i].ToString(), 11, "#51716C"); headerCell.TextAlignment = TextAlignment.Center; cells.Children.Add(headerCell); }
             // Columns start on Monday: Sunday (0) becomes 6 and Monday becomes 0. A month starting
             // on Wednesday gets two blank cells.
             int offset = ((int)shown.DayOfWeek + 6) % 7;
@@ -533,8 +533,7 @@ public partial class CalendarWindow : Window {
         var body = new StackPanel();
         Window window = BuildDialog("关于与帮助", body, 510, false, true);
         AboutPane(body);
-        Button close = Btn("完成", window.Close);
-        body.Children.Add(close);
+        body.Children.Add(Btn("完成", window.Close));
         window.ShowDialog();
     }
     /// <summary>

@@ -44,12 +44,12 @@ namespace Cydalor
     if(client!=owner)return;
     var batch=Client.Json.Deserialize<Batch>(json);
     var p=new StackPanel();
-    var w=Dialog("导入预览",p,590d,true);
-    p.Children.Add(Text("识别到 "+batch.events.Count+" 条日程  ·  "+batch.issues.Count+" 处需检查",15d,"#315D61",true));
+    var w=Dialog("导入预览",p,590,true);
+    p.Children.Add(Text("识别到 "+batch.events.Count+" 条日程  ·  "+batch.issues.Count+" 处需检查",15,"#315D61",true));
     var lines=batch.events.Select(e=>e.date+"    "+e.TimeLabel+"    "+e.title);
-    var list=new TextBox{Text=string.Join("\r\n",lines),IsReadOnly=true,Height=220d,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,Margin=new Thickness(0d,10d,0d,8d)};
+    var list=new TextBox{Text=string.Join("\r\n",lines),IsReadOnly=true,Height=220,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,Margin=new Thickness(0,10,0,8)};
     p.Children.Add(list);
-    if(batch.issues.Count>0)Label(p,"以下内容将跳过",new TextBox{Text=string.Join("\r\n",batch.issues),IsReadOnly=true,Height=95d,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
+    if(batch.issues.Count>0)Label(p,"以下内容将跳过",new TextBox{Text=string.Join("\r\n",batch.issues),IsReadOnly=true,Height=95,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
     var row=Row();
     p.Children.Add(row);
     var ok=Btn("导入已识别的日程",async()=>await RunForm(w,p,async()=>

@@ -85,7 +85,7 @@ public partial class CalendarWindow : Window {
 		var weeks=new ComboBox(){Width=dp(142),Height=dp(36),IsEditable=false,ItemsSource=new[]{"1 次","2 周","3 周","4 周"}};weeks.SelectedIndex=0;p.Children.Add(SheetLabel("重复"));p.Children.Add(weeks);
 		// New entries preselect index 2 of leads; a null reminder is looked up as -1, and a value
 		// absent from leads gives index -1.
-		var leadIndex=initial.item==null?2:Array.IndexOf(leads,initial.item.reminder==null?-1:(int)initial.item.reminder);var reminder=LeadCombo(leadIndex);p.Children.Add(SheetLabel("提醒"));p.Children.Add(reminder);
+		var leadIndex=initial.item==null?2:Array.IndexOf(leads,initial.item.reminder==null?-1:initial.item.reminder);var reminder=LeadCombo(leadIndex);p.Children.Add(SheetLabel("提醒"));p.Children.Add(reminder);
 		var notes=Field(initial.item==null?"":initial.item.notes,"备注",false,true);p.Children.Add(SheetLabel("备注"));p.Children.Add(notes);
 		var feedback=Help(undoKey==null?"":UndoLabel());p.Children.Add(feedback);
 		// The draft's key is used for the first save, so resending the same draft carries the same
@@ -130,7 +130,7 @@ public partial class CalendarWindow : Window {
 		var done=new CheckBox{Content="已完成",IsChecked=item.done,FontFamily=UI,Margin=new Thickness(0,dp(10),0,0)};p.Children.Add(done);
 		var following=new CheckBox{Content="同时修改之后的重复日程",FontFamily=UI,Margin=new Thickness(0,dp(10),0,0)};
 		ComboBox weeks=null;if(repeating){weeks=new ComboBox(){Width=dp(142),Height=dp(36),IsEditable=false,ItemsSource=new[]{"1 次","2 周","3 周","4 周"}};weeks.SelectedIndex=0;p.Children.Add(following);p.Children.Add(SheetLabel("重复"));p.Children.Add(weeks);}
-		var leadIndex=Array.IndexOf(leads,item.reminder==null?-1:(int)item.reminder);var reminder=LeadCombo(leadIndex);p.Children.Add(SheetLabel("提醒"));p.Children.Add(reminder);
+		var leadIndex=Array.IndexOf(leads,item.reminder==null?-1:item.reminder);var reminder=LeadCombo(leadIndex);p.Children.Add(SheetLabel("提醒"));p.Children.Add(reminder);
 		var notes=Field(item.notes,"备注",false,true);p.Children.Add(SheetLabel("备注"));p.Children.Add(notes);
 		// Unlike the planner, the editor always starts with a new request key.
 		var requestKey=Guid.NewGuid().ToString("N");

@@ -29,9 +29,7 @@ public partial class CalendarWindow:Window{
   /// True only for the entry whose id equals the key of later and which is not done.
   /// </summary>
   public bool IsPending(Entry e){
-  long c=e.id;
-  KeyValuePair<long,DateTime> b=later;
-  return c==b.Key&&!e.done;
+  return e.id==later.Key&&!e.done;
   }
  }
  private sealed class SearchDialog{
@@ -172,7 +170,7 @@ public partial class CalendarWindow:Window{
    owner.cfg.Save();
    owner.client=null;
    owner.lastRevision=-1L;
-   owner.usedBytes=(owner.quotaBytes=0L);
+   owner.usedBytes=owner.quotaBytes=0L;
    owner.undoKey=null;
    owner.undoShortcut.Visibility=Visibility.Collapsed;
    owner.Demo();

@@ -27,7 +27,7 @@ namespace Cydalor
                 {
                     internal async void Remove()
                     {
-                        await view.my.RunForm(view.w, view.p, new Func<Task>(ConfirmAndSend));
+                        await view.my.RunForm(view.w, view.p, ConfirmAndSend);
                     }
                 }
 
@@ -47,7 +47,7 @@ namespace Cydalor
                 /// </summary>
                 internal async void ChangePasswordClicked()
                 {
-                    await view.my.RunForm(view.w, view.p, new Func<Task>(ChangePassword));
+                    await view.my.RunForm(view.w, view.p, ChangePassword);
                 }
 
                 internal async Task ChangePassword()
@@ -70,7 +70,7 @@ namespace Cydalor
 
                 internal async void LogoutOthersClicked()
                 {
-                    await view.my.RunForm(view.w, view.p, new Func<Task>(LogoutOthers));
+                    await view.my.RunForm(view.w, view.p, LogoutOthers);
                 }
             }
 
@@ -88,13 +88,13 @@ namespace Cydalor
                 // previous content on screen.
                 body.Children.Clear();
                 my.lastWarning = "";
-                Action<string> label = new Action<string>(form.AddSection);
-                Action<SecurityItem, string> device = new Action<SecurityItem, string>(form.AddRow);
+                Action<string> label = form.AddSection;
+                Action<SecurityItem, string> device = form.AddRow;
                 label("登录设备  ·  北京时间");
                 // Devices get the "remove" action string, while authorised apps below get
                 // "revoke"; both rows are built by the same AddRow callback.
                 foreach (SecurityItem i in list.devices) device(i, "remove");
-                body.Children.Add(CalendarWindow.SoftAction("注销其他所有设备", new Action(form.LogoutOthersClicked), null));
+                body.Children.Add(CalendarWindow.SoftAction("注销其他所有设备", form.LogoutOthersClicked, null));
                 label("MCP 授权");
                 foreach (SecurityItem i in list.apps) device(i, "revoke");
                 // Only the authorisation list has an empty-state placeholder; an empty device or
@@ -111,12 +111,12 @@ namespace Cydalor
                 my.Label(body, "当前密码", form.old);
                 my.Label(body, "新密码（至少 10 个字符）", form.next);
                 my.Label(body, "再次输入新密码", form.again);
-                body.Children.Add(CalendarWindow.Btn("修改密码", new Action(form.ChangePasswordClicked), null));
+                body.Children.Add(CalendarWindow.Btn("修改密码", form.ChangePasswordClicked, null));
             }
 
             internal async void Open()
             {
-                await my.RunForm(w, p, new Func<Task>(LoadList));
+                await my.RunForm(w, p, LoadList);
             }
         }
 
@@ -218,7 +218,7 @@ namespace Cydalor
                         choice.review = review;
                         choice.dialog = this;
                         choice.length = n;
-                        lengths.Children.Add(CalendarWindow.SoftAction(n + " 分钟", new Action(choice.Choose), null));
+                        lengths.Children.Add(CalendarWindow.SoftAction(n + " 分钟", choice.Choose, null));
                     }
                 }
 
@@ -228,8 +228,7 @@ namespace Cydalor
                     booking.review = review;
                     booking.dialog = this;
                     booking.slot = s;
-                    Button b1 = CalendarWindow.Btn(booking.slot.date + "　" + booking.slot.start + "–" + booking.slot.end + "　排入日历", new Action(booking.Book), null);
-                    options.Children.Add(b1);
+                    options.Children.Add(CalendarWindow.Btn(booking.slot.date + "　" + booking.slot.start + "–" + booking.slot.end + "　排入日历", booking.Book, null));
                     TextBlock t = CalendarWindow.Text(booking.slot.reason, 12, "#526F70", false);
                     t.TextWrapping = TextWrapping.Wrap;
                     options.Children.Add(t);
@@ -239,8 +238,8 @@ namespace Cydalor
                 options.Children.Add(actions);
                 // Next week is offered only when no slot fits, a length is known and the search is
                 // not already extended.
-                if (review.result.slots.Length == 0 && review.result.minutes > 0 && !extend) actions.Children.Add(CalendarWindow.SoftAction("延到下周", new Action(review.ExtendToNextWeek), null));
-                actions.Children.Add(CalendarWindow.SoftAction("调整作息", new Action(review.EditHours), null));
+                if (review.result.slots.Length == 0 && review.result.minutes > 0 && !extend) actions.Children.Add(CalendarWindow.SoftAction("延到下周", review.ExtendToNextWeek, null));
+                actions.Children.Add(CalendarWindow.SoftAction("调整作息", review.EditHours, null));
             }
 
             internal async void OnDebounce(object s, EventArgs e)
@@ -323,9 +322,8 @@ namespace Cydalor
 
             internal bool IsPicked(Entry entry, int i)
             {
-                bool? b = picks[i].IsChecked;
                 // An unchecked or indeterminate (null) box counts as not picked.
-                return b.GetValueOrDefault() && b != null;
+                return picks[i].IsChecked == true;
             }
 
             internal sealed class CaptureReview

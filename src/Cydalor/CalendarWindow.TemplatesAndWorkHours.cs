@@ -89,7 +89,7 @@ namespace Cydalor
     }catch(Exception ex){info.Text=ex.Message;}
     finally{body.IsEnabled=true;}
    }
-   body.Children.Add(Row(new UIElement[]{Action("保存",false,Save),Action("取消",true,delegate{if(d.IsVisible)d.DialogResult=false;})}));
+   body.Children.Add(Row(Action("保存",false,Save),Action("取消",true,delegate{if(d.IsVisible)d.DialogResult=false;})));
    d.ShowDialog();
   }
  }

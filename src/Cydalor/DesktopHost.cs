@@ -54,7 +54,7 @@ internal void Attach(Visual root,Rectangle bounds){var iconView=FindIconView();
  if(iconView==IntPtr.Zero)throw new InvalidOperationException("找不到 Windows 桌面图标层。请在资源管理器桌面可用时重试。");
  // The child is created directly under the icon view with per-pixel transparency, so the desktop
  // shows through the empty areas.
- var parameters=new HwndSourceParameters("时屿日历 · 桌面"){ParentWindow=iconView,WindowStyle=(int)(WS_CHILD|WS_CLIPSIBLINGS),ExtendedWindowStyle=WS_EX_TOOLWINDOW,UsesPerPixelTransparency=true,Width=bounds.Width,Height=bounds.Height};
+ var parameters=new HwndSourceParameters("时屿日历 · 桌面"){ParentWindow=iconView,WindowStyle=WS_CHILD|WS_CLIPSIBLINGS,ExtendedWindowStyle=WS_EX_TOOLWINDOW,UsesPerPixelTransparency=true,Width=bounds.Width,Height=bounds.Height};
  // Manual sizing keeps the size from Place instead of letting the content resize the window.
  try{child=new HwndSource(parameters);child.SizeToContent=SizeToContent.Manual;child.CompositionTarget.BackgroundColor=Colors.Transparent;child.RootVisual=root;Place(bounds);Show(true);
   // The catch disposes the half-built child, so after a failure Docked is false and Handle points
