@@ -78,13 +78,12 @@ namespace CalendarServer
                 lock (Store)
                 {
                     if (key != null && me.requestKeys.TryGetValue("calendar:" + key, out var given)) return Results.Json(given, Json);
-                    var reply = action switch
+                    return action switch
                     {
                         "move" or "delay" => WeekShift(me, body, action, key),
                         "recurring-day" => WeekRecurringDay(me, body),
                         _ => Error("不支持的操作。")
                     };
-                    return reply;
                 }
             });
 

@@ -40,8 +40,7 @@ namespace Cydalor.Tests
         public Client NewAccount()
         {
             var session = new Client(Address, "");
-            var result = session.Get<LoginResult>("POST", "/api/register", new { platform = "Windows", name = "t" + Guid.NewGuid().ToString("N"), password = "password-123", invite = "INVITE" }).Result;
-            session.Token = result.token;
+            session.Token = session.Get<LoginResult>("POST", "/api/register", new { platform = "Windows", name = "t" + Guid.NewGuid().ToString("N"), password = "password-123", invite = "INVITE" }).Result.token;
             return session;
         }
 
