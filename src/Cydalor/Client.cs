@@ -70,8 +70,7 @@ namespace Cydalor
    try{response=await Send("POST","/api/planner/save",Content(request));}
    catch(HttpRequestException e){throw e.InnerException as WebException??new WebException(e.Message,WebExceptionStatus.ConnectFailure);}
    catch(TaskCanceledException){throw new WebException("连接超时。",WebExceptionStatus.Timeout);}
-   var text=await response.Content.ReadAsStringAsync();
-   if(response.StatusCode==HttpStatusCode.Conflict)throw new RevisionConflictException(Json.Deserialize<RemoteSnapshot>(text));
+   if(response.StatusCode==HttpStatusCode.Conflict)throw new RevisionConflictException(Json.Deserialize<RemoteSnapshot>(await response.Content.ReadAsStringAsync()));
    return await TextOf(response);
   }
   /// <summary>The account's whole state (GET /api/events); known, the state the caller holds, is not sent.</summary>
