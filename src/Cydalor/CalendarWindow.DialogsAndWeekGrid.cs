@@ -559,7 +559,7 @@ namespace Cydalor
             try
             {
                 // A failing template listing becomes an empty list, so the prompt still opens.
-                var templates = (await owner.GetAsync("/api/v1/templates")).IsSuccessStatusCode ? await JsonValue<Template[]>(await owner.GetAsync("/api/v1/templates")) : new Template[0];
+                var listing = await owner.GetAsync("/api/v1/templates"); var templates = listing.IsSuccessStatusCode ? await JsonValue<Template[]>(listing) : new Template[0];
                 if (!CurrentAccount(owner)) return;
                 var name = Prompt("模板名称", templates.FirstOrDefault(x => x.title == item.title)?.name ?? item.title, alert: false);
                 // A null from Prompt means the user cancelled, and nothing is saved.
