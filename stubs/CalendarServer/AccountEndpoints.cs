@@ -14,7 +14,7 @@ namespace CalendarServer
             {
                 var body = await Body(request);
                 string name = ((string)body["name"] ?? "").Trim(), password = (string)body["password"] ?? "", invite = (string)body["invite"] ?? "";
-                if (name.Trim().Length == 0) return Error("请填写用户名。");
+                if (name.Length == 0) return Error("请填写用户名。");
                 if (password.Length < 10) return Error("密码至少 10 个字符。");
                 if (invite.Trim().Length == 0) return Error("需要邀请码。");
                 lock (Store)
